@@ -1,4 +1,3 @@
-using ANT_NET;
 using System;
 using System.Data;
 using System.IO;
