@@ -93,12 +93,12 @@ namespace CefSharp.WinForms
         void Run(string script)
         {
             var call = Regex.Match(script, @"^\s*(\w+)\.(\w+)\(\s*(['""])(.*?)\3\s*\)\s*;?\s*$");
-            object target;
+            object target = null;
             var method = call.Success && objects.TryGetValue(call.Groups[1].Value, out target)
                 ? target.GetType().GetMethods().FirstOrDefault(m => char.ToLowerInvariant(m.Name[0]) + m.Name.Substring(1) == call.Groups[2].Value)
                 : null;
             if (method == null) { Console.Error.WriteLine("Uncaught error in script: " + script); return; }
-            method.Invoke(objects[call.Groups[1].Value], new object[] { call.Groups[4].Value });
+            method.Invoke(target, new object[] { call.Groups[4].Value });
         }
 
         class Request : IRequest
