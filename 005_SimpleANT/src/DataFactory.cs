@@ -445,6 +445,7 @@ namespace SimpleANT
         /// </summary>
         void _timer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            _instantSpeed = 0;
             if (_mode.HasFlag(DeviceMode.App))
             {
                 if (AppDevice != null)
@@ -480,8 +481,6 @@ namespace SimpleANT
             }
             else
             {
-                // _instantSpeed is never reset between ticks, so the last reading is kept while no
-                // source writes a new one.
                 Speed = _instantSpeed;
             }
 
