@@ -184,6 +184,17 @@ public class AltitudePointManager : MonoBehaviour
         {
             m_WPItems.Add(obj.transform);
         }
+
+        // Cumulative distance at each point, then the closing segment back to the first point last.
+        int n = m_WPItems.Count;
+        distances = new float[n + 1];
+        distancesAndAltitudes.Clear();
+        for (int i = 0; i < n; i++)
+        {
+            if (i > 0) distances[i] = distances[i - 1] + Vector3.Distance(m_WPItems[i - 1].position, m_WPItems[i].position);
+            distancesAndAltitudes.Add(new Vector2(distances[i], m_WPItems[i].position.y));
+        }
+        if (n > 0) distances[n] = distances[n - 1] + Vector3.Distance(m_WPItems[n - 1].position, m_WPItems[0].position);
     }
 	
 	//------------------------------------------------------
