@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using UnityEngine.SceneManagement;
 using UnityEngine;
 using System;
-using RGKGUnityBridge;
 
 public class IdleSceneForiOS : MonoBehaviour {
     [DllImport("__Internal", EntryPoint = "_showAppUI")]

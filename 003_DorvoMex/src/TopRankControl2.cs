@@ -1,4 +1,3 @@
-using EvdeDor.Contexts;
 using UnityEngine.UI;
 using EvdeDor.Entites;
 using System.Collections;

@@ -1,0 +1,8 @@
+namespace DorvoMex.Device
+{
+	public enum DeviceAction
+	{
+		STATE,
+		DATA
+	}
+}

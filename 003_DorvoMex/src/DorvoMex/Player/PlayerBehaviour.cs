@@ -1,0 +1,126 @@
+using System;
+using DorvoMex.Race;
+using EvdeDor.Entites;
+using UnityEngine;
+
+namespace DorvoMex.Player
+{
+    /// <summary>
+    /// What the player components share: PlayerEvent, raised with the component as sender (Inited
+    /// once it starts), and riding a local bike from the device data in updatedData.
+    /// </summary>
+    public abstract class PlayerBehaviour : MonoBehaviour
+    {
+        public event EventHandler<PlayerEventArgs> PlayerEvent;
+
+        protected BikeControl bike;
+        protected RouteManager route;
+        private float oneSecond;
+
+        protected virtual void Start()
+        {
+            bike = GetComponent<BikeControl>();
+            route = GetComponent<RouteManager>();
+            OnRaiseEvent(PlayerEventAction.Inited);
+        }
+
+        protected void OnRaiseEvent(PlayerEventAction action)
+        {
+            EventHandler<PlayerEventArgs> handler = PlayerEvent;
+            if (handler != null)
+                handler(this, new PlayerEventArgs(action));
+        }
+
+        /// <summary>
+        /// The bike takes the device's speed but moves only while the rider's match is Started.
+        /// Distance and time count only then too; the records take one sample a second, and each
+        /// lap of the route raises LoopFinished after CurrentLoop is counted up.
+        /// </summary>
+        protected void Ride(GamePlayer player)
+        {
+            Game3DData data = player.updatedData;
+            RankUser user = player.user;
+            player.speed = user.speed = data.speed;
+            player.cadence = user.cadence = data.cadence;
+            user.power = data.power;
+            user.heart = data.heart;
+            player.Altitdue = transform.position.y;
+
+            bike.ChangeBikeData(0.4f * data.speed * 0.0036f, data.speed, data.cadence);
+            bike.Stopped = player.MatchState != EMatchState.Started;
+            if (bike.Stopped)
+                return;
+
+            player.distance = user.distance += data.speed / 3.6f * Time.deltaTime;
+            player.raceTime = user.raceTime = MatchJudge.Instance.RaceTime;
+
+            oneSecond += Time.deltaTime;
+            if (oneSecond >= 1f)
+            {
+                oneSecond -= 1f;
+                Record(player, data);
+            }
+
+            float lap = route.calRaceDistance();
+            if (lap > 0 && player.distance >= lap * (player.CurrentLoop + 1))
+            {
+                player.CurrentLoop++;
+                OnRaiseEvent(PlayerEventAction.LoopFinished);
+            }
+        }
+
+        private void Record(GamePlayer player, Game3DData data)
+        {
+            player.speedRecords.Add(bike.deviceSpeed);
+            player.cadRecords.Add(data.cadence);
+            player.powerRecords.Add(data.power);
+            player.heartRatingRecords.Add(data.heart);
+
+            player.speedCount += bike.deviceSpeed;
+            player.cadCount += (int)data.cadence;
+            player.powerCount += data.power;
+            player.heartCount += data.heart;
+
+            player.maxSpeed = Mathf.Max(player.maxSpeed, bike.deviceSpeed);
+            player.maxCad = Mathf.Max(player.maxCad, (int)data.cadence);
+            player.maxPower = Mathf.Max(player.maxPower, data.power);
+            player.maxHeart = Mathf.Max(player.maxHeart, data.heart);
+        }
+    }
+
+    /// <summary>
+    /// The local rider of the offline match types (0 and 4).
+    /// </summary>
+    public class OfflinePlayer : PlayerBehaviour
+    {
+        public GamePlayer player;
+
+        void Update()
+        {
+            Ride(player);
+        }
+    }
+
+    /// <summary>
+    /// An observer of the offline match types: no bike, only the Inited event.
+    /// </summary>
+    public class OfflineObPlayer : PlayerBehaviour
+    {
+        public GamePlayer Player { get; set; }
+    }
+
+    /// <summary>
+    /// A remote rider's bike, moved at the speed the server last reported for it (MatchJudge
+    /// writes it into Player) while its match is Started.
+    /// </summary>
+    public class NetworkViewPlayer : PlayerBehaviour
+    {
+        public GamePlayer Player { get; set; }
+
+        void Update()
+        {
+            bike.ChangeBikeData(0.4f * Player.speed * 0.0036f, Player.speed, Player.cadence);
+            bike.Stopped = Player.MatchState != EMatchState.Started;
+        }
+    }
+}
