@@ -25,6 +25,8 @@ public class CMDReadScene : MonoBehaviour
 	[SerializeField]
 	private Text sceneLoadingText;
 
+	public string sceneServer = "http://203.0.113.10/scenes/";
+
 	private void Start ()
 	{
 
@@ -107,7 +109,7 @@ public class CMDReadScene : MonoBehaviour
 		sceneName = names [0] + "-v2";
 		int version = int.Parse (names [1]);
 		string platform = names [2];
-		StartCoroutine (Download ("http://203.0.113.10/scenes/" + sceneName + "." + platform + ".unity3d", version));
+		StartCoroutine (Download (sceneServer + sceneName + "." + platform + ".unity3d", version));
 	}
 
 	public void loadSingleScene(string index){
