@@ -22,7 +22,7 @@ namespace SimpleANT.Example
   blespeed KMH...             blecadence RPM...          bleheart BPM...
   bletrainer NAME VALUE...    NAME X3.../X7...: VALUE is km/h (5 s to open); T3.../T7...: VALUE is W
   app SPEED:CADENCE:POWER:HEART...   a TCP client on 127.0.0.1:port reports to AppDevice
-  factory KIND=V,V... ...     KIND: antspeed antcadence antpower anttrainer blespeed blecadence
+  factory KIND=V,V... [seconds=N]  KIND: antspeed antcadence antpower anttrainer blespeed blecadence
                               bleheart bletrainer(T7) app(SPEED:CADENCE:POWER:HEART); then the
                               ANT stick and BLE adapter are unplugged and the app leaves
   global W [SLOPE]            Global.GetSpeedByPower and ClearAllEvents";
@@ -93,7 +93,7 @@ namespace SimpleANT.Example
                         return 1;
                 }
             }
-            catch (FormatException ex)
+            catch (Exception ex) when (ex is FormatException || ex is IndexOutOfRangeException || ex is ArgumentException)
             {
                 Console.WriteLine(ex.Message + "\n" + Usage);
                 return 1;

@@ -42,6 +42,7 @@ namespace SimpleANT
         private static void Scan()
         {
             var count = ANT_Common.getNumDetectedUSBDevices();
+            lock (_usbs) if (count <= _usbs.Count) return; //没有新插入的
             for (byte i = 0; i < count; i++)
             {
                 ANT_Device usb;
