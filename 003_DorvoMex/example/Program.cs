@@ -8,6 +8,8 @@ namespace DorvoMex.Example
     // first scene and runs the loop. The example's own command line is the player's command line.
     // DORVOMEX_SCENE picks the first scene (default 0), DORVOMEX_WEB the web stand-in
     // (default http://127.0.0.1:8090/), DORVOMEX_SECONDS how long the loop may run (default 60).
+    // DORVOMEX_SEND="Object.method[:text]" calls a script's method once the scene has started, as
+    // the native app around the player does with UnitySendMessage.
     public static class Program
     {
         public static int Main(string[] args)
@@ -16,10 +18,26 @@ namespace DorvoMex.Example
             Scenes.Register();
             SceneManager.LoadScene(Convert.ToInt32(Environment.GetEnvironmentVariable("DORVOMEX_SCENE") ?? "0"));
             float seconds = Convert.ToSingle(Environment.GetEnvironmentVariable("DORVOMEX_SECONDS") ?? "60");
+            string send = Environment.GetEnvironmentVariable("DORVOMEX_SEND");
+            if (send != null)
+            {
+                UnityHost.Step(0.02f);
+                SendMessage(send.Split(new[] { '.' }, 2)[0], send.Split(new[] { '.' }, 2)[1]);
+            }
             bool quit = UnityHost.RunUntil(() => UnityHost.QuitCalled, seconds);
             Console.WriteLine((quit ? "Application.Quit" : "stopped after " + seconds + " s") + " in scene " + SceneManager.GetActiveScene().name
                 + ", players " + GameDataManager.Instance.EntryPlayerCount);
             return 0;
+        }
+
+        public static void SendMessage(string objectName, string call)
+        {
+            string[] parts = call.Split(new[] { ':' }, 2);
+            foreach (MonoBehaviour script in GameObject.Find(objectName).GetComponents<MonoBehaviour>())
+            {
+                var method = script.GetType().GetMethod(parts[0]);
+                if (method != null) method.Invoke(script, parts.Length > 1 ? new object[] { parts[1] } : new object[0]);
+            }
         }
     }
 }
