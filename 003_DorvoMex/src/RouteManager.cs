@@ -40,6 +40,7 @@ public class RouteManager : MonoBehaviour
 
 	/// <summary>
 	/// A riding bike is steered toward the next waypoint, and the index moves on as it passes them.
+	/// Past the end of an open route the bike goes straight on.
 	/// </summary>
 	void Update ()
 	{
@@ -47,7 +48,7 @@ public class RouteManager : MonoBehaviour
 			return;
 		}
 		Advance ();
-		if (bike != null && bike.activeControl && !bike.Stopped && bike.deviceSpeed > 0) {
+		if (bike != null && bike.activeControl && !bike.Stopped && bike.deviceSpeed > 0 && NextIndex () >= 0) {
 			LookAtWayPoint ();
 		}
 	}
