@@ -10,7 +10,7 @@ namespace DorvoMex.Example
     public static partial class Scenes
     {
         public static string Web = Environment.GetEnvironmentVariable("DORVOMEX_WEB") ?? "http://127.0.0.1:8090/";
-        public static string Folder = Path.GetDirectoryName(typeof(Scenes).Assembly.Location);
+        public static string Folder = AppDomain.CurrentDomain.BaseDirectory;
 
         public static void Register()
         {
