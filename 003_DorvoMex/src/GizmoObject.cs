@@ -11,7 +11,7 @@ public class GizmoObject : MonoBehaviour {
         Gizmos.DrawRay (transform.position, forward);
         Matrix4x4 m=Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one * GSize);
         Gizmos.matrix =m;
-        Gizmos.DrawCube(Vector3.zero, Vector3.one*GSize);
+        Gizmos.DrawCube(Vector3.zero, Vector3.one);
 	
 	}
 	
