@@ -1,7 +1,7 @@
 // Stand-in for the companion device app that the game connects to on 127.0.0.1:8721. Frames both ways: head 0xBD,
 // big-endian int length (whole frame), a type byte, UTF-8 JSON. Each connection gets a type-1 match setup for the
 // next configured user (the configuration as GameServer's); Ride sends a line of ride data as type 2 to every
-// connection; type-3 slope commands from the game are logged and kept in Slopes.
+// connection (or a group a connection); type-3 slope commands from the game are logged and kept in Slopes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -73,15 +73,19 @@ namespace Servers
             c.Close();
         }
 
-        /// <summary>A line of ride data, "speed cadence power heart" (missing values are 0), to every connection.</summary>
+        /// <summary>A line of ride data, "speed cadence power heart" (missing values are 0), to every connection; groups
+        /// split by ';' go one each to the connections in the order they came, the last group to any further ones.</summary>
         public void Ride(string line)
         {
-            string[] v = line.Split(new[] { ' ', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-            Func<int, float> at = i => i < v.Length ? float.Parse(v[i], CultureInfo.InvariantCulture) : 0f;
-            var spd = new JObject { { "speed", at(0) }, { "cadence", at(1) }, { "power", (int)at(2) }, { "heart", (int)at(3) } };
+            string[] groups = line.Split(';');
             List<Socket> all;
             lock (clients) all = new List<Socket>(clients);
-            foreach (Socket c in all) Send(c, 2, spd);
+            for (int n = 0; n < all.Count; n++)
+            {
+                string[] v = groups[Math.Min(n, groups.Length - 1)].Split(new[] { ' ', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                Func<int, float> at = i => i < v.Length ? float.Parse(v[i], CultureInfo.InvariantCulture) : 0f;
+                Send(all[n], 2, new JObject { { "speed", at(0) }, { "cadence", at(1) }, { "power", (int)at(2) }, { "heart", (int)at(3) } });
+            }
         }
 
         static void Send(Socket c, int type, JToken json)
