@@ -227,6 +227,7 @@ public class ScriptsTests : IDisposable
             time = game.RaceTime;
             UnityHost.Run(0.5f);
             Assert.Equal(time, game.RaceTime);
+            Assert.Empty(UnityHost.Errors);
         }
         finally
         {
