@@ -1,6 +1,7 @@
 // Starts the stand-in servers on loopback: the web server for scene bundles, images and the game's
-// HTTP API; with --config FILE also the companion app (127.0.0.1:8721) and the game server's lobby
-// (127.0.0.1:8080) from that configuration, and the notice API on the web server. Arguments:
+// HTTP API; with --config FILE also the companion app (127.0.0.1:8721), the game server's lobby
+// (127.0.0.1:8080) and race ports (8084 match, 8085 park) from that configuration, and the notice API
+// on the web server. Arguments:
 // [--www DIR] [--web PORT] [--config FILE]. Each input line is ride data for the companion app
 // ("speed cadence power heart"); runs until its input ends.
 using System;
@@ -17,7 +18,7 @@ namespace Servers
             var options = new Dictionary<string, string> { { "--www", "www" }, { "--web", "8090" }, { "--config", null } };
             for (int i = 0; i + 1 < args.Length; i += 2) options[args[i]] = args[i + 1];
             CompanionApp app = null;
-            GameServer lobby = null;
+            GameServer lobby = null, match = null, park = null;
             using (var web = new WebServer(options["--www"], int.Parse(options["--web"])))
             {
                 Console.WriteLine("web server " + web.Url + " serving " + options["--www"]);
@@ -26,8 +27,10 @@ namespace Servers
                     JObject config = JObject.Parse(File.ReadAllText(options["--config"]));
                     app = new CompanionApp(config, 8721);
                     lobby = new GameServer(config, 8080);
+                    match = new RaceServer(config, 8084);
+                    park = new RaceServer(config, 8085);
                     web.Routes["/bikegame/index.php"] = lobby.Notice;
-                    Console.WriteLine("companion app 127.0.0.1:8721, game server 127.0.0.1:8080, from " + options["--config"]);
+                    Console.WriteLine("companion app 127.0.0.1:8721, game server 127.0.0.1:8080 (race 8084, park 8085), from " + options["--config"]);
                 }
                 string line;
                 while ((line = Console.ReadLine()) != null)
@@ -36,7 +39,7 @@ namespace Servers
                     catch (FormatException) { Console.WriteLine("ride data: speed cadence power heart"); }
                 }
                 if (app != null) app.Dispose();
-                if (lobby != null) lobby.Dispose();
+                if (lobby != null) { lobby.Dispose(); match.Dispose(); park.Dispose(); }
             }
         }
     }

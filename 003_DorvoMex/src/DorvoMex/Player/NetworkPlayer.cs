@@ -11,7 +11,8 @@ namespace DorvoMex.Player
     /// holds the game server session at GameDataManager's ServerIP and ServerPort. It logs in as
     /// ReadyScene does, hands the server's messages to MatchJudge as NetworkPlayerEventArgs, and
     /// sends the host's requests. JSON replies come in ResponseData; a failed entry's status goes
-    /// on as a NetworkState value.
+    /// on as a NetworkState value. Once a second it sends its ride as CMD_GM_GAME_DATA, and its
+    /// result as CMD_3D_GAME_FINISHED once MatchJudge finds it finished.
     /// </summary>
     public class NetworkPlayer : PlayerBehaviour
     {
@@ -51,6 +52,14 @@ namespace DorvoMex.Player
                 Player.RankList = Data<List<FinalRankUser>>(packet);
                 Forward(new NetworkPlayerEventArgs(NetworkAgentAction.Rank, Player.RankList));
             };
+            // Two big-endian longs, Unix milliseconds: the match time and the server's clock.
+            agent.GameSyncTimeHandler = packet => {
+                GameDataManager.getInstance().MatchTime = DateTimeOffset.FromUnixTimeMilliseconds(NetPackage.readInt64(packet.ByteData, 0)).LocalDateTime;
+                GameDataManager.getInstance().FixedSeconds = (int)(NetPackage.readInt64(packet.ByteData, 8) - DateTimeOffset.Now.ToUnixTimeMilliseconds());
+            };
+            if (bike != null) {
+                InvokeRepeating("SendGameData", 1f, 1f);
+            }
             agent.ConnectToServer(GameDataManager.getInstance().ServerIP, GameDataManager.getInstance().ServerPort);
         }
 
@@ -61,8 +70,51 @@ namespace DorvoMex.Player
         {
             agent.Update();
             if (bike != null) {
+                int laps = Player.CurrentLoop;
                 Ride(Player);
+                if (Finished(Player, Player.CurrentLoop > laps)) {
+                    NetPackage package = NewPackage(MessageType.CMD_3D_GAME_FINISHED);
+                    package.Content = JsonUtility.ToJson(Player.user);
+                    Send(package);
+                }
             }
+        }
+
+        /// <summary>
+        /// Asks MatchJudge whether a racing rider has finished: at each lap, and at any time in a
+        /// distance race (type 3). True once, when the rider finishes.
+        /// </summary>
+        internal static bool Finished(GamePlayer player, bool lap)
+        {
+            return player.MatchState == EMatchState.Started && (lap || GameDataManager.getInstance().MatchInfo.matchType == 3)
+                && MatchJudge.Instance.CheckPlayerFinished(player);
+        }
+
+        /// <summary>
+        /// The 76-byte layout NetworkAgent reads; bytes 52-59 carry the send time, 72-75 are spare.
+        /// </summary>
+        void SendGameData()
+        {
+            byte[] b = new byte[76];
+            int at = NetPackage.writeInt32(Player.user.userId, b, 0);
+            at = NetPackage.writeFloat(Player.speed, b, at);
+            at = NetPackage.writeFloat(Player.cadence, b, at);
+            at = NetPackage.writeFloat(Player.raceTime, b, at);
+            at = NetPackage.writeFloat(Player.distance, b, at);
+            foreach (Vector3 v in new[] { transform.position, transform.forward }) {
+                at = NetPackage.writeFloat(v.x, b, at);
+                at = NetPackage.writeFloat(v.y, b, at);
+                at = NetPackage.writeFloat(v.z, b, at);
+            }
+            at = NetPackage.writeInt32(Player.currentWaypointIndex, b, at);
+            at = NetPackage.writeInt32(0, b, at);
+            at = NetPackage.writeInt64(DateTimeOffset.Now.ToUnixTimeMilliseconds(), b, at);
+            at = NetPackage.writeFloat(Player.raceTime, b, at);
+            at = NetPackage.writeInt32(Player.user.heart, b, at);
+            NetPackage.writeInt32(Player.user.power, b, at);
+            NetPackage package = NewPackage(MessageType.CMD_GM_GAME_DATA);
+            package.ByteData = b;
+            Send(package);
         }
 
         void OnDestroy()
