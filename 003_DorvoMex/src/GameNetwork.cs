@@ -61,8 +61,8 @@ public class GameNetwork
             var client = asyncConnect.AsyncState as System.Net.Sockets.Socket;
             client.EndConnect(asyncConnect);
             IsConnected = true;
-            Receive(this, socket);
             this.onRaiseReceivedEvent(new SocketCustomEventArgs(NetworkState.CONNECTED));
+            Receive(this, socket);
             Debug.Log("connect to game server success");
         }
         catch (SocketException e)

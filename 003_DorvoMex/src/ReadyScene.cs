@@ -41,6 +41,9 @@ public class ReadyScene :MonoBehaviour
 
     private string clientIP = "127.0.0.1";
     private int clientPort = 8721;
+    // The game server (port 8080) and the notice API on its web server.
+    public string serverIP = "192.168.1.2";
+    public string noticeServer = "http://192.168.1.2/bikegame/";
 
     /// <summary>
     /// These flags carry work from network callbacks to Update, where scene loads, coroutines and
@@ -184,7 +187,9 @@ public class ReadyScene :MonoBehaviour
     void initData()
     {
 
-        // Subscribe before connecting so the first connection state event is not missed.
+        // Subscribe before connecting so the first connection state event is not missed; once only,
+        // though clientMessage runs this again.
+        NetworkManager.getInstance().ReceiviedEvent -= OnNetworkManagerEvent;
         NetworkManager.getInstance().ReceiviedEvent += OnNetworkManagerEvent;
 
         radiaBehaviour.Value = 40;
@@ -200,7 +205,7 @@ public class ReadyScene :MonoBehaviour
 
     void connectToServer()
     {
-        NetworkManager.getInstance().ServerConnect("192.168.1.2", 8080);
+        NetworkManager.getInstance().ServerConnect(serverIP, 8080);
     }
 
 
@@ -463,7 +468,7 @@ public class ReadyScene :MonoBehaviour
     IEnumerator loadBullet()
     {
         // Match notice request sent after loading ends; only the first notice found is shown.
-        WWW www = new WWW("http://192.168.1.2/bikegame/index.php?t=getMatchNotice&match_id=" + GameDataManager.getInstance().MatchID);
+        WWW www = new WWW(noticeServer + "index.php?t=getMatchNotice&match_id=" + GameDataManager.getInstance().MatchID);
 
         yield return www;
 
