@@ -112,7 +112,7 @@ public class RouteManager : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Turns the bike level toward the next waypoint.
+	/// Turns the bike toward the next waypoint, so it climbs and descends with the route.
 	/// </summary>
 	public void LookAtWayPoint ()
 	{
@@ -121,7 +121,6 @@ public class RouteManager : MonoBehaviour
 		}
 		int next = NextIndex ();
 		Vector3 dir = Waypoints [next < 0 ? m_CurrentWaypointIndex : next].position - transform.position;
-		dir.y = 0;
 		if (dir.sqrMagnitude > 0.0001f) {
 			transform.forward = dir;
 		}

@@ -56,7 +56,7 @@ namespace DorvoMex.Player
                             MessageData data = JsonUtility.FromJson<MessageData>(tmpPacket.data);
                             
                                 // Match setup runs once; later type 1 packets still refresh the
-                                // user and raise Inited but keep the first match and role.
+                                // user and role and raise Inited but keep the first match.
                                 if (!GameDataManager.getInstance().IsMatchInited)
                                 {
                                     GameDataManager.getInstance().MatchID = data.matchId;
@@ -67,15 +67,6 @@ namespace DorvoMex.Player
                                     m.matchId = data.matchId;
                                     GameDataManager.getInstance().MatchInfo = m;
                                     GameDataManager.getInstance().IsMatchInited = true;
-                                    // Only roleType 1 rides as a player; any other value,
-                                    // including 0, makes an observer.
-                                    if (data.roleType == 1) {
-                                        Player.RoleType = RoleType.Player;
-                                        Player.IsObserver = false;
-                                    } else {
-                                        Player.RoleType = RoleType.Observer;
-                                        Player.IsObserver = true;
-                                    }
                                     
                                     
                                     
@@ -95,6 +86,15 @@ namespace DorvoMex.Player
                                     }
                                 }
                            
+                            // Only roleType 1 rides as a player; any other value,
+                            // including 0, makes an observer.
+                            if (data.roleType == 1) {
+                                Player.RoleType = RoleType.Player;
+                                Player.IsObserver = false;
+                            } else {
+                                Player.RoleType = RoleType.Observer;
+                                Player.IsObserver = true;
+                            }
                             // Devices are copied onto the newly assigned user, so they follow
                             // every profile update.
                             Player.user = data.user;

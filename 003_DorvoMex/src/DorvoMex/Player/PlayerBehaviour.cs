@@ -89,14 +89,36 @@ namespace DorvoMex.Player
     }
 
     /// <summary>
-    /// The local rider of the offline match types (0 and 4).
+    /// The local rider of the offline match types (0 and 4). Slop is the slope of the altitude point
+    /// at its waypoint, sent to the trainer when it changes; the followed rider's device values are
+    /// the game's live values.
     /// </summary>
     public class OfflinePlayer : PlayerBehaviour
     {
         public GamePlayer player;
+        private AltitudePointManager track;
+
+        protected override void Start()
+        {
+            track = FindObjectOfType<AltitudePointManager>();
+            base.Start();
+        }
 
         void Update()
         {
+            float slop = track.Slope(route.m_CurrentWaypointIndex);
+            if (slop != player.Slop)
+            {
+                player.Slop = slop;
+                player.DeviceView.GetComponent<DeviceView>().ChangeSlop();
+            }
+            if (player.IsTop)
+            {
+                GameDataManager.getInstance().Speed = player.updatedData.speed;
+                GameDataManager.getInstance().Cadence = player.updatedData.cadence;
+                GameDataManager.getInstance().Power = player.updatedData.power;
+                GameDataManager.getInstance().Heart = player.updatedData.heart;
+            }
             Ride(player);
         }
     }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DorvoMex.Player;
 using EvdeDor.Entites;
 using UnityEngine;
 using UnityEngine.UI;
@@ -7,9 +6,10 @@ using UnityEngine.UI;
 namespace DorvoMex.Race
 {
 	/// <summary>
-	/// The race scene's owner of MatchJudge: hands it the scene's prefabs, adds the riders, runs it
-	/// every frame and cleans it up. Once the host's device has told the match type, it adds the
-	/// race-mode component, whose Awake reads the UI fields below.
+	/// The race scene's owner of MatchJudge: hands it the scene's prefabs and the track's progress
+	/// points, adds the riders, runs it every frame and cleans it up. Once the host's device has told
+	/// the match type, it adds the race-mode component, whose Awake reads the UI fields below. It shows
+	/// the countdown, keeps the beacons on the progress bar and wires the result dialog's buttons.
 	/// </summary>
 	public class MatchManager : MonoBehaviour
 	{
@@ -32,7 +32,9 @@ namespace DorvoMex.Race
 		private MonoBehaviour raceMode;
 
 		/// <summary>
-		/// Runs after every Awake, so the rank controls MatchJudge.Init looks up are ready.
+		/// Runs after every Awake, so the rank controls MatchJudge.Init looks up and the dialog's
+		/// buttons are ready. The dialog is hidden once wired; a new match waits for its start, as one
+		/// after a restart does.
 		/// </summary>
 		void Start ()
 		{
@@ -44,17 +46,30 @@ namespace DorvoMex.Race
 			judge.ObPlayerPrefab = ObPlayerPrefab;
 			judge.DeviceViewPrefab = DeviceViewPrefab;
 			judge.RankItemPrefab = RankItemPrefab;
-			judge.ProgressPoints = new List<Vector2> ();
-			judge.MatchState = EMatchState.Init;
+			judge.ProgressPoints = ProgressPoints ();
 			judge.MatchJudeEvent += MatchJudge_MatchJudeEvent;
 			judge.Init ();
+			judge.MatchState = EMatchState.Waiting;
 			gameResultDialog.restartBtn.onClick.AddListener (judge.RestartGame);
+			gameResultDialog.exitBtn.onClick.AddListener (() => Application.Quit ());
+			gameResultDialog.rankController.PrepareRankItems (20);
+			gameResultDialog.gameObject.SetActive (false);
 			judge.AddPlayers (GameDataManager.getInstance ().EntryPlayerCount);
 		}
 
+		/// <summary>
+		/// Each racer's beacon sits on the progress bar at the profile point of its last waypoint.
+		/// </summary>
 		void Update ()
 		{
-			MatchJudge.Instance.Update ();
+			MatchJudge judge = MatchJudge.Instance;
+			judge.Update ();
+			foreach (GamePlayer p in judge.RacerList) {
+				if (p.beacon != null && judge.ProgressPoints.Count > 0) {
+					Vector2 point = judge.ProgressPoints [p.currentWaypointIndex % judge.ProgressPoints.Count];
+					p.beacon.localPosition = new Vector3 (point.x, point.y + 4.5f, 0f);
+				}
+			}
 		}
 
 		void OnDestroy ()
@@ -64,7 +79,28 @@ namespace DorvoMex.Race
 		}
 
 		/// <summary>
-		/// A restart has emptied the rosters, so the riders are added again.
+		/// The track's altitude profile in the progress bar's space: distance along the bar's width,
+		/// height from the lowest to the highest point over its height.
+		/// </summary>
+		private List<Vector2> ProgressPoints ()
+		{
+			List<Vector2> profile = FindObjectOfType<AltitudePointManager> ().distancesAndAltitudes;
+			Rect bar = ((RectTransform)GameObject.Find ("进度").transform).rect;
+			float low = float.MaxValue, high = float.MinValue;
+			foreach (Vector2 p in profile) {
+				low = Mathf.Min (low, p.y);
+				high = Mathf.Max (high, p.y);
+			}
+			List<Vector2> points = new List<Vector2> ();
+			foreach (Vector2 p in profile) {
+				points.Add (new Vector2 (bar.x + p.x / profile [profile.Count - 1].x * bar.width, bar.y + (high > low ? (p.y - low) / (high - low) * bar.height : 0f)));
+			}
+			return points;
+		}
+
+		/// <summary>
+		/// The countdown shows in startTimer, which hides when it ends. A restart has emptied the
+		/// rosters, so the riders are added again.
 		/// </summary>
 		private void MatchJudge_MatchJudeEvent (object sender, MatchJudeEventArgs e)
 		{
@@ -73,6 +109,12 @@ namespace DorvoMex.Race
 				if (raceMode == null) {
 					raceMode = AddRaceMode (GameDataManager.getInstance ().MatchInfo.matchType);
 				}
+				break;
+			case MatchJudeAction.StartCounter:
+				startTimer.GetComponent<Text> ().text = MatchJudge.Instance.Countdown.ToString ();
+				break;
+			case MatchJudeAction.CounterFinished:
+				startTimer.gameObject.SetActive (false);
 				break;
 			case MatchJudeAction.RestartGame:
 				MatchJudge.Instance.AddPlayers (GameDataManager.getInstance ().EntryPlayerCount);
@@ -98,20 +140,15 @@ namespace DorvoMex.Race
 		}
 
 		/// <summary>
-		/// Called right after RacingPlayerList is sorted, leader first. With AutoFollow on, once the
-		/// followed rider has finished (or there is none) the camera goes to the leader still racing.
+		/// Called right after RacingPlayerList is sorted, leader first: with AutoFollow on, the camera
+		/// goes to the leader still racing. A manual choice turns AutoFollow off until the followed
+		/// rider finishes.
 		/// </summary>
 		public void ChangeToNextPlayer ()
 		{
 			MatchJudge judge = MatchJudge.Instance;
-			if (!judge.AutoFollow || (judge.MainPlayer != null && judge.MainPlayer.MatchState != EMatchState.Finished)) {
-				return;
-			}
-			foreach (GamePlayer p in judge.RacingPlayerList) {
-				if (p.RoleType != RoleType.Observer) {
-					judge.ChangeMainPlayerCamera (p);
-					return;
-				}
+			if (judge.AutoFollow && judge.RacingPlayerList.Count > 0) {
+				judge.ChangeMainPlayerCamera (judge.RacingPlayerList [0]);
 			}
 		}
 	}

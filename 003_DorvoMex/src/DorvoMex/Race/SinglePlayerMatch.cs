@@ -45,8 +45,7 @@ namespace DorvoMex.Race
 
             StartCoroutine(MatchJudge.getInstance().StartMatchCounter());
 
-            // Subscribes to the shared MatchJudge event. OnDestroy never unsubscribes, so the
-            // handler stays attached to it.
+            // Subscribes to the shared MatchJudge event; OnDestroy unsubscribes.
             MatchJudge.Instance.MatchJudeEvent += Instance_MatchJudeEvent;
 
             matchManager.RankListTitleText.text = "实时数据";
@@ -94,6 +93,7 @@ namespace DorvoMex.Race
 
         void OnDestroy()
         {
+            MatchJudge.Instance.MatchJudeEvent -= Instance_MatchJudeEvent;
             topRankCtrl = null;
             gameResultDialog = null;
             matchManager = null;
