@@ -132,17 +132,35 @@ namespace DorvoMex.Player
     }
 
     /// <summary>
-    /// A remote rider's bike, moved at the speed the server last reported for it (MatchJudge
-    /// writes it into Player) while its match is Started.
+    /// A remote rider's bike, ridden along the route while its match is Started toward the distance
+    /// the server last reported for it, carried on at the reported speed (MatchJudge writes both
+    /// into Player); the gap is closed within a second. Its laps count from that distance, and its
+    /// finish is checked as NetworkPlayer checks its own.
     /// </summary>
     public class NetworkViewPlayer : PlayerBehaviour
     {
         public GamePlayer Player { get; set; }
+        private float reported, since, ridden;
 
         void Update()
         {
-            bike.ChangeBikeData(0.4f * Player.speed * 0.0036f, Player.speed, Player.cadence);
+            if (Player.distance != reported) {
+                reported = Player.distance;
+                since = 0f;
+            }
+            float gap = reported + Player.speed / 3.6f * since - ridden;
+            float speed = Mathf.Max(0f, Player.speed + gap * 3.6f);
+            bike.ChangeBikeData(0.4f * speed * 0.0036f, speed, Player.cadence);
             bike.Stopped = Player.MatchState != EMatchState.Started;
+            if (!bike.Stopped) {
+                since += Time.deltaTime;
+                ridden += speed / 3.6f * Time.deltaTime;
+            }
+            float lap = route.calRaceDistance();
+            bool lapDone = lap > 0 && Player.distance >= lap * (Player.CurrentLoop + 1);
+            if (lapDone)
+                Player.CurrentLoop++;
+            NetworkPlayer.Finished(Player, lapDone);
         }
     }
 }
