@@ -134,8 +134,8 @@ namespace DorvoMex.Player
     /// <summary>
     /// A remote rider's bike, ridden along the route while its match is Started toward the distance
     /// the server last reported for it, carried on at the reported speed (MatchJudge writes both
-    /// into Player); the gap is closed within a second. Its laps count from that distance, and its
-    /// finish is checked as NetworkPlayer checks its own.
+    /// into Player); it rides the gap a second besides that speed. Its laps count from that
+    /// distance, and its finish is checked as NetworkPlayer checks its own.
     /// </summary>
     public class NetworkViewPlayer : PlayerBehaviour
     {

@@ -33,8 +33,8 @@ namespace DorvoMex.Race
 
 		/// <summary>
 		/// Runs after every Awake, so the rank controls MatchJudge.Init looks up and the dialog's
-		/// buttons are ready. The dialog is hidden once wired; a new match waits for its start, as one
-		/// after a restart does.
+		/// buttons are ready. The dialog is hidden once wired; a new match is in Init until it starts
+		/// (the online match counts down to its match time only then).
 		/// </summary>
 		void Start ()
 		{
@@ -49,7 +49,7 @@ namespace DorvoMex.Race
 			judge.ProgressPoints = ProgressPoints ();
 			judge.MatchJudeEvent += MatchJudge_MatchJudeEvent;
 			judge.Init ();
-			judge.MatchState = EMatchState.Waiting;
+			judge.MatchState = EMatchState.Init;
 			gameResultDialog.restartBtn.onClick.AddListener (judge.RestartGame);
 			gameResultDialog.exitBtn.onClick.AddListener (() => Application.Quit ());
 			gameResultDialog.rankController.PrepareRankItems (20);
