@@ -134,12 +134,14 @@ namespace DorvoMex.Example
         }
     }
 
-    /// <summary>Prints what the race shows: the countdown, the dashboard every 5 s of racing, each finish, and
-    /// 1.5 s after the match has finished the dashboard, the result dialog's figures and charts and the ranking.
+    /// <summary>Prints what the race shows: the waiting text (at most every 10 s), the countdown, the dashboard and
+    /// the ranking every 5 s of racing, each finish, and 1.5 s after the match has finished (or the dashboard's "exit"
+    /// was clicked) the dashboard, the result dialog's figures, charts and list, and the ranking.
     /// Clicks the buttons DORVOMEX_CLICK names ("seconds:button,..."), seconds after the scene started, as the user would.</summary>
     public class RaceReport : MonoBehaviour
     {
-        float nextDashboard = 5f, report = -1f, start;
+        float nextDashboard = 5f, report = -1f, start, nextRemind;
+        string remind;
         string[] clicks = (Environment.GetEnvironmentVariable("DORVOMEX_CLICK") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
         void Start() { MatchJudge.Instance.MatchJudeEvent += Print; start = Time.time; }
@@ -152,6 +154,7 @@ namespace DorvoMex.Example
             if (e.Action == MatchJudeAction.PlayerMatchFinished)
                 Console.WriteLine("finished " + e.Player.user.nickname + " lap " + e.Player.CurrentLoop + " " + e.Player.distance.ToString("0") + " m");
             if (e.Action == MatchJudeAction.MatchFinished) report = Time.time + 1.5f;
+            if (e.Action == MatchJudeAction.RestartGame) nextDashboard = 5f;
         }
 
         void Update()
@@ -162,11 +165,19 @@ namespace DorvoMex.Example
                 clicks = clicks.Where(x => x != c).ToArray();
                 Console.WriteLine("click " + c.Split(':')[1]);
                 GameObject.Find(c.Split(':')[1]).GetComponent<Button>().onClick.Invoke();
+                if (c.EndsWith(":exit")) report = Time.time + 1.5f;
+            }
+            string r = m.MatchTimeRemind.gameObject.activeInHierarchy ? m.MatchTimeRemind.GetComponent<Text>().text : remind;
+            if (r != remind && Time.time >= nextRemind)
+            {
+                Console.WriteLine("remind " + (remind = r));
+                nextRemind = Time.time + 10f;
             }
             if (MatchJudge.Instance.MatchState == EMatchState.Started && MatchJudge.Instance.RaceTime >= nextDashboard)
             {
                 nextDashboard += 5f;
                 Console.WriteLine("dashboard " + Texts(m.dashboard, "speed", "cad", "power", "heartRate", "slope", "timer", "altitude", "distance"));
+                Console.WriteLine("ranking " + Ranking(m));
             }
             if (report < 0 || Time.time < report) return;
             report = -1f;
@@ -174,8 +185,14 @@ namespace DorvoMex.Example
             GameResultDialog d = m.gameResultDialog;
             Console.WriteLine("result " + Texts(d, "titleText", "usernameText", "rankText", "raceTimeText", "distanceText", "maxSpeedText", "avgSpeedText",
                 "maxCadText", "avgCadText", "maxPowerText", "avgPowerText", "maxHeartText", "avgHeartText") + " charts "
-                + string.Join(" ", d.GetComponentsInChildren<WMG_Series>().Select(s => s.pointValues.Count)));
-            if (m.topRankCtrl.gameObject.activeInHierarchy) Console.WriteLine("ranking " + string.Join(", ", m.topRankCtrl.GetComponentsInChildren<TopRankItem2>().Select(r => r.nameText.text + r.raceTimeTextCmp.text)));
+                + string.Join(" ", d.GetComponentsInChildren<WMG_Series>().Select(s => s.pointValues.Count))
+                + " list " + string.Join(", ", d.rankController.GetComponentsInChildren<TopRankItem>().Select(i => i.nameText.text + " " + i.raceTimeTextCmp.text)));
+            if (m.topRankCtrl.gameObject.activeInHierarchy) Console.WriteLine("ranking " + Ranking(m));
+        }
+
+        static string Ranking(MatchManager m)
+        {
+            return string.Join(", ", m.topRankCtrl.GetComponentsInChildren<TopRankItem2>().Select(r => r.nameText.text + r.raceTimeTextCmp.text));
         }
 
         static string Texts(Component owner, params string[] fields)

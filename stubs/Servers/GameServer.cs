@@ -44,6 +44,8 @@ namespace Servers
         protected readonly List<Session> Sessions = new List<Session>();
         /// <summary>What the server does with each command type a client sends; a race port adds its own here.</summary>
         protected readonly Dictionary<short, Action<Session, Frame>> Commands = new Dictionary<short, Action<Session, Frame>>();
+        /// <summary>Command types not logged (a race port's game data, every second from each rider).</summary>
+        protected readonly HashSet<short> Quiet = new HashSet<short>();
         readonly TcpListener listener;
         int lastSession;
 
@@ -82,7 +84,7 @@ namespace Servers
                 Frame f;
                 while ((f = Read(s.Stream)) != null)
                 {
-                    Console.WriteLine("game server " + Port + ": session " + s.Id + " user " + f.UserId + " sends " + f.Type + " " + (f.Data.Length == 4 ? "[" + BitConverter.ToString(f.Data) + "]" : f.Text));
+                    if (!Quiet.Contains(f.Type)) Console.WriteLine("game server " + Port + ": session " + s.Id + " user " + f.UserId + " sends " + f.Type + " " + (f.Data.Length == 4 ? "[" + BitConverter.ToString(f.Data) + "]" : f.Text));
                     Action<Session, Frame> command;
                     if (Commands.TryGetValue(f.Type, out command)) command(s, f);
                 }

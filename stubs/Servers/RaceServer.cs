@@ -23,6 +23,7 @@ namespace Servers
         {
             Commands[ENTRY] = Enter;
             Commands[DATA] = (s, f) => Broadcast(DATA, f.UserId, f.MessageId, f.Data, s);
+            Quiet.Add(DATA);
             Commands[RESTART] = (s, f) => { Config["match"]["gameStatus"] = 0; Broadcast(RESTART, f.UserId, f.MessageId, f.Data, null); };
             Commands[FINISHED] = (s, f) =>
             {
