@@ -44,11 +44,7 @@ namespace DorvoMex.Player
             agent.GameRestartHandler = packet => Forward(new NetworkPlayerEventArgs(NetworkAgentAction.Restart));
             agent.GameLoopFinishedHandler = packet => Forward(new NetworkPlayerEventArgs(NetworkAgentAction.LoopFinished));
             agent.GameLoopRankHandler = packet => Forward(new NetworkPlayerEventArgs(NetworkAgentAction.LoopRank));
-            // A rider of this game (the server relays each session's data to the others) rides here already.
-            agent.GameDataHandler = data => {
-                if (!MatchJudge.Instance.PlayerList.Exists(p => p.DeviceView != null && p.user != null && p.user.userId == data.userId))
-                    Forward(new NetworkPlayerEventArgs(NetworkAgentAction.Data, data));
-            };
+            agent.GameDataHandler = data => Forward(new NetworkPlayerEventArgs(NetworkAgentAction.Data, data));
             agent.NetwokrStateHandler = packet => Forward(new NetworkPlayerEventArgs(NetworkAgentAction.NetworkState, NetPackage.readInt32(packet.ByteData, 0)));
             agent.GameRecordsHandler = packet => Forward(new NetworkPlayerEventArgs(NetworkAgentAction.Records, Data<List<FinalRankUser>>(packet)));
             // The rank handlers read the host's RankList, not the event's list.
