@@ -141,7 +141,7 @@ namespace DorvoMex.Example
     public class RaceReport : MonoBehaviour
     {
         float nextDashboard = 5f, report = -1f, start, nextRemind;
-        string remind;
+        string remind = "";
         string[] clicks = (Environment.GetEnvironmentVariable("DORVOMEX_CLICK") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
         void Start() { MatchJudge.Instance.MatchJudeEvent += Print; start = Time.time; }

@@ -2,12 +2,13 @@
 // entry answers the riders in the match (observers, roleType other than 1, are left out and never announced) and
 // tells the others (CMD_GM_GAME_SPAWN); when the match has a "matchTime" (a local date and time, or "+N" seconds
 // after the server started) CMD_3D_GAME_SYNC_TIME follows: two big-endian longs, that time and the server's clock in
-// Unix milliseconds. Game data goes on to the others as sent; begin starts (GameServer) and restart resets the match
-// for all; finished results are kept in memory and answer rank (best time a rider, fastest first) and records (the
+// Unix milliseconds, and in start mode 1 the match starts for all at that time. Game data goes on to the others as
+// sent; begin starts (GameServer) and restart resets the match for all; finished results are kept in memory and answer rank (best time a rider, fastest first) and records (the
 // asking rider's, newest first) requests.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 
 namespace Servers
@@ -17,10 +18,17 @@ namespace Servers
         public const short DATA = 9, SPAWN = 10, RESTART = 12, FINISHED = 103, SYNC_TIME = 105, RANK = 106, RECORDS = 108;
 
         readonly List<JObject> results = new List<JObject>();
-        readonly DateTime started = DateTime.Now;
+        readonly DateTime? matchTime;
+        readonly Timer timedStart;
 
         public RaceServer(JObject config, int port) : base(config, port)
         {
+            JObject match = (JObject)config["match"];
+            string time = (string)match["matchTime"];
+            if (time != null) matchTime = time.StartsWith("+") ? DateTime.Now.AddSeconds(double.Parse(time.Substring(1))) : DateTime.Parse(time);
+            if (matchTime != null && (int)match["startModel"] == 1)
+                timedStart = new Timer(_ => { match["gameStatus"] = 2; Broadcast(START, 0, 0, Big((int)match["matchId"], 4), null); }, null,
+                    (long)Math.Max(0, (matchTime.Value - DateTime.Now).TotalMilliseconds), Timeout.Infinite);
             Commands[ENTRY] = Enter;
             Commands[DATA] = (s, f) => Broadcast(DATA, f.UserId, f.MessageId, f.Data, s);
             Quiet.Add(DATA);
@@ -61,18 +69,13 @@ namespace Servers
                     data = new JObject { { "playerList", new JArray(Sessions.Where(x => x.UserId != 0).Select(x => x.UserId).Distinct().Select(User)) }, { "matchInfo", match } };
             Send(s, ENTRY, f.UserId, f.MessageId, Json(new JObject { { "status", known ? 1 : 0 }, { "data", data } }));
             if (rider) Broadcast(SPAWN, f.UserId, 0, Json(new JObject { { "status", 1 }, { "data", user } }), s);
-            string time = (string)match["matchTime"];
-            if (!known || time == null) return;
-            DateTime at = time.StartsWith("+") ? started.AddSeconds(double.Parse(time.Substring(1))) : DateTime.Parse(time);
-            byte[] sync = new byte[16];
-            Put64(sync, 0, new DateTimeOffset(at).ToUnixTimeMilliseconds());
-            Put64(sync, 8, DateTimeOffset.Now.ToUnixTimeMilliseconds());
-            Send(s, SYNC_TIME, f.UserId, 0, sync);
+            if (known && matchTime != null)
+                Send(s, SYNC_TIME, f.UserId, 0, Big(new DateTimeOffset(matchTime.Value).ToUnixTimeMilliseconds(), 8).Concat(Big(DateTimeOffset.Now.ToUnixTimeMilliseconds(), 8)).ToArray());
         }
 
-        static void Put64(byte[] b, int at, long v)
+        static byte[] Big(long v, int n)
         {
-            for (int i = 0; i < 8; i++) b[at + i] = (byte)(v >> (56 - 8 * i));
+            return Enumerable.Range(0, n).Select(i => (byte)(v >> (8 * (n - 1 - i)))).ToArray();
         }
     }
 }
