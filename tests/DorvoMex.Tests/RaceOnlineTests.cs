@@ -196,6 +196,10 @@ public class RaceOnlineTests : IDisposable
         BoRides(36, 20);
         UnityHost.Run(1f);
         Assert.Equal(new[] { "Bo 0.02 / 0.30km" }, Ranking(m));
+        Assert.Same(Rider("Bo"), judge.MainPlayer);
+        BoRides(36, 310);
+        Assert.Equal(EMatchState.Finished, judge.MatchState);
+        Assert.Empty(UnityHost.Errors);
     }
 
     [Fact]

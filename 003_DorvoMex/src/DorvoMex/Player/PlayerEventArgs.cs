@@ -3,12 +3,13 @@ using System;
 namespace DorvoMex.Player
 {
 	/// <summary>
-	/// roleType 1 from the companion app is Player, anything else Observer.
+	/// roleType 1 from the companion app is Player, anything else Observer. Player is the default, so
+	/// the remote riders MatchJudge makes from the server's data are riders.
 	/// </summary>
 	public enum RoleType
 	{
-		Observer = 0,
-		Player = 1
+		Player = 0,
+		Observer = 1
 	}
 
 	public enum DeviceViewEventAction
