@@ -293,10 +293,8 @@ public class GameResultDialog : MonoBehaviour {
         maxPowerText.text = string.Format("{0}", player.maxPower);
         maxHeartText.text = string.Format("{0}", player.maxHeart);
 
-        // The speed average has no zero guard. An empty speedRecords list with raceTime > 0
-        // divides by a count of 0.
         if (player.raceTime > 0) {
-            avgSpeedText.text = string.Format("{0:0}", player.speedCount / player.speedRecords.Count);
+            avgSpeedText.text = string.Format("{0:0}", (player.speedCount == 0) ? 0 : player.speedCount / player.speedRecords.Count);
             avgCadText.text = string.Format("{0:0}", (player.cadCount == 0) ? 0 : player.cadCount / player.cadRecords.Count);
             avgPowerText.text = string.Format("{0:0}", (player.powerCount == 0) ? 0 : player.powerCount / player.powerRecords.Count);
             avgHeartText.text = string.Format("{0:0}", (player.heartCount == 0) ? 0 : player.heartCount / player.heartRatingRecords.Count);
