@@ -137,6 +137,8 @@ public class RaceOnlineTests : IDisposable
         Assert.Equal(EMatchState.Finished, judge.MatchState);
         Assert.True(m.gameResultDialog.restartBtn.gameObject.activeSelf);
         Assert.Equal(new[] { "Bo", "Ana" }, judge.FinishedPlayerList.Select(p => p.user.nickname));
+        m.gameResultDialog.fillGameResult(Rider("Bo"));
+        Assert.Equal("0", UnityHost.GetField<Text>(m.gameResultDialog, "avgSpeedText").text);
         m.gameResultDialog.restartBtn.onClick.Invoke();
         BoGets(MessageType.CMD_GM_GAME_RESTART);
         Assert.True(UnityHost.RunUntil(() => judge.RacerList.Count == 2 && judge.MatchState == EMatchState.Waiting));
