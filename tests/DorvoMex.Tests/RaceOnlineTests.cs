@@ -137,6 +137,7 @@ public class RaceOnlineTests : IDisposable
         Assert.Equal(EMatchState.Finished, judge.MatchState);
         Assert.True(m.gameResultDialog.restartBtn.gameObject.activeSelf);
         Assert.Equal(new[] { "Bo", "Ana" }, judge.FinishedPlayerList.Select(p => p.user.nickname));
+        Rider("Bo").raceTime = 43f;
         m.gameResultDialog.fillGameResult(Rider("Bo"));
         Assert.Equal("0", UnityHost.GetField<Text>(m.gameResultDialog, "avgSpeedText").text);
         m.gameResultDialog.restartBtn.onClick.Invoke();
