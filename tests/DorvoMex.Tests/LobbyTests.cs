@@ -21,8 +21,7 @@ public class LobbyTests : IDisposable
     CompanionApp app;
     GameServer server;
     // Cy, another rider, on a session of its own.
-    readonly NetworkManager cy = new NetworkManager();
-    readonly BlockingCollection<NetPackage> cyGot = new BlockingCollection<NetPackage>();
+    readonly ServerRider cy = new ServerRider(3);
 
     public LobbyTests()
     {
@@ -33,7 +32,6 @@ public class LobbyTests : IDisposable
         data.MatchID = data.SessionID = 0;
         data.CurrentPlayer = null;
         data.MatchInfo = null;
-        cy.ReceiviedEvent += (s, e) => { if (e.DataType == DataType.DATA) cyGot.Add(e.ServerPacket); };
     }
 
     public void Dispose()
@@ -75,27 +73,14 @@ public class LobbyTests : IDisposable
         return Enumerable.Range(0, list.childCount).Select(i => list.GetChild(i).GetComponentInChildren<Text>().text).ToList();
     }
 
-    void CySends(MessageType type, byte[] data)
-    {
-        NetPackage p = new NetPackage { Header = 0xBD, SessionId = 0, MessageType = (short)type, UserId = 3, ByteData = data };
-        p.populateNetPackage();
-        Assert.True(cy.SendServerMessage(p.netPackageBytes()));
-    }
-
-    NetPackage CyGets(MessageType type)
-    {
-        NetPackage p;
-        do Assert.True(cyGot.TryTake(out p, 5000)); while (p.MessageType != (short)type);
-        return p;
-    }
 
     void CyEnters()
     {
         cy.ServerConnect("127.0.0.1", 8080);
-        CyGets(MessageType.CMD_GM_ACK);
+        cy.Gets(MessageType.CMD_GM_ACK);
         Assert.True(SpinWait.SpinUntil(() => cy.ServerState == NetworkState.CONNECTED, 5000));
-        CySends(MessageType.CMD_3D_GAME_ENTRY, Encoding.UTF8.GetBytes("{\"MatchId\":7}"));
-        Assert.Equal(1, (int)JObject.Parse(CyGets(MessageType.CMD_3D_GAME_ENTRY).Content)["status"]);
+        cy.Sends(MessageType.CMD_3D_GAME_ENTRY, Encoding.UTF8.GetBytes("{\"MatchId\":7}"));
+        Assert.Equal(1, (int)JObject.Parse(cy.Gets(MessageType.CMD_3D_GAME_ENTRY).Content)["status"]);
     }
 
     [Fact]
@@ -146,7 +131,7 @@ public class LobbyTests : IDisposable
         Lobby();
         Assert.True(UnityHost.RunUntil(() => Names().Count == 2));
         GameObject.Find("MatchBegin").GetComponent<Button>().onClick.Invoke();
-        Assert.Equal(7, NetPackage.readInt32(CyGets(MessageType.CMD_GM_GAME_START).ByteData, 0));
+        Assert.Equal(7, NetPackage.readInt32(cy.Gets(MessageType.CMD_GM_GAME_START).ByteData, 0));
         UnityHost.Step(0.02f);
         Assert.Equal(1, SceneManager.GetActiveScene().buildIndex);
 
@@ -156,7 +141,7 @@ public class LobbyTests : IDisposable
         NetworkManager.getInstance().Close();
         Lobby();
         Assert.True(UnityHost.RunUntil(() => Names().Contains("Bo")));
-        CySends(MessageType.CMD_GM_GAME_BEGIN, new byte[] { 0, 0, 0, 7 });
+        cy.Sends(MessageType.CMD_GM_GAME_BEGIN, new byte[] { 0, 0, 0, 7 });
         Assert.True(UnityHost.RunUntil(() => SceneManager.GetActiveScene().buildIndex == 1));
     }
 

@@ -20,8 +20,7 @@ public class RaceOnlineTests : IDisposable
 {
     CompanionApp app;
     RaceServer server;
-    readonly NetworkManager bo = new NetworkManager();
-    readonly BlockingCollection<NetPackage> boGot = new BlockingCollection<NetPackage>();
+    readonly ServerRider bo = new ServerRider(2);
     readonly MatchJudge judge = MatchJudge.Instance;
 
     public RaceOnlineTests()
@@ -29,7 +28,6 @@ public class RaceOnlineTests : IDisposable
         UnityHost.ResetWorld();
         Scenes.Register();
         GameDataManager.Instance.IsMatchInited = false;
-        bo.ReceiviedEvent += (s, e) => { if (e.DataType == DataType.DATA) boGot.Add(e.ServerPacket); };
     }
 
     public void Dispose()
@@ -53,7 +51,7 @@ public class RaceOnlineTests : IDisposable
         mine["users"] = new JArray(config["users"][me - 1]);
         app = new CompanionApp(mine, 8721);
         bo.ServerConnect("127.0.0.1", port);
-        BoGets(MessageType.CMD_GM_ACK);
+        bo.Gets(MessageType.CMD_GM_ACK);
         Assert.True(SpinWait.SpinUntil(() => bo.ServerState == NetworkState.CONNECTED, 5000));
         if (boFirst) BoEnters();
         if (before != null) before();
@@ -65,23 +63,10 @@ public class RaceOnlineTests : IDisposable
 
     JObject BoEnters()
     {
-        BoSends(MessageType.CMD_3D_GAME_ENTRY, Encoding.UTF8.GetBytes("{\"MatchId\":7}"));
-        return Json(BoGets(MessageType.CMD_3D_GAME_ENTRY));
+        bo.Sends(MessageType.CMD_3D_GAME_ENTRY, Encoding.UTF8.GetBytes("{\"MatchId\":7}"));
+        return Json(bo.Gets(MessageType.CMD_3D_GAME_ENTRY));
     }
 
-    void BoSends(MessageType type, byte[] data)
-    {
-        var p = new NetPackage { Header = 0xBD, MessageType = (short)type, UserId = 2, ByteData = data };
-        p.populateNetPackage();
-        Assert.True(bo.SendServerMessage(p.netPackageBytes()));
-    }
-
-    NetPackage BoGets(MessageType type)
-    {
-        NetPackage p;
-        do Assert.True(boGot.TryTake(out p, 5000)); while (p.MessageType != (short)type);
-        return p;
-    }
 
     // Bo's ride as CMD_GM_GAME_DATA, and waits until this world has it.
     void BoRides(float speed, float distance)
@@ -90,7 +75,7 @@ public class RaceOnlineTests : IDisposable
         NetPackage.writeInt32(2, b, 0);
         NetPackage.writeFloat(speed, b, 4);
         NetPackage.writeFloat(distance, b, 16);
-        BoSends(MessageType.CMD_GM_GAME_DATA, b);
+        bo.Sends(MessageType.CMD_GM_GAME_DATA, b);
         Assert.True(UnityHost.RunUntil(() => Rider("Bo").distance == distance));
         UnityHost.Step(0.02f);
     }
@@ -107,12 +92,12 @@ public class RaceOnlineTests : IDisposable
     public void NamedUserStartsForBothRankingIsLiveBothFinishAndTheNamedUserRestarts()
     {
         MatchManager m = Race("");
-        Assert.Equal("Ana", (string)Json(BoGets(MessageType.CMD_GM_GAME_SPAWN))["data"]["nickname"]);
+        Assert.Equal("Ana", (string)Json(bo.Gets(MessageType.CMD_GM_GAME_SPAWN))["data"]["nickname"]);
         Assert.True(m.startGameBtn.gameObject.activeSelf);
         Assert.Equal("等待开始比赛中...", Text("MatchTimeRemind"));
         app.Ride("54 80 150 120");
         m.startGameBtn.onClick.Invoke();
-        BoGets(MessageType.CMD_GM_GAME_START);
+        bo.Gets(MessageType.CMD_GM_GAME_START);
         Assert.True(UnityHost.RunUntil(() => m.startTimer.gameObject.activeSelf));
         UnityHost.Run(5.1f);
         Assert.Equal(EMatchState.Started, Rider("Bo").MatchState);
@@ -123,7 +108,7 @@ public class RaceOnlineTests : IDisposable
         Assert.InRange(Rider("Bo").transform.position.z, 210f, 230f);
         Assert.Equal(new[] { "Bo 0.20 / 0.30km", "Ana" }, Ranking(m).Select(r => r.StartsWith("Ana") ? "Ana" : r));
         NetPackage data = default(NetPackage);
-        Assert.True(SpinWait.SpinUntil(() => (data = boGot.LastOrDefault(p => p.MessageType == 9)).ByteData != null && NetPackage.readFloat(data.ByteData, 16) > 140, 5000));
+        Assert.True(SpinWait.SpinUntil(() => (data = bo.Got.LastOrDefault(p => p.MessageType == 9)).ByteData != null && NetPackage.readFloat(data.ByteData, 16) > 140, 5000));
         Game3DData ana = null;
         new NetworkAgent { GameDataHandler = d => ana = d }.handlePacket(data);
         Assert.Equal(76, data.ByteData.Length);
@@ -141,9 +126,9 @@ public class RaceOnlineTests : IDisposable
         m.gameResultDialog.fillGameResult(Rider("Bo"));
         Assert.Equal("0", UnityHost.GetField<Text>(m.gameResultDialog, "avgSpeedText").text);
         m.gameResultDialog.restartBtn.onClick.Invoke();
-        BoGets(MessageType.CMD_GM_GAME_RESTART);
+        bo.Gets(MessageType.CMD_GM_GAME_RESTART);
         Assert.True(UnityHost.RunUntil(() => judge.RacerList.Count == 2 && judge.MatchState == EMatchState.Waiting));
-        Assert.Equal("Ana", (string)Json(BoGets(MessageType.CMD_GM_GAME_SPAWN))["data"]["nickname"]);
+        Assert.Equal("Ana", (string)Json(bo.Gets(MessageType.CMD_GM_GAME_SPAWN))["data"]["nickname"]);
         Assert.True(m.startGameBtn.gameObject.activeSelf);
         Assert.Empty(UnityHost.Errors);
     }
@@ -155,7 +140,7 @@ public class RaceOnlineTests : IDisposable
         Assert.True(UnityHost.RunUntil(() => Text("MatchTimeRemind").StartsWith("距离比赛开始 00:59:")));
         Assert.False(m.startGameBtn.gameObject.activeSelf);
         app.Ride("36 80 150 120");
-        BoSends(MessageType.CMD_GM_GAME_BEGIN, new byte[4]);
+        bo.Sends(MessageType.CMD_GM_GAME_BEGIN, new byte[4]);
         Assert.True(UnityHost.RunUntil(() => m.startTimer.gameObject.activeSelf));
         UnityHost.Run(5.1f + 9.5f);
         Assert.Equal(EMatchState.Started, Rider("Ana").MatchState);
@@ -169,7 +154,7 @@ public class RaceOnlineTests : IDisposable
     [Fact]
     public void ParkRideStartsAtOnceShowsTheWeeklyRankingAndTheRidersRecords()
     {
-        MatchManager m = Race("matchType:2", before: () => BoSends(MessageType.CMD_3D_GAME_FINISHED, Encoding.UTF8.GetBytes("{\"userId\":2,\"nickname\":\"Bo\",\"raceTime\":50}")));
+        MatchManager m = Race("matchType:2", before: () => bo.Sends(MessageType.CMD_3D_GAME_FINISHED, Encoding.UTF8.GetBytes("{\"userId\":2,\"nickname\":\"Bo\",\"raceTime\":50}")));
         Assert.Equal(EMatchState.Started, Rider("Bo").MatchState);
         Assert.True(UnityHost.RunUntil(() => Ranking(m).Length == 1));
         Assert.Equal("Bo 00:00:50", Ranking(m)[0]);
@@ -193,7 +178,7 @@ public class RaceOnlineTests : IDisposable
         Assert.True(UnityHost.RunUntil(() => judge.RacerList.Count == 1));
         Assert.Equal("Bo", judge.RacerList[0].user.nickname);
         m.startGameBtn.onClick.Invoke();
-        BoGets(MessageType.CMD_GM_GAME_START);
+        bo.Gets(MessageType.CMD_GM_GAME_START);
         Assert.True(UnityHost.RunUntil(() => m.startTimer.gameObject.activeSelf));
         UnityHost.Run(5.1f);
         BoRides(36, 20);
