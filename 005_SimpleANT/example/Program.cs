@@ -242,6 +242,8 @@ namespace SimpleANT.Example
             foreach (var item in items)
             {
                 var kind = item.Substring(0, item.IndexOf('='));
+                if (!new[] { "antspeed", "antcadence", "antpower", "anttrainer", "blespeed", "blecadence", "bleheart", "bletrainer", "app" }.Contains(kind))
+                    throw new ArgumentException("unknown factory item: " + kind);
                 var values = item.Substring(kind.Length + 1).Split(',').Select(Values).ToArray();
                 if (kind == "app")
                 {

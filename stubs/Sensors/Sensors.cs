@@ -1,3 +1,6 @@
+// Stands in for the sensors and trainers themselves: simulated ANT+ speed, cadence, speed/cadence,
+// power and trainer sensors, BLE speed, cadence, heart and T3/T7 trainers, and X3/X7 trainers,
+// sending through the ANT and BLE adapter stand-ins what the real devices send.
 using System;
 using ANT_Managed_Library;
 using BleAdapter;
