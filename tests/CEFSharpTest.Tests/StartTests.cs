@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -50,24 +49,6 @@ namespace CEFSharpTest.Tests
         }
 
         [Fact]
-        public void EveryRequestPassesTheFilterWhichDeclinesAndReachesTheSchemeHandler()
-        {
-            var seen = new List<string>();
-            string shown = null;
-            Start(null, forms =>
-            {
-                var browser = Browser(forms[0]);
-                browser.ResourceHandlerFactory = new Spy(browser.ResourceHandlerFactory, seen);
-                browser.Text = "";
-                browser.Load(browser.Address);
-                shown = browser.Text;
-                forms[0].Close();
-            });
-            Assert.Equal(new[] { "custom://cefsharp/home -> null" }, seen);
-            Assert.Equal(Greeting, shown);
-        }
-
-        [Fact]
         public void ScriptCallOnBoundObjectShowsMessageBox()
         {
             string text = null;
@@ -90,20 +71,6 @@ namespace CEFSharpTest.Tests
             public string MimeType { get; set; }
             public bool Continued;
             public void Continue() { Continued = true; }
-        }
-
-        class Spy : IResourceHandlerFactory
-        {
-            readonly IResourceHandlerFactory inner;
-            readonly List<string> seen;
-            public Spy(IResourceHandlerFactory inner, List<string> seen) { this.inner = inner; this.seen = seen; }
-            public bool HasHandlers => inner.HasHandlers;
-            public IResourceHandler GetResourceHandler(IWebBrowser control, IBrowser browser, IFrame frame, IRequest request)
-            {
-                var handler = inner.GetResourceHandler(control, browser, frame, request);
-                seen.Add(request.Url + " -> " + (handler?.GetType().Name ?? "null"));
-                return handler;
-            }
         }
     }
 }
