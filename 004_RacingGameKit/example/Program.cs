@@ -32,7 +32,6 @@ namespace RacingGameKit.Example
             manager.ShowHideChildIcons(false);
             manager.ShowHideChildLines(true);
             Console.WriteLine("flags (icon, lines): " + string.Join(" ", manager.GetComponentsInChildren<AltitudePoint>().Select(p => p.name + "(" + p.ShowIconGizmo + "," + p.ShowLines + ")")));
-            UnityHost.Run(11f);
             manager.transform.position = new Vector3(5, 1, 5);
             UnityHost.Step(0.02f);
             Console.WriteLine("manager moved to (5, 1, 5); after a FixedUpdate it is at " + manager.transform.position);

@@ -24,17 +24,8 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object { return (T)UnityHost.Clone(original, null, false, null, null); }
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)UnityHost.Clone(original, parent, false, null, null); }
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)UnityHost.Clone(original, parent, worldPositionStays, null, null); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)UnityHost.Clone(original, null, true, position, rotation); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { return (T)UnityHost.Clone(original, parent, true, position, rotation); }
         public static void Destroy(Object obj) { UnityHost.Destroy(obj, 0f); }
-        public static void Destroy(Object obj, float t) { UnityHost.Destroy(obj, t); }
-        public static void DestroyImmediate(Object obj) { UnityHost.DestroyNow(obj); }
-        public static void DontDestroyOnLoad(Object target)
-        {
-            var go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go) go.transform.root.gameObject.keep = true;
-        }
         public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
         public static T[] FindObjectsOfType<T>() where T : Object
         {
@@ -45,10 +36,9 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> comps = new List<Component>();
-        internal bool active = true, asset, keep;
+        internal bool active = true, asset;
         public Transform transform { get; private set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -129,7 +119,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
         public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) { return gameObject.GetComponentsInChildren(type, includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
         public T GetComponentInChildren<T>() { return gameObject.GetComponentInChildren<T>(); }
     }
@@ -155,18 +144,11 @@ namespace UnityEngine
     {
         internal bool started;
         public Coroutine StartCoroutine(IEnumerator routine) { return UnityHost.StartCoroutine(this, routine); }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopCoroutine(IEnumerator routine) { UnityHost.coroutines.Where(c => c.stack.Contains(routine)).ToList().ForEach(c => c.done = true); }
-        public void StopAllCoroutines() { UnityHost.coroutines.Where(c => c.owner == this).ToList().ForEach(c => c.done = true); }
-        public void Invoke(string methodName, float time) { UnityHost.AddInvoke(this, methodName, time, -1f); }
         public void InvokeRepeating(string methodName, float time, float repeatRate) { UnityHost.AddInvoke(this, methodName, time, repeatRate); }
-        public void CancelInvoke() { UnityHost.invokes.RemoveAll(i => i.owner == this); }
         public void CancelInvoke(string methodName) { UnityHost.invokes.RemoveAll(i => i.owner == this && i.name == methodName); }
-        public bool IsInvoking(string methodName) { return UnityHost.invokes.Any(i => i.owner == this && i.name == methodName); }
-        public static void print(object message) { Debug.Log(message); }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_Parent;
         internal readonly List<Transform> children = new List<Transform>();
@@ -175,10 +157,8 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get { return m_Parent; } set { SetParent(value); } }
-        public Transform root { get { return m_Parent == null ? this : m_Parent.root; } }
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
-        public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
 
         public Vector3 position
         {
@@ -192,10 +172,7 @@ namespace UnityEngine
         }
         public Vector3 lossyScale { get { return m_Parent == null ? localScale : Vector3.Scale(m_Parent.lossyScale, localScale); } }
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-        public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
         public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
-        public Vector3 up { get { return rotation * Vector3.up; } }
 
         public Vector3 TransformPoint(Vector3 p) { return position + rotation * Vector3.Scale(lossyScale, p); }
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -204,10 +181,6 @@ namespace UnityEngine
             return new Vector3(v.x / s.x, v.y / s.y, v.z / s.z);
         }
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-        public void Translate(Vector3 translation) { position += TransformDirection(translation); }
-        public void LookAt(Vector3 worldPosition) { rotation = Quaternion.LookRotation(worldPosition - position); }
-        public void LookAt(Transform target) { LookAt(target.position); }
 
         public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
@@ -227,8 +200,6 @@ namespace UnityEngine
             }
             if (was != gameObject.activeInHierarchy) UnityHost.Propagate(gameObject, !was);
         }
-        public int GetSiblingIndex() { return m_Parent == null ? 0 : m_Parent.children.IndexOf(this); }
-        public void SetSiblingIndex(int index) { if (m_Parent != null) { m_Parent.children.Remove(this); m_Parent.children.Insert(Math.Min(index, m_Parent.children.Count), this); } }
 
         // Finds a descendant by a path of child names, e.g. "Panel/Title".
         public Transform Find(string path)

@@ -12,34 +12,27 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public Vector3 velocity;
-        public bool isKinematic;
-        public Vector3 position { get { return transform.position; } set { transform.position = value; } }
         public void MovePosition(Vector3 position) { transform.position = position; }
     }
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
+        public Vector3 point;
         public float distance;
         public Collider collider;
-        public Transform transform { get { return collider == null ? null : collider.transform; } }
     }
 
     public struct RaycastHit2D
     {
-        public Vector2 point, normal;
+        public Vector2 point;
         public float distance;
         public Collider2D collider;
-        public Transform transform { get { return collider == null ? null : collider.transform; } }
         public static implicit operator bool(RaycastHit2D hit) { return hit.collider != null; }
     }
 
     public static class Physics
     {
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity) { return SphereCast(ray, 0f, out hitInfo, maxDistance); }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity) { return Raycast(new Ray(origin, direction), out hitInfo, maxDistance); }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity) { RaycastHit h; return Raycast(origin, direction, out h, maxDistance); }
 
         // A sphere moved along the ray; colliders it overlaps at the start are not hit, as in the engine.
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity)
@@ -52,24 +45,9 @@ namespace UnityEngine
                 float d;
                 Vector3 point;
                 if (Cast(t.TransformPoint(box.center), t.rotation, half, ray.origin, ray.direction, radius, false, out d, out point) && d <= maxDistance && d < hitInfo.distance)
-                {
-                    Vector3 c = ray.GetPoint(d);
-                    Vector3 n = radius > 0 ? (c - point).normalized : FaceNormal(point, t.TransformPoint(box.center), t.rotation, half);
-                    hitInfo = new RaycastHit { point = point, normal = n, distance = d, collider = box };
-                }
+                    hitInfo = new RaycastHit { point = point, distance = d, collider = box };
             }
             return hitInfo.collider != null;
-        }
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance, int layerMask) { return SphereCast(ray, radius, out hitInfo, maxDistance); }
-
-        internal static Vector3 FaceNormal(Vector3 p, Vector3 center, Quaternion rot, Vector3 half)
-        {
-            Vector3 l = Quaternion.Inverse(rot) * (p - center);
-            int a = 0;
-            for (int i = 1; i < 3; i++) if (Math.Abs(l[i]) - half[i] > Math.Abs(l[a]) - half[a]) a = i;
-            var n = Vector3.zero;
-            n[a] = Math.Sign(l[a]);
-            return rot * n;
         }
 
         // Earliest distance along the ray at which a sphere of the radius touches the box (centre, rotation, half size);
@@ -127,7 +105,7 @@ namespace UnityEngine
                 Vector3 p;
                 if (Physics.Cast(new Vector3(c.x, c.y, 0), Quaternion.AngleAxis(t.eulerAngles.z, Vector3.forward), half, new Vector3(origin.x, origin.y, 0), dir, 0f, true, out d, out p)
                     && d <= distance && d < hit.distance)
-                    hit = new RaycastHit2D { point = origin + dir * d, normal = d > 0 ? (Vector2)Physics.FaceNormal(p, c, Quaternion.AngleAxis(t.eulerAngles.z, Vector3.forward), half) : -dir, distance = d, collider = box };
+                    hit = new RaycastHit2D { point = origin + dir * d, distance = d, collider = box };
             }
             return hit;
         }

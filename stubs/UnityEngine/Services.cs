@@ -16,12 +16,9 @@ namespace UnityEngine
         static void Write(string level, object message)
         {
             string text = level + (message == null ? "Null" : message.ToString());
-            lock (UnityHost.Logs) UnityHost.Logs.Add(text);
             Console.WriteLine(text);
         }
         public static void Log(object message) { Write("", message); }
-        public static void LogFormat(string format, params object[] args) { Write("", string.Format(format, args)); }
-        public static void LogWarning(object message) { Write("Warning: ", message); }
         public static void LogError(object message) { Write("Error: ", message); }
         public static void LogException(Exception exception) { Write("Exception: ", exception); }
     }
@@ -31,13 +28,12 @@ namespace UnityEngine
         internal static double now;
         public static float time { get { return (float)now; } }
         public static float deltaTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
     }
 
     public struct Resolution
     {
-        public int width, height, refreshRate;
+        public int width, height;
         public override string ToString() { return width + " x " + height; }
     }
 
@@ -56,8 +52,6 @@ namespace UnityEngine
     {
         public static RuntimePlatform platform { get; internal set; } = RuntimePlatform.WindowsPlayer;
         public static bool isMobilePlatform { get { return platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer; } }
-        public static bool isEditor { get { return platform == RuntimePlatform.WindowsEditor || platform == RuntimePlatform.OSXEditor || platform == RuntimePlatform.LinuxEditor; } }
-        public static string persistentDataPath { get { return Path.Combine(Path.GetTempPath(), "unity-persistent"); } }
         public static void Quit() { UnityHost.QuitCalled = true; Debug.Log("Application.Quit"); }
     }
 
@@ -75,8 +69,6 @@ namespace UnityEngine
         public static string ToJson(object obj) { return ToJson(obj, false); }
         public static string ToJson(object obj, bool prettyPrint) { return obj == null ? "" : JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, settings); }
         public static T FromJson<T>(string json) { return JsonConvert.DeserializeObject<T>(json, settings); }
-        public static object FromJson(string json, Type type) { return JsonConvert.DeserializeObject(json, type, settings); }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) { JsonConvert.PopulateObject(json, objectToOverwrite, settings); }
     }
 
     public static class Gizmos
@@ -85,16 +77,13 @@ namespace UnityEngine
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         static void Add(string kind, Vector3 from, Vector3 to, float radius = 0, string icon = null)
         {
-            lock (UnityHost.Logs) UnityHost.GizmoCalls.Add(new GizmoCall { Kind = kind, From = from, To = to, Radius = radius, Icon = icon, Color = color, Matrix = matrix });
+            lock (UnityHost.GizmoCalls) UnityHost.GizmoCalls.Add(new GizmoCall { Kind = kind, From = from, To = to, Radius = radius, Icon = icon, Color = color, Matrix = matrix });
         }
         public static void DrawLine(Vector3 from, Vector3 to) { Add("Line", from, to); }
         public static void DrawRay(Vector3 from, Vector3 direction) { Add("Ray", from, from + direction); }
         public static void DrawCube(Vector3 center, Vector3 size) { Add("Cube", center, size); }
-        public static void DrawWireCube(Vector3 center, Vector3 size) { Add("WireCube", center, size); }
         public static void DrawSphere(Vector3 center, float radius) { Add("Sphere", center, center, radius); }
-        public static void DrawWireSphere(Vector3 center, float radius) { Add("WireSphere", center, center, radius); }
         public static void DrawIcon(Vector3 center, string name) { Add("Icon", center, center, 0, name); }
-        public static void DrawIcon(Vector3 center, string name, bool allowScaling) { Add("Icon", center, center, 0, name); }
     }
 
     public static class Resources
@@ -135,15 +124,12 @@ namespace UnityEngine
             }
             catch (Exception) { return false; }
         }
-        public byte[] EncodeToPNG() { return data; }
     }
 
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) { return new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture.name }; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) { return new Sprite { texture = texture, name = texture.name }; }
     }
 
     public sealed class Mesh : Object
@@ -189,7 +175,6 @@ namespace UnityEngine
     public class AndroidJavaObject : IDisposable
     {
         internal AndroidJavaObject() { throw new AndroidJavaException("JNI: Unable to find the Java VM; AndroidJavaObject is only available on Android (platform is " + Application.platform + ")"); }
-        public AndroidJavaObject(string className, params object[] args) : this() { }
         public T Call<T>(string methodName, params object[] args) { throw new AndroidJavaException(methodName); }
         public void Call(string methodName, params object[] args) { throw new AndroidJavaException(methodName); }
         public T GetStatic<T>(string fieldName) { throw new AndroidJavaException(fieldName); }

@@ -10,23 +10,11 @@ using UnityEngine.EventSystems;
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
-    public abstract class UnityEventBase { }
-    public class UnityEvent : UnityEventBase
+    public class UnityEvent
     {
         readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction call) { listeners.Remove(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
         public void Invoke() { foreach (var l in listeners.ToList()) l(); }
-    }
-    public abstract class UnityEvent<T0> : UnityEventBase
-    {
-        readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { listeners.Remove(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
-        public void Invoke(T0 arg0) { foreach (var l in listeners.ToList()) l(arg0); }
     }
 }
 
@@ -50,14 +38,12 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
-    public class VertexHelper : IDisposable
+    public class VertexHelper
     {
         internal readonly List<UIVertex> verts = new List<UIVertex>();
         readonly List<int> indices = new List<int>();
         public int currentVertCount { get { return verts.Count; } }
         public int currentIndexCount { get { return indices.Count; } }
-        public void Clear() { verts.Clear(); indices.Clear(); }
-        public void AddVert(UIVertex v) { verts.Add(v); }
         public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
         public void AddUIVertexQuad(UIVertex[] quad)
         {
@@ -68,9 +54,7 @@ namespace UnityEngine.UI
         }
         // The triangle list: six vertices a quad.
         public void GetUIVertexStream(List<UIVertex> stream) { stream.Clear(); stream.AddRange(indices.Select(i => verts[i])); }
-        public void PopulateUIVertex(ref UIVertex vertex, int i) { vertex = verts[i]; }
         public void SetUIVertex(UIVertex vertex, int i) { verts[i] = vertex; }
-        public void Dispose() { }
     }
 
     public abstract class BaseMeshEffect : UIBehaviour
@@ -130,7 +114,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Selectable : UIBehaviour { public bool interactable = true; }
+    public class Selectable : UIBehaviour { }
 
     public class Button : Selectable
     {
@@ -143,6 +127,5 @@ namespace UnityEngine.UI
     public class GridLayoutGroup : UIBehaviour
     {
         public Vector2 cellSize = new Vector2(100, 100);
-        public Vector2 spacing;
     }
 }

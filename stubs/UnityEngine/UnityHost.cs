@@ -39,14 +39,11 @@ namespace UnityEngine
 
         /// <summary>Gizmo calls recorded since the last DrawGizmos or ResetWorld.</summary>
         public static readonly List<GizmoCall> GizmoCalls = new List<GizmoCall>();
-        /// <summary>Everything Debug printed, in order.</summary>
-        public static readonly List<string> Logs = new List<string>();
         /// <summary>Exceptions that scripts threw into the engine (messages, coroutines, invokes); the engine logs and goes on.</summary>
         public static readonly List<Exception> Errors = new List<Exception>();
         public static bool QuitCalled;
         /// <summary>The folder Resources.Load reads from.</summary>
         public static string ResourcesFolder = "Resources";
-        public static RuntimePlatform Platform { get { return Application.platform; } set { Application.platform = value; } }
 
         public static void SetScreen(int width, int height, params Resolution[] resolutions)
         {
@@ -119,7 +116,8 @@ namespace UnityEngine
             foreach (var go in world.Where(g => g.transform.parent == null).ToList()) DestroyNow(go);
             world.Clear(); coroutines.Clear(); invokes.Clear(); doomed.Clear(); pending.Clear(); scenes.Clear();
             deferring = 0; makingAsset = false; nextScene = null; nextOp = null; activeScene = Tuple.Create(-1, "");
-            lock (Logs) { GizmoCalls.Clear(); Logs.Clear(); Errors.Clear(); }
+            lock (GizmoCalls) GizmoCalls.Clear();
+            lock (Errors) Errors.Clear();
             QuitCalled = false;
             Time.now = 0; Time.deltaTime = 0; Time.frameCount = 0;
             SetScreen(1920, 1080);
@@ -133,7 +131,7 @@ namespace UnityEngine
         /// <summary>Calls OnDrawGizmos on every script of the active objects, as the editor does, and returns the calls drawn.</summary>
         public static List<GizmoCall> DrawGizmos()
         {
-            lock (Logs) GizmoCalls.Clear();
+            lock (GizmoCalls) GizmoCalls.Clear();
             foreach (var b in world.Where(g => g.activeInHierarchy).SelectMany(g => g.comps).OfType<MonoBehaviour>().ToList())
             {
                 Gizmos.color = Color.white; Gizmos.matrix = Matrix4x4.identity;
@@ -182,7 +180,7 @@ namespace UnityEngine
 
         static void Fail(Exception e)
         {
-            lock (Logs) Errors.Add(e);
+            lock (Errors) Errors.Add(e);
             Debug.LogException(e);
         }
 
@@ -369,7 +367,7 @@ namespace UnityEngine
             var s = nextScene;
             var op = nextOp;
             nextScene = null;
-            foreach (var go in world.Where(g => g.transform.parent == null && !g.keep).ToList()) DestroyNow(go);
+            foreach (var go in world.Where(g => g.transform.parent == null).ToList()) DestroyNow(go);
             activeScene = Tuple.Create(s.Item1, s.Item2);
             Load(s.Item3);
             op.progress = 1f;

@@ -32,7 +32,6 @@ namespace UnityEngine
     {
         public bool isDone { get; internal set; }
         public float progress { get; internal set; }
-        public bool allowSceneActivation { get; set; } = true;
     }
 
     public class WWW : IDisposable
@@ -87,7 +86,6 @@ namespace UnityEngine
         public bool isDone { get { return done; } }
         public float progress { get { return done ? 1f : total > 0 ? (float)received / total : 0f; } }
         public string error { get { return err; } }
-        public byte[] bytes { get { return data ?? new byte[0]; } }
         public string text { get { return data == null ? "" : Encoding.UTF8.GetString(data).TrimStart('\uFEFF'); } }
         // Bytes that are no image give the engine's small 8x8 stand-in texture.
         public Texture2D texture
@@ -116,7 +114,6 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         public static void LoadScene(int sceneBuildIndex) { UnityHost.RequestLoad(sceneBuildIndex, null); }
-        public static void LoadScene(string sceneName) { UnityHost.RequestLoad(-1, sceneName); }
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) { return UnityHost.RequestLoad(sceneBuildIndex, null); }
         public static AsyncOperation LoadSceneAsync(string sceneName) { return UnityHost.RequestLoad(-1, sceneName); }
         public static Scene GetActiveScene() { return new Scene { buildIndex = UnityHost.activeScene.Item1, name = UnityHost.activeScene.Item2 }; }

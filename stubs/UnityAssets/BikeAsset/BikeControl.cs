@@ -1,5 +1,5 @@
 // Stand-in for the bike asset's BikeControl and BikeCamera: the bike rides straight ahead at the
-// speed the game hands it, and the camera follows its target.
+// speed the game hands it, and the camera keeps the target and the views it is given.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -55,10 +55,6 @@ public class BikeCamera : MonoBehaviour
 
     public Transform BikerMan;
 
-    public float distance = 6f;
-
-    public float height = 2.5f;
-
     /// <summary>Takes the views and rider of the new target's bike and goes back to the chase view.</summary>
     public void setPlayerCamera()
     {
@@ -68,23 +64,6 @@ public class BikeCamera : MonoBehaviour
         {
             cameraSwitchView = bike.bikeSetting.cameraSwitchView;
             BikerMan = bike.bikeSetting.bikerMan;
-        }
-        LateUpdate();
-    }
-
-    void LateUpdate()
-    {
-        if (target == null)
-            return;
-        if (Switch > 0 && Switch <= cameraSwitchView.Count && cameraSwitchView[Switch - 1] != null)
-        {
-            transform.position = cameraSwitchView[Switch - 1].position;
-            transform.rotation = cameraSwitchView[Switch - 1].rotation;
-        }
-        else
-        {
-            transform.position = target.position - target.forward * distance + Vector3.up * height;
-            transform.LookAt(target);
         }
     }
 }

@@ -1,10 +1,9 @@
 // Stand-in for the Graph Maker asset (WMG_Axis_Graph, WMG_Series, WMG_List): a graph holds its
 // series, and a series holds its point values and one point object per value.
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class WMG_List<T> : IEnumerable<T>
+public class WMG_List<T>
 {
     private readonly List<T> list = new List<T>();
 
@@ -18,9 +17,6 @@ public class WMG_List<T> : IEnumerable<T>
         list.AddRange(values);
     }
 
-    public IEnumerator<T> GetEnumerator() { return list.GetEnumerator(); }
-
-    IEnumerator IEnumerable.GetEnumerator() { return list.GetEnumerator(); }
 }
 
 public class WMG_Series : MonoBehaviour

@@ -1,12 +1,12 @@
 // Stand-in for the racing kit's spline interpolator (namespaces RacingGameKit.Track and RacingGameKit.Helpers):
-// a Hermite curve through timed points that, once started, moves its object along the curve.
+// a Hermite curve through timed points, asked for the point at a time.
 using System.Collections.Generic;
 using RacingGameKit.Helpers;
 using UnityEngine;
 
 namespace RacingGameKit.Helpers
 {
-    public enum eWrapMode { ONCE, LOOP }
+    public enum eWrapMode { ONCE }
 
     public delegate void OnEndCallback();
 }
@@ -15,25 +15,21 @@ namespace RacingGameKit.Track
 {
     public class SplineInterpolator : MonoBehaviour
     {
-        struct Node { public Vector3 point; public Quaternion rot; public float time; public Vector2 easeInOut; }
+        struct Node { public Vector3 point; public float time; public Vector2 easeInOut; }
 
         readonly List<Node> nodes = new List<Node>();
-        bool closed, rotations, playing;
-        eWrapMode wrapMode;
-        OnEndCallback onEnd;
-        float currentTime;
+        bool closed;
 
         public void Reset()
         {
             nodes.Clear();
-            closed = playing = false;
-            onEnd = null;
+            closed = false;
         }
 
         /// <summary>easeInOut (x: in, y: out) eases the segment that starts here: 0 is an even pace, 1 a stop at that end.</summary>
         public void AddPoint(Vector3 pos, Quaternion quat, float timeInSeconds, Vector2 easeInOut)
         {
-            nodes.Add(new Node { point = pos, rot = quat, time = timeInSeconds, easeInOut = easeInOut });
+            nodes.Add(new Node { point = pos, time = timeInSeconds, easeInOut = easeInOut });
         }
 
         /// <summary>Closes the curve back to its first point, reached at the given time.</summary>
@@ -45,36 +41,8 @@ namespace RacingGameKit.Track
             closed = true;
         }
 
-        /// <summary>Starts moving the object along the curve from its first time; ONCE stops at the end and calls back.</summary>
-        public void StartInterpolation(OnEndCallback endCallback, bool bRotations, eWrapMode mode)
-        {
-            if (nodes.Count < 2)
-            {
-                Debug.LogError("SplineInterpolator needs at least two points");
-                return;
-            }
-            onEnd = endCallback;
-            rotations = bRotations;
-            wrapMode = mode;
-            currentTime = nodes[0].time;
-            playing = true;
-        }
-
-        void Update()
-        {
-            if (!playing) return;
-            currentTime += Time.deltaTime;
-            float start = nodes[0].time, end = nodes[nodes.Count - 1].time;
-            if (currentTime >= end && wrapMode == eWrapMode.LOOP)
-                currentTime = start + (currentTime - start) % (end - start);
-            transform.position = GetHermiteAtTime(currentTime);
-            if (rotations) transform.rotation = RotationAtTime(currentTime);
-            if (currentTime >= end && wrapMode == eWrapMode.ONCE)
-            {
-                playing = false;
-                if (onEnd != null) onEnd();
-            }
-        }
+        /// <summary>The kit's own motion along the curve is not stood in for: its caller only asks GetHermiteAtTime.</summary>
+        public void StartInterpolation(OnEndCallback endCallback, bool bRotations, eWrapMode mode) { }
 
         // The segment holding t and the eased fraction of it.
         int Segment(float t, out float u)
@@ -108,11 +76,5 @@ namespace RacingGameKit.Track
                  + nodes[i + 1].point * (-2 * u3 + 3 * u2) + Tangent(i + 1) * (u3 - u2);
         }
 
-        Quaternion RotationAtTime(float timeParam)
-        {
-            float u;
-            int i = Segment(timeParam, out u);
-            return Quaternion.Slerp(nodes[i].rot, nodes[i + 1].rot, u);
-        }
     }
 }
