@@ -71,6 +71,7 @@ namespace DorvoMex.Player
             agent.Update();
             if (bike != null) {
                 int laps = Player.CurrentLoop;
+                Slope(Player);
                 Ride(Player);
                 if (Finished(Player, Player.CurrentLoop > laps)) {
                     NetPackage package = NewPackage(MessageType.CMD_3D_GAME_FINISHED);

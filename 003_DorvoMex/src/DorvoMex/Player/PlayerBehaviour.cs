@@ -7,7 +7,8 @@ namespace DorvoMex.Player
 {
     /// <summary>
     /// What the player components share: PlayerEvent, raised with the component as sender (Inited
-    /// once it starts), and riding a local bike from the device data in updatedData.
+    /// once it starts), riding a local bike from the device data in updatedData, and the route's
+    /// slope for a local rider's trainer.
     /// </summary>
     public abstract class PlayerBehaviour : MonoBehaviour
     {
@@ -15,10 +16,12 @@ namespace DorvoMex.Player
 
         protected BikeControl bike;
         protected RouteManager route;
+        private AltitudePointManager track;
         private float oneSecond;
 
         protected virtual void Start()
         {
+            track = FindObjectOfType<AltitudePointManager>();
             bike = GetComponent<BikeControl>();
             route = GetComponent<RouteManager>();
             OnRaiseEvent(PlayerEventAction.Inited);
@@ -29,6 +32,20 @@ namespace DorvoMex.Player
             EventHandler<PlayerEventArgs> handler = PlayerEvent;
             if (handler != null)
                 handler(this, new PlayerEventArgs(action));
+        }
+
+        /// <summary>
+        /// Slop is the slope of the altitude point at the rider's waypoint, sent to the trainer when
+        /// it changes.
+        /// </summary>
+        protected void Slope(GamePlayer player)
+        {
+            float slop = track.Slope(route.m_CurrentWaypointIndex);
+            if (slop != player.Slop)
+            {
+                player.Slop = slop;
+                player.DeviceView.GetComponent<DeviceView>().ChangeSlop();
+            }
         }
 
         /// <summary>
@@ -58,7 +75,7 @@ namespace DorvoMex.Player
             if (oneSecond >= 1f)
             {
                 oneSecond -= 1f;
-                Record(player, data);
+                Record(player, bike.deviceSpeed, data);
             }
 
             float lap = route.calRaceDistance();
@@ -69,19 +86,23 @@ namespace DorvoMex.Player
             }
         }
 
-        private void Record(GamePlayer player, Game3DData data)
+        /// <summary>
+        /// One second's sample into the rider's records and maxima; MatchJudge records a remote
+        /// rider's reported second here too.
+        /// </summary>
+        internal static void Record(GamePlayer player, float speed, Game3DData data)
         {
-            player.speedRecords.Add(bike.deviceSpeed);
+            player.speedRecords.Add(speed);
             player.cadRecords.Add(data.cadence);
             player.powerRecords.Add(data.power);
             player.heartRatingRecords.Add(data.heart);
 
-            player.speedCount += bike.deviceSpeed;
+            player.speedCount += speed;
             player.cadCount += (int)data.cadence;
             player.powerCount += data.power;
             player.heartCount += data.heart;
 
-            player.maxSpeed = Mathf.Max(player.maxSpeed, bike.deviceSpeed);
+            player.maxSpeed = Mathf.Max(player.maxSpeed, speed);
             player.maxCad = Mathf.Max(player.maxCad, (int)data.cadence);
             player.maxPower = Mathf.Max(player.maxPower, data.power);
             player.maxHeart = Mathf.Max(player.maxHeart, data.heart);
@@ -89,29 +110,16 @@ namespace DorvoMex.Player
     }
 
     /// <summary>
-    /// The local rider of the offline match types (0 and 4). Slop is the slope of the altitude point
-    /// at its waypoint, sent to the trainer when it changes; the followed rider's device values are
-    /// the game's live values.
+    /// The local rider of the offline match types (0 and 4): the route's slope, and the followed
+    /// rider's device values are the game's live values.
     /// </summary>
     public class OfflinePlayer : PlayerBehaviour
     {
         public GamePlayer player;
-        private AltitudePointManager track;
-
-        protected override void Start()
-        {
-            track = FindObjectOfType<AltitudePointManager>();
-            base.Start();
-        }
 
         void Update()
         {
-            float slop = track.Slope(route.m_CurrentWaypointIndex);
-            if (slop != player.Slop)
-            {
-                player.Slop = slop;
-                player.DeviceView.GetComponent<DeviceView>().ChangeSlop();
-            }
+            Slope(player);
             if (player.IsTop)
             {
                 GameDataManager.getInstance().Speed = player.updatedData.speed;

@@ -726,8 +726,8 @@ namespace DorvoMex.Race {
 			case NetworkAgentAction.Stop:
 				break;
 			case NetworkAgentAction.Data:
-				// Remote racers' distance, speed, cadence and time are set from the message; only
-				// the user copy stores power and heart.
+				// Remote racers' distance, speed, cadence and time are set from the message, power
+				// and heart on the user copy; a racing rider's message (one a second) is recorded.
 				for (int i = 0; i < RacerList.Count; i++) {
 					if (RacerList [i].user.userId == e.Data.userId) {
 						RacerList [i].user.distance = e.Data.distance;
@@ -741,6 +741,8 @@ namespace DorvoMex.Race {
 
 						RacerList [i].user.power = e.Data.power;
 						RacerList [i].user.heart = e.Data.heart;
+						if (RacerList [i].MatchState == EMatchState.Started)
+							PlayerBehaviour.Record (RacerList [i], e.Data.speed, e.Data);
 						break;
 					}
 				}
