@@ -68,13 +68,17 @@ public class RaceOnlineTests : IDisposable
     }
 
 
-    // Bo's ride as CMD_GM_GAME_DATA, and waits until this world has it.
+    // Bo's ride as CMD_GM_GAME_DATA (cadence 70, power 140, heart 110), and waits until this world has it.
     void BoRides(float speed, float distance)
     {
         var b = new byte[76];
         NetPackage.writeInt32(2, b, 0);
         NetPackage.writeFloat(speed, b, 4);
+        NetPackage.writeFloat(70, b, 8);
         NetPackage.writeFloat(distance, b, 16);
+        NetPackage.writeFloat(distance / speed * 3.6f, b, 60);
+        NetPackage.writeInt32(110, b, 64);
+        NetPackage.writeInt32(140, b, 68);
         bo.Sends(MessageType.CMD_GM_GAME_DATA, b);
         Assert.True(UnityHost.RunUntil(() => Rider("Bo").distance == distance));
         UnityHost.Step(0.02f);
@@ -103,6 +107,7 @@ public class RaceOnlineTests : IDisposable
         Assert.Equal(EMatchState.Started, Rider("Bo").MatchState);
 
         UnityHost.Run(8f);
+        Assert.Equal("6%", Text("slope"));
         BoRides(36, 200);
         UnityHost.Run(3f);
         Assert.InRange(Rider("Bo").transform.position.z, 210f, 230f);
@@ -116,15 +121,19 @@ public class RaceOnlineTests : IDisposable
         Assert.InRange(ana.distance, 150f, 175f);
         Assert.Equal(ana.distance / 15f, ana.raceTime, 0);
 
-        BoRides(36, 310);
-        Assert.Equal(EMatchState.Finished, Rider("Bo").MatchState);
         UnityHost.Run(10f);
+        Assert.Equal(EMatchState.Finished, Rider("Ana").MatchState);
+        Assert.True(UnityHost.RunUntil(() => { lock (app.Slopes) return app.Slopes.Count > 2; }, 5));
+        lock (app.Slopes) Assert.Equal(new[] { "{\"slope\":0.06}", "{\"slope\":-0.06}", "{\"slope\":0}" }, app.Slopes);
+        BoRides(36, 310);
+        UnityHost.Run(1f);
         Assert.Equal(EMatchState.Finished, judge.MatchState);
         Assert.True(m.gameResultDialog.restartBtn.gameObject.activeSelf);
-        Assert.Equal(new[] { "Bo", "Ana" }, judge.FinishedPlayerList.Select(p => p.user.nickname));
-        Rider("Bo").raceTime = 43f;
-        m.gameResultDialog.fillGameResult(Rider("Bo"));
-        Assert.Equal("0", UnityHost.GetField<Text>(m.gameResultDialog, "avgSpeedText").text);
+        Assert.Equal(new[] { "Ana", "Bo" }, judge.FinishedPlayerList.Select(p => p.user.nickname));
+        // The final dialog shows the followed Bo from his two reported seconds.
+        Assert.Equal("Bo|36|36|70|70|140|140|110|110", string.Join("|", new[] { "usernameText", "maxSpeedText", "avgSpeedText", "maxCadText", "avgCadText",
+            "maxPowerText", "avgPowerText", "maxHeartText", "avgHeartText" }.Select(f => UnityHost.GetField<Text>(m.gameResultDialog, f).text)));
+        Assert.All(m.gameResultDialog.GetComponentsInChildren<WMG_Series>(), s => Assert.Equal(2, s.pointValues.Count));
         m.gameResultDialog.restartBtn.onClick.Invoke();
         bo.Gets(MessageType.CMD_GM_GAME_RESTART);
         Assert.True(UnityHost.RunUntil(() => judge.RacerList.Count == 2 && judge.MatchState == EMatchState.Waiting));
