@@ -55,7 +55,7 @@ namespace Servers
         {
             Config = config;
             Port = port;
-            Commands[ENTRY] = Entry;
+            Commands[ENTRY] = (s, f) => Entry(s, f, false);
             // The match is started (EMatchState.Started) and every client told so, with the request's payload.
             Commands[BEGIN] = (s, f) => { Config["match"]["gameStatus"] = 2; Broadcast(START, f.UserId, f.MessageId, f.Data, null); };
             listener = new TcpListener(IPAddress.Loopback, port);
@@ -100,17 +100,20 @@ namespace Servers
         }
 
         /// <summary>The entry: status 1 with the players who entered and the match when the user is configured and
-        /// asks for the configured match, else status 0.</summary>
-        void Entry(Session s, Frame f)
+        /// asks for the configured match, else status 0. The user joins (is listed to later entries) unless only riders
+        /// join and the user is not one (roleType other than 1). Returns the user when known, else null.</summary>
+        protected JToken Entry(Session s, Frame f, bool ridersOnly)
         {
             JObject match = (JObject)Config["match"];
-            bool known = User(f.UserId) != null && (int)JObject.Parse(f.Text)["MatchId"] == (int)match["matchId"];
-            if (known) s.UserId = f.UserId;
+            JToken user = User(f.UserId);
+            bool known = user != null && (int)JObject.Parse(f.Text)["MatchId"] == (int)match["matchId"];
+            if (known && (!ridersOnly || (int?)user["roleType"] == 1)) s.UserId = f.UserId;
             JToken data = null;
             if (known)
                 lock (Sessions)
                     data = new JObject { { "playerList", new JArray(Sessions.Where(x => x.UserId != 0).Select(x => x.UserId).Distinct().Select(User)) }, { "matchInfo", match } };
             Send(s, ENTRY, f.UserId, f.MessageId, Json(new JObject { { "status", known ? 1 : 0 }, { "data", data } }));
+            return known ? user : null;
         }
 
         protected JToken User(int userId)

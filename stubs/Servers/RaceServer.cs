@@ -59,17 +59,9 @@ namespace Servers
 
         void Enter(Session s, Frame f)
         {
-            JObject match = (JObject)Config["match"];
-            JToken user = User(f.UserId);
-            bool known = user != null && (int)JObject.Parse(f.Text)["MatchId"] == (int)match["matchId"], rider = known && (int?)user["roleType"] == 1;
-            if (rider) s.UserId = f.UserId;
-            JToken data = null;
-            if (known)
-                lock (Sessions)
-                    data = new JObject { { "playerList", new JArray(Sessions.Where(x => x.UserId != 0).Select(x => x.UserId).Distinct().Select(User)) }, { "matchInfo", match } };
-            Send(s, ENTRY, f.UserId, f.MessageId, Json(new JObject { { "status", known ? 1 : 0 }, { "data", data } }));
-            if (rider) Broadcast(SPAWN, f.UserId, 0, Json(new JObject { { "status", 1 }, { "data", user } }), s);
-            if (known && matchTime != null)
+            JToken user = Entry(s, f, true);
+            if (user != null && (int?)user["roleType"] == 1) Broadcast(SPAWN, f.UserId, 0, Json(new JObject { { "status", 1 }, { "data", user } }), s);
+            if (user != null && matchTime != null)
                 Send(s, SYNC_TIME, f.UserId, 0, Big(new DateTimeOffset(matchTime.Value).ToUnixTimeMilliseconds(), 8).Concat(Big(DateTimeOffset.Now.ToUnixTimeMilliseconds(), 8)).ToArray());
         }
 
