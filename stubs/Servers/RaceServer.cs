@@ -3,8 +3,9 @@
 // tells the others (CMD_GM_GAME_SPAWN); when the match has a "matchTime" (a local date and time, or "+N" seconds
 // after the server started) CMD_3D_GAME_SYNC_TIME follows: two big-endian longs, that time and the server's clock in
 // Unix milliseconds, and in start mode 1 the match starts for all at that time. Game data goes on to the others as
-// sent; begin starts (GameServer) and restart resets the match for all; finished results are kept in memory and answer rank (best time a rider, fastest first) and records (the
-// asking rider's, newest first) requests.
+// sent; begin starts (GameServer) and restart resets the match for all; a finished result goes on to the others as sent
+// and is kept in memory to answer rank (best time a rider, fastest first) and records (the asking rider's, newest
+// first) requests.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,6 +40,7 @@ namespace Servers
                 result["matchId"] = Config["match"]["matchId"];
                 result["created"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 lock (results) results.Add(result);
+                Broadcast(FINISHED, f.UserId, f.MessageId, f.Data, s);
             };
             Commands[RANK] = (s, f) =>
             {
