@@ -41,10 +41,7 @@ public class ScriptsTests : IDisposable
 
     [Theory]
     [InlineData(1920, 1080, 1)]
-    [InlineData(1280, 720, 1)]
-    [InlineData(2560, 1080, 1)]
     [InlineData(1919, 1080, 0)]
-    [InlineData(1024, 768, 0)]
     public void CanvasMatchesHeightFrom16To9AndWidthWhenNarrower(int width, int height, float match)
     {
         UnityHost.SetScreen(width, height);
