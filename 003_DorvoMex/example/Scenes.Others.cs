@@ -98,27 +98,26 @@ namespace DorvoMex.Example
             var game = Add<MatchScene>("GameManager");
             game.dashboard = dashboard;
             game.totalSeries = Add<WMG_Series>("进度");
-            GameRacer racer = Racer("Racer", 1, true, game), rival = Racer("Rival", 2, false, game);
+            game.PlayerBeaconPrefab = UnityHost.Prefab(() => Add<RectTransform>("Beacon").gameObject);
+            GameRacer racer = Racer("Racer", true, game), rival = Racer("Rival", false, game);
             rival.transform.position = new Vector3(2, 0, 0);
-            rival.Player.beacon = Add<RectTransform>("RivalBeacon", game.totalSeries.transform);
             Add<LoopStartCheck>("LoopStart").gameObject.AddComponent<BoxCollider>().isTrigger = true;
             Add<LoopFinishedCheck>("LoopFinished").gameObject.AddComponent<BoxCollider>().isTrigger = true;
             Show(() => "race started " + game.IsRaceStared + ", finished " + game.IsRaceFinished,
                 () => "dashboard " + string.Join(" ", dashboard.GetComponentsInChildren<Text>().Select(t => t.name + " " + t.text)),
-                () => "Racer at " + racer.transform.position + ", " + racer.Player.speedRecords.Count + " records, last speed "
-                    + racer.Player.speedRecords.Cast<float>().LastOrDefault() + " heart " + racer.Player.heartRatingRecords.Cast<int>().LastOrDefault(),
-                () => "Rival at " + rival.transform.position + ", waypoint " + rival.GetComponent<RouteManager>().m_CurrentWaypointIndex
-                    + ", beacon at " + rival.Player.beacon.position);
+                () => racer.Player == null ? "Racer waits for its rider" : "Racer " + racer.Player.user.nickname + " at " + racer.transform.position + ", " + racer.Player.speedRecords.Count
+                    + " records, last speed " + racer.Player.speedRecords.Cast<float>().LastOrDefault() + " heart " + racer.Player.heartRatingRecords.Cast<int>().LastOrDefault(),
+                () => rival.Player == null ? "Rival waits for its rider" : "Rival " + rival.Player.user.nickname + " at " + rival.transform.position + ", waypoint "
+                    + rival.GetComponent<RouteManager>().m_CurrentWaypointIndex + ", beacon at " + rival.Player.beacon.position);
         }
 
-        static GameRacer Racer(string name, int userId, bool control, MatchScene game)
+        static GameRacer Racer(string name, bool control, MatchScene game)
         {
             var bike = Bike(name, control);
             bike.gameObject.AddComponent<Rigidbody>();
             var racer = bike.gameObject.AddComponent<GameRacer>();
             racer.scene = game;
-            racer.Player = new GamePlayer { user = new RankUser { userId = userId, nickname = name } };
-            bike.gameObject.AddComponent<RouteManager>().gamePlayer = racer.Player;
+            bike.gameObject.AddComponent<RouteManager>();
             return racer;
         }
 

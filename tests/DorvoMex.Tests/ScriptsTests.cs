@@ -1,21 +1,33 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
+using System.Text;
 using DorvoMex.Example;
 using EvdeDor.Entites;
+using Newtonsoft.Json.Linq;
+using Servers;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityStandardAssets.Water;
 using Xunit;
 
-// The remaining scripts in the scenes the example builds for them: 5 testscene, 6 oldrace, 7 widgets.
+// The remaining scripts in the scenes the example builds for them: 5 testscene, 6 oldrace (against the stand-in
+// servers), 7 widgets.
 public class ScriptsTests : IDisposable
 {
+    CompanionApp app;
+    RaceServer server;
+    readonly ServerRider bo = new ServerRider(2);
+
     public ScriptsTests() { UnityHost.ResetWorld(); }
 
-    public void Dispose() { UnityHost.ResetWorld(); }
+    public void Dispose()
+    {
+        UnityHost.ResetWorld();
+        bo.Close();
+        if (app != null) app.Dispose();
+        if (server != null) server.Dispose();
+    }
 
     static T Find<T>(string name) { return GameObject.Find(name).GetComponent<T>(); }
 
@@ -168,15 +180,8 @@ public class ScriptsTests : IDisposable
         Assert.Equal(0, rank.transform.childCount);
     }
 
-    static int Port(TcpListener listener) { return ((IPEndPoint)listener.LocalEndpoint).Port; }
-
-    static NetPackage Package(MessageType type, byte[] data = null)
-    {
-        return new NetPackage { Header = 0xBD, MessageType = (short)type, ByteData = data }.populateNetPackage();
-    }
-
     // A CMD_GM_GAME_DATA payload as NetworkAgent reads it.
-    static NetPackage GameData(int userId, float speed, Vector3 position, int wayPoint)
+    static byte[] GameData(int userId, float speed, Vector3 position, int wayPoint)
     {
         byte[] b = new byte[76];
         NetPackage.writeInt32(userId, b, 0);
@@ -185,72 +190,73 @@ public class ScriptsTests : IDisposable
         NetPackage.writeFloat(position.y, b, 24);
         NetPackage.writeFloat(position.z, b, 28);
         NetPackage.writeInt32(wayPoint, b, 44);
-        return Package(MessageType.CMD_GM_GAME_DATA, b);
+        return b;
+    }
+
+    // The older race against the race server stand-in (8084) and the companion app (8721), which gives this world Ana;
+    // Bo rides on a session of the test's, entering before the scene when boFirst, else once the scene has its rider.
+    // Each racer shows once it has its rider; Bo's begin starts the race.
+    MatchScene OldRace(bool boFirst)
+    {
+        var config = JObject.Parse("{match:{matchId:7,matchType:1,matchLoop:1,matchMiles:0,gameStatus:0,startModel:2,userId:1},"
+            + "users:[{userId:1,nickname:'Ana',roleType:1},{userId:2,nickname:'Bo',roleType:1}]}");
+        server = new RaceServer(config, 8084);
+        app = new CompanionApp(config, 8721);
+        bo.ServerConnect("127.0.0.1", 8084);
+        bo.Gets(MessageType.CMD_GM_ACK);
+        Action enter = () => { bo.Sends(MessageType.CMD_3D_GAME_ENTRY, Encoding.UTF8.GetBytes("{\"MatchId\":7}")); bo.Gets(MessageType.CMD_3D_GAME_ENTRY); };
+        if (boFirst) enter();
+        GameDataManager.getInstance().Speed = 0;
+        UnityHost.Load(Scenes.OldRace);
+        Assert.True(UnityHost.RunUntil(() => GameObject.Find("Racer") != null));
+        if (!boFirst) enter();
+        Assert.True(UnityHost.RunUntil(() => GameObject.Find("Rival") != null));
+        bo.Sends(MessageType.CMD_GM_GAME_BEGIN, new byte[4]);
+        MatchScene game = Find<MatchScene>("GameManager");
+        Assert.True(UnityHost.RunUntil(() => game.IsRaceStared));
+        return game;
     }
 
     [Fact]
-    public void MatchSceneRacesOnTheServersStartAndTheCompanionsRideData()
+    public void MatchSceneRidesAsTheCompanionsUserAgainstTheServersRiderAndFinishesOnTheServersWord()
     {
-        TcpListener app = new TcpListener(IPAddress.Loopback, 0), server = new TcpListener(IPAddress.Loopback, 0);
-        app.Start();
-        server.Start();
-        try
-        {
-            GameDataManager.getInstance().Speed = 0;
-            UnityHost.Load(Scenes.OldRace);
-            MatchScene game = Find<MatchScene>("GameManager");
-            game.clientPort = Port(app);
-            game.serverPort = Port(server);
-            UnityHost.Step(0.02f);
-            Socket phone = app.AcceptSocket(), gm = server.AcceptSocket();
-            gm.Send(Package(MessageType.CMD_GM_GAME_START).netPackageBytes());
-            Assert.True(UnityHost.RunUntil(() => game.IsRaceStared));
-            phone.Send(new ClientPacket { type = 2, data = "{\"speed\":18,\"cadence\":80,\"power\":150,\"heart\":120}" }.netPackageBytes());
-            Assert.True(UnityHost.RunUntil(() => GameDataManager.getInstance().Speed == 18));
-            GameRacer racer = Find<GameRacer>("Racer");
-            double time = game.RaceTime;
-            float distance = game.racerDistance, z = racer.transform.position.z;
-            UnityHost.Run(2f);
-            Assert.Equal(2, game.RaceTime - time, 3);
-            Assert.Equal(10, game.racerDistance - distance, 1);
-            Assert.Equal(10, racer.transform.position.z - z, 0);
-            Assert.Equal(120, racer.Player.heartRatingRecords.Cast<int>().Last());
-            Assert.Equal(18f, racer.Player.speedRecords.Cast<float>().Last());
-            Assert.Equal(new[] { "18", "80", "150", "2%" }, new[] { "speed", "cad", "power", "slope" }.Select(n => Find<Text>(n).text));
-            Assert.Equal(string.Format("{0:0.00}km", game.racerDistance / 1000f), Find<Text>("distance").text);
+        MatchScene game = OldRace(true);
+        GameRacer racer = Find<GameRacer>("Racer"), rival = Find<GameRacer>("Rival");
+        Assert.Equal("Ana", racer.Player.user.nickname);
+        Assert.Same(racer.Player, racer.GetComponent<RouteManager>().gamePlayer);
+        Assert.Equal("Bo", rival.Player.user.nickname);
+        Assert.Same(game.totalSeries.transform, rival.Player.beacon.parent);
+        app.Ride("18 80 150 120");
+        Assert.True(UnityHost.RunUntil(() => GameDataManager.getInstance().Speed == 18));
+        double time = game.RaceTime;
+        float distance = game.racerDistance, z = racer.transform.position.z;
+        UnityHost.Run(2f);
+        Assert.Equal(2, game.RaceTime - time, 3);
+        Assert.Equal(10, game.racerDistance - distance, 1);
+        Assert.Equal(10, racer.transform.position.z - z, 0);
+        Assert.Equal(120, racer.Player.heartRatingRecords.Cast<int>().Last());
+        Assert.Equal(18f, racer.Player.speedRecords.Cast<float>().Last());
+        Assert.Equal(new[] { "18", "80", "150", "2%" }, new[] { "speed", "cad", "power", "slope" }.Select(n => Find<Text>(n).text));
+        Assert.Equal(string.Format("{0:0.00}km", game.racerDistance / 1000f), Find<Text>("distance").text);
 
-            gm.Send(Package(MessageType.CMD_3D_GAME_FINISHED).netPackageBytes());
-            Assert.True(UnityHost.RunUntil(() => game.IsRaceFinished));
-            time = game.RaceTime;
-            UnityHost.Run(0.5f);
-            Assert.Equal(time, game.RaceTime);
-            Assert.Empty(UnityHost.Errors);
-        }
-        finally
-        {
-            app.Stop();
-            server.Stop();
-        }
+        bo.Sends(MessageType.CMD_3D_GAME_FINISHED, Encoding.UTF8.GetBytes("{\"userId\":2,\"raceTime\":40}"));
+        Assert.True(UnityHost.RunUntil(() => game.IsRaceFinished));
+        time = game.RaceTime;
+        UnityHost.Run(0.5f);
+        Assert.Equal(time, game.RaceTime);
+        Assert.Empty(UnityHost.Errors);
     }
 
     [Fact]
     public void RemoteBikeSnapsToItsServerPlaceOnlyWhenMoreThan10mOff()
     {
-        TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        closed.Stop();
-        UnityHost.Load(Scenes.OldRace);
-        MatchScene game = Find<MatchScene>("GameManager");
-        game.clientPort = game.serverPort = Port(closed);
-        UnityHost.Step(0.02f);
+        MatchScene game = OldRace(false);
         GameRacer rival = Find<GameRacer>("Rival");
-        Action<NetPackage> serverSends = p => { game.agent.OnNetworkManagerEvent(null, new NetworkManager.NetworkManagerEventArgs(p)); UnityHost.Step(0.02f); };
-        serverSends(Package(MessageType.CMD_GM_GAME_START));
-        serverSends(GameData(2, 20, new Vector3(2, 0, 9), 0));
+        bo.Sends(MessageType.CMD_GM_GAME_DATA, GameData(2, 20, new Vector3(2, 0, 9), 0));
+        Assert.True(UnityHost.RunUntil(() => rival.GetComponent<BikeControl>().cad == 50f));
         Assert.Equal(new Vector3(2, 0, 0), rival.transform.position);
-        Assert.Equal(50f, rival.GetComponent<BikeControl>().cad);
-        serverSends(GameData(2, 80, new Vector3(0, 2, 150), 1));
-        Assert.Equal(new Vector3(0, 2, 150), rival.transform.position);
+        bo.Sends(MessageType.CMD_GM_GAME_DATA, GameData(2, 80, new Vector3(0, 2, 150), 1));
+        Assert.True(UnityHost.RunUntil(() => rival.transform.position == new Vector3(0, 2, 150)));
         Assert.Equal(1, rival.GetComponent<RouteManager>().m_CurrentWaypointIndex);
         Assert.Equal(69f, rival.GetComponent<BikeControl>().deviceSpeed);
         UnityHost.Run(1f);
