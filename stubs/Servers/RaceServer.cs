@@ -3,8 +3,9 @@
 // tells the others (CMD_GM_GAME_SPAWN); when the match has a "matchTime" (a local date and time, or "+N" seconds
 // after the server started) CMD_3D_GAME_SYNC_TIME follows: two big-endian longs, that time and the server's clock in
 // Unix milliseconds, and in start mode 1 the match starts for all at that time. Game data goes on to the others as
-// sent; begin starts (GameServer) and restart resets the match for all; finished results are kept in memory and answer rank (best time a rider, fastest first) and records (the
-// asking rider's, newest first) requests.
+// sent; begin starts (GameServer) and restart resets the match for all; a finished result goes on to the others as sent
+// and is kept in memory to answer rank (best time a rider, fastest first) and records (the asking rider's, newest
+// first) requests.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,6 +40,7 @@ namespace Servers
                 result["matchId"] = Config["match"]["matchId"];
                 result["created"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 lock (results) results.Add(result);
+                Broadcast(FINISHED, f.UserId, f.MessageId, f.Data, s);
             };
             Commands[RANK] = (s, f) =>
             {
@@ -59,17 +61,9 @@ namespace Servers
 
         void Enter(Session s, Frame f)
         {
-            JObject match = (JObject)Config["match"];
-            JToken user = User(f.UserId);
-            bool known = user != null && (int)JObject.Parse(f.Text)["MatchId"] == (int)match["matchId"], rider = known && (int?)user["roleType"] == 1;
-            if (rider) s.UserId = f.UserId;
-            JToken data = null;
-            if (known)
-                lock (Sessions)
-                    data = new JObject { { "playerList", new JArray(Sessions.Where(x => x.UserId != 0).Select(x => x.UserId).Distinct().Select(User)) }, { "matchInfo", match } };
-            Send(s, ENTRY, f.UserId, f.MessageId, Json(new JObject { { "status", known ? 1 : 0 }, { "data", data } }));
-            if (rider) Broadcast(SPAWN, f.UserId, 0, Json(new JObject { { "status", 1 }, { "data", user } }), s);
-            if (known && matchTime != null)
+            JToken user = Entry(s, f, true);
+            if (user != null && (int?)user["roleType"] == 1) Broadcast(SPAWN, f.UserId, 0, Json(new JObject { { "status", 1 }, { "data", user } }), s);
+            if (user != null && matchTime != null)
                 Send(s, SYNC_TIME, f.UserId, 0, Big(new DateTimeOffset(matchTime.Value).ToUnixTimeMilliseconds(), 8).Concat(Big(DateTimeOffset.Now.ToUnixTimeMilliseconds(), 8)).ToArray());
         }
 
