@@ -20,8 +20,8 @@ public class ReadyScene :MonoBehaviour
     private ProgressRadialBehaviour radiaBehaviour;
 
     /// <summary>
-    /// Filled from the entry notice and trimmed on exit or offline messages; cleared only by
-    /// rebuilding the view, never here.
+    /// Filled from the entry notice and trimmed on exit or offline messages; emptied when
+    /// clientMessage sets up again.
     /// </summary>
     private List<RankUser> waitingPlayers = new List<RankUser>();
 
@@ -525,8 +525,8 @@ public class ReadyScene :MonoBehaviour
     }
 
     /// <summary>
-    /// Called with the companion app address; an empty value is ignored, otherwise setup runs again
-    /// with the new IP.
+    /// Called with the companion app address; an empty value is ignored, otherwise both links are
+    /// closed and setup runs again with the new IP and an empty waiting list.
     /// </summary>
     public void clientMessage(String parameterString)
     {
@@ -536,6 +536,8 @@ public class ReadyScene :MonoBehaviour
             string arr = parameterString;
             clientIP = arr;
 
+            NetworkManager.getInstance().Close();
+            waitingPlayers.Clear();
             initGame();
         }
     }

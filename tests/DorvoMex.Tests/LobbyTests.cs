@@ -117,7 +117,7 @@ public class LobbyTests : IDisposable
         Assert.Empty(Names());
         ready.startGame();
         UnityHost.Step(0.02f);
-        Assert.Equal("lobby", SceneManager.GetActiveScene().name);
+        Assert.Equal("lobby-v2", SceneManager.GetActiveScene().name);
         ready.entryGame();
         UnityHost.Step(0.02f);
         Assert.Equal(1, SceneManager.GetActiveScene().buildIndex);
@@ -146,9 +146,10 @@ public class LobbyTests : IDisposable
     }
 
     [Fact]
-    public void ClientMessageConnectsTheCompanionAppOnceAndCloseMeQuits()
+    public void ClientMessageConnectsTheCompanionAppOnceReconnectsAfreshAndCloseMeQuits()
     {
         StartServers(companion: false);
+        CyEnters();
         ReadyScene ready = Lobby();
         Assert.Equal(NetworkState.NOCONNECT, NetworkManager.getInstance().ClientState);
         app = new CompanionApp(Config(), 8721);
@@ -157,9 +158,16 @@ public class LobbyTests : IDisposable
         ready.clientMessage("127.0.0.1");
         Assert.True(UnityHost.RunUntil(() => Names().Count > 0));
         UnityHost.RunUntil(() => false, 0.3f);
-        Assert.Equal(new[] { "Ana" }, Names());
+        Assert.Equal(new[] { "Cy", "Ana" }, Names());
         UnityHost.Run(3f);
         Assert.Empty(UnityHost.Errors);
+
+        // Again while connected: Ana's old session closes, and the list starts afresh with the app's next rider.
+        ready.clientMessage("127.0.0.1");
+        Assert.Equal(1, cy.Gets(MessageType.CMD_GM_GAME_EXIT).UserId);
+        Assert.True(UnityHost.RunUntil(() => Names().Contains("Bo")));
+        UnityHost.RunUntil(() => false, 0.3f);
+        Assert.Equal(new[] { "Cy", "Bo" }, Names());
 
         Assert.Throws<AndroidJavaException>(() => ready.ConnectToClient());
         ready.closeMe();
