@@ -1,15 +1,19 @@
+using System.Collections.Generic;
+using System.Linq;
+using EvdeDor.Entites;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace DorvoMex.Example
 {
-    // The lobby scene (2): the loading view with its bar, the waiting list, the match title and map,
-    // the start button and the notice "BulletIn"; the game server and notice API on loopback.
+    // The lobby scene (2), named as its served bundle so the launcher loads it (`lobby.3 1`): the loading
+    // view with its bar, the waiting list, the match title and map, the start button and the notice
+    // "BulletIn"; the game server and notice API on loopback. A probe prints the waiting riders.
     public static partial class Scenes
     {
         static partial void RegisterLobby()
         {
-            UnityHost.RegisterScene(2, "lobby", Lobby);
+            UnityHost.RegisterScene(2, "lobby-v2", Lobby);
         }
 
         public static void Lobby()
@@ -29,6 +33,7 @@ namespace DorvoMex.Example
             begin.onClick.AddListener(ready.startGame);
             ready.matchBeginObj = (RectTransform)begin.transform;
             Add<Text>("BulletIn", canvas);
+            Show(() => "waiting " + string.Join(", ", UnityHost.GetField<List<RankUser>>(ready, "waitingPlayers").ToArray().Select(u => u.nickname)));
         }
     }
 }

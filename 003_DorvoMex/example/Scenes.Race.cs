@@ -19,7 +19,7 @@ namespace DorvoMex.Example
 
         static partial void RegisterRace()
         {
-            string bundle = Directory.GetFiles(Path.Combine(Folder, "www", "scenes"), "*.pc.unity3d")[0];
+            string bundle = Directory.GetFiles(Path.Combine(Folder, "www", "scenes"), "track*.pc.unity3d")[0];
             UnityHost.RegisterScene(1, Path.GetFileName(bundle).Split('.')[0], Race);
         }
 

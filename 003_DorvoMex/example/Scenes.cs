@@ -5,7 +5,7 @@ using UnityEngine;
 namespace DorvoMex.Example
 {
     // The scenes of the game, by build index and name; each builder makes, in code, the objects
-    // the scene holds. 0 launcher, 1 race (also under each served bundle's scene name), 2 lobby,
+    // the scene holds. 0 launcher, 1 race and 2 lobby (each also under its served bundle's scene name),
     // 3 exit, 4 iOS idle.
     public static partial class Scenes
     {

@@ -45,6 +45,7 @@ public class LauncherSceneTests : IDisposable
         string output = Example("0", null, "track.3", "2");
         Assert.Contains("url: " + web.Url + "scenes/track-v2.pc.unity3d", output);
         Assert.Contains("in scene track-v2, players 2", output);
+        Assert.Contains("in scene lobby-v2, players 1", Example("0", null, "lobby.3", "1"));
 
         Assert.Contains("in scene launcher, players 1", Example("0", null, "track"));
         output = Example("0", null, "lost.1");
