@@ -2,7 +2,7 @@
 // commands in a subclass). Frames both ways: head 0xBD, then big-endian int length (whole frame), int session id,
 // short type, int message id, int user id, and the payload (UTF-8 JSON or bytes). A client gets an ACK with its
 // session id on connect; Commands answers what it sends, from the configuration and what the clients sent;
-// a client that leaves is told to the others (CMD_GM_GAME_EXIT when it closed, CMD_GM_GAME_OFFLINE when lost).
+// a rider whose last session ends is told to the others (CMD_GM_GAME_EXIT when it closed, CMD_GM_GAME_OFFLINE when lost).
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -92,11 +92,16 @@ namespace Servers
             }
             catch (IOException) { }
             catch (ObjectDisposedException) { }
-            lock (Sessions) if (!Sessions.Remove(s)) return;
-            s.Stream.Close();
-            Console.WriteLine("game server " + Port + ": session " + s.Id + (closed ? " closed" : " lost"));
-            if (s.UserId != 0)
-                Broadcast(closed ? EXIT : OFFLINE, s.UserId, 0, Json(new JObject { { "status", 1 }, { "data", new JObject { { "userId", s.UserId } } } }), s);
+            lock (Sessions)
+            {
+                if (!Sessions.Remove(s)) return;
+                s.Stream.Close();
+                Console.WriteLine("game server " + Port + ": session " + s.Id + (closed ? " closed" : " lost"));
+                // A rider still entered on another session (a game that set up again) has not left; under the lock an
+                // entry on that session comes wholly before or after this.
+                if (s.UserId != 0 && !Sessions.Any(x => x.UserId == s.UserId))
+                    Broadcast(closed ? EXIT : OFFLINE, s.UserId, 0, Json(new JObject { { "status", 1 }, { "data", new JObject { { "userId", s.UserId } } } }), s);
+            }
         }
 
         /// <summary>The entry: status 1 with the players who entered and the match when the user is configured and
@@ -105,7 +110,7 @@ namespace Servers
         {
             JObject match = (JObject)Config["match"];
             bool known = User(f.UserId) != null && (int)JObject.Parse(f.Text)["MatchId"] == (int)match["matchId"];
-            if (known) s.UserId = f.UserId;
+            if (known) lock (Sessions) s.UserId = f.UserId;
             JToken data = null;
             if (known)
                 lock (Sessions)
