@@ -71,7 +71,7 @@ public class RaceOfflineTests : IDisposable
     GamePlayer Rider(string name) { return judge.PlayerList.First(p => p.user.nickname == name); }
 
     [Fact]
-    public void SingleRiderCountsDownRidesTheFedSpeedAndShowsItsResult()
+    public void SingleRiderCountsDownRidesTheFedSpeedSendsTheSlopesAndShowsItsResult()
     {
         Race(0, 1, "Ana:1", "Cy:0");
         MatchManager manager = GameObject.Find("GameManager").GetComponent<MatchManager>();
@@ -99,6 +99,8 @@ public class RaceOfflineTests : IDisposable
         Assert.Equal(EMatchState.Finished, judge.MatchState);
         Assert.InRange(ana.raceTime, 29.9f, 30.3f);
         Assert.Equal("比赛结束", dialog.titleText.text);
+        Assert.True(UnityHost.RunUntil(() => { lock (app.Slopes) return app.Slopes.Count > 2; }, 5));
+        lock (app.Slopes) Assert.Equal(new[] { "{\"slope\":0.06}", "{\"slope\":-0.06}", "{\"slope\":0}" }, app.Slopes);
     }
 
     [Fact]
@@ -174,19 +176,5 @@ public class RaceOfflineTests : IDisposable
         Assert.True(judge.CheckPlayerFinished(player));
         Assert.Equal(new[] { player }, judge.FinishedPlayerList);
         Assert.Equal(EMatchState.Finished, player.MatchState);
-    }
-
-    [Fact]
-    public void SlopeChangesReachTheTrainerAsTypeThreePackets()
-    {
-        Race(0, 1, "Ana:1");
-        Ride("36 80 150 120");
-        Countdown(GameObject.Find("GameManager").GetComponent<MatchManager>());
-        UnityHost.Run(12f);
-        Assert.Equal(0.06f, Rider("Ana").Slop, 3);
-        Assert.True(UnityHost.RunUntil(() => { lock (app.Slopes) return app.Slopes.Count > 0; }, 5));
-        UnityHost.Run(10f);
-        Assert.True(UnityHost.RunUntil(() => { lock (app.Slopes) return app.Slopes.Count > 1; }, 5));
-        lock (app.Slopes) Assert.Equal(new[] { "{\"slope\":0.06}", "{\"slope\":-0.06}" }, app.Slopes);
     }
 }
