@@ -71,7 +71,7 @@ public class RaceOfflineTests : IDisposable
     GamePlayer Rider(string name) { return judge.PlayerList.First(p => p.user.nickname == name); }
 
     [Fact]
-    public void SingleRiderCountsDownRidesTheFedSpeedSendsTheSlopesAndShowsItsResult()
+    public void SingleRiderCountsDownRidesTheFedSpeedSendsTheSlopesShowsItsResultAndRestarts()
     {
         Race(0, 1, "Ana:1", "Cy:0");
         MatchManager manager = GameObject.Find("GameManager").GetComponent<MatchManager>();
@@ -101,6 +101,20 @@ public class RaceOfflineTests : IDisposable
         Assert.Equal("比赛结束", dialog.titleText.text);
         Assert.True(UnityHost.RunUntil(() => { lock (app.Slopes) return app.Slopes.Count > 2; }, 5));
         lock (app.Slopes) Assert.Equal(new[] { "{\"slope\":0.06}", "{\"slope\":-0.06}", "{\"slope\":0}" }, app.Slopes);
+
+        manager.dashboard.exitBtn.onClick.Invoke();
+        Assert.True(dialog.restartBtn.gameObject.activeSelf);
+        dialog.restartBtn.onClick.Invoke();
+        Assert.False(dialog.gameObject.activeSelf);
+        Assert.True(UnityHost.RunUntil(() => judge.RacerList.Count == 1, 5));
+        Ride("54 90 200 140");
+        Assert.Equal(new[] { "5", "4", "3", "2", "1" }, Countdown(manager));
+        UnityHost.Run(21f);
+        Assert.Equal(EMatchState.Finished, judge.MatchState);
+        Assert.InRange(Rider("Ana").raceTime, 19.8f, 20.4f);
+        Assert.True(dialog.gameObject.activeSelf);
+        Assert.Equal("Ana|54|54|90|90|200|200|140|140", string.Join("|", new[] { "usernameText", "maxSpeedText", "avgSpeedText", "maxCadText", "avgCadText",
+            "maxPowerText", "avgPowerText", "maxHeartText", "avgHeartText" }.Select(f => Text(dialog, f))));
     }
 
     [Fact]

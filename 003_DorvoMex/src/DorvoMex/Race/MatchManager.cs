@@ -100,7 +100,9 @@ namespace DorvoMex.Race
 
 		/// <summary>
 		/// The countdown shows in startTimer, which hides when it ends. A restart has emptied the
-		/// rosters, so the riders are added again.
+		/// rosters, so the riders are added again. In the single match the result dialog closes (that mode
+		/// refills it every frame) and the countdown runs again once the host's device is back, as when the
+		/// mode came up.
 		/// </summary>
 		private void MatchJudge_MatchJudeEvent (object sender, MatchJudeEventArgs e)
 		{
@@ -108,6 +110,9 @@ namespace DorvoMex.Race
 			case MatchJudeAction.HostPlayerDeviceConnected:
 				if (raceMode == null) {
 					raceMode = AddRaceMode (GameDataManager.getInstance ().MatchInfo.matchType);
+				} else if (raceMode is SinglePlayerMatch) {
+					startTimer.gameObject.SetActive (true);
+					StartCoroutine (MatchJudge.Instance.StartMatchCounter ());
 				}
 				break;
 			case MatchJudeAction.StartCounter:
@@ -117,6 +122,9 @@ namespace DorvoMex.Race
 				startTimer.gameObject.SetActive (false);
 				break;
 			case MatchJudeAction.RestartGame:
+				if (raceMode is SinglePlayerMatch) {
+					gameResultDialog.gameObject.SetActive (false);
+				}
 				MatchJudge.Instance.AddPlayers (GameDataManager.getInstance ().EntryPlayerCount);
 				break;
 			}
