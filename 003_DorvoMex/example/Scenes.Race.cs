@@ -137,7 +137,8 @@ namespace DorvoMex.Example
     /// <summary>Prints what the race shows: the waiting text (at most every 10 s), the countdown, the dashboard and
     /// the ranking every 5 s of racing, each finish, and 1.5 s after the match has finished (or the dashboard's "exit"
     /// was clicked) the dashboard, the result dialog's figures, charts and list, and the ranking.
-    /// Clicks the buttons DORVOMEX_CLICK names ("seconds:button,..."), seconds after the scene started, as the user would.</summary>
+    /// Clicks the buttons DORVOMEX_CLICK names ("seconds:button,..."), seconds after the scene started, as the user would
+    /// (a button that isn't shown is reported and skipped).</summary>
     public class RaceReport : MonoBehaviour
     {
         float nextDashboard = 5f, report = -1f, start, nextRemind;
@@ -163,8 +164,9 @@ namespace DorvoMex.Example
             foreach (string c in clicks.Where(c => float.Parse(c.Split(':')[0]) <= Time.time - start).ToList())
             {
                 clicks = clicks.Where(x => x != c).ToArray();
-                Console.WriteLine("click " + c.Split(':')[1]);
-                GameObject.Find(c.Split(':')[1]).GetComponent<Button>().onClick.Invoke();
+                GameObject button = GameObject.Find(c.Split(':')[1]);
+                Console.WriteLine((button ? "click " : "not shown: ") + c.Split(':')[1]);
+                if (button) button.GetComponent<Button>().onClick.Invoke();
                 if (c.EndsWith(":exit")) report = Time.time + 1.5f;
             }
             string r = m.MatchTimeRemind.gameObject.activeInHierarchy ? m.MatchTimeRemind.GetComponent<Text>().text : remind;
