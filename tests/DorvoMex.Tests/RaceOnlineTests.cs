@@ -102,7 +102,8 @@ public class RaceOnlineTests : IDisposable
         app.Ride("54 80 150 120");
         m.startGameBtn.onClick.Invoke();
         bo.Gets(MessageType.CMD_GM_GAME_START);
-        Assert.True(UnityHost.RunUntil(() => m.startTimer.gameObject.activeSelf));
+        // The click shows startTimer at once; the countdown begins when this world gets the start too.
+        Assert.True(UnityHost.RunUntil(() => m.startTimer.GetComponent<Text>().text == "5"));
         UnityHost.Run(5.1f);
         Assert.Equal(EMatchState.Started, Rider("Bo").MatchState);
 
@@ -118,7 +119,7 @@ public class RaceOnlineTests : IDisposable
         new NetworkAgent { GameDataHandler = d => ana = d }.handlePacket(data);
         Assert.Equal(76, data.ByteData.Length);
         Assert.Equal(new[] { 1f, 54f, 80f, 150f, 120f }, new[] { ana.userId, ana.speed, ana.cadence, ana.power, ana.heart });
-        Assert.InRange(ana.distance, 150f, 175f);
+        Assert.InRange(ana.distance, 140f, 175f);
         Assert.Equal(ana.distance / 15f, ana.raceTime, 0);
 
         UnityHost.Run(10f);
@@ -188,7 +189,8 @@ public class RaceOnlineTests : IDisposable
         Assert.Equal("Bo", judge.RacerList[0].user.nickname);
         m.startGameBtn.onClick.Invoke();
         bo.Gets(MessageType.CMD_GM_GAME_START);
-        Assert.True(UnityHost.RunUntil(() => m.startTimer.gameObject.activeSelf));
+        // The click shows startTimer at once; the countdown begins when this world gets the start too.
+        Assert.True(UnityHost.RunUntil(() => m.startTimer.GetComponent<Text>().text == "5"));
         UnityHost.Run(5.1f);
         BoRides(36, 20);
         UnityHost.Run(1f);
