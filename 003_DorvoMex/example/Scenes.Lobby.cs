@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.Linq;
-using EvdeDor.Entites;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -8,7 +6,7 @@ namespace DorvoMex.Example
 {
     // The lobby scene (2), named as its served bundle so the launcher loads it (`lobby.3 1`): the loading
     // view with its bar, the waiting list, the match title and map, the start button and the notice
-    // "BulletIn"; the game server and notice API on loopback. A probe prints the waiting riders.
+    // "BulletIn"; the game server and notice API on loopback. A probe prints the waiting riders listed.
     public static partial class Scenes
     {
         static partial void RegisterLobby()
@@ -33,7 +31,7 @@ namespace DorvoMex.Example
             begin.onClick.AddListener(ready.startGame);
             ready.matchBeginObj = (RectTransform)begin.transform;
             Add<Text>("BulletIn", canvas);
-            Show(() => "waiting " + string.Join(", ", UnityHost.GetField<List<RankUser>>(ready, "waitingPlayers").ToArray().Select(u => u.nickname)));
+            Show(() => "waiting " + string.Join(", ", list.GetComponentsInChildren<Text>().Select(t => t.text)));
         }
     }
 }

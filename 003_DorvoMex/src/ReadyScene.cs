@@ -538,6 +538,7 @@ public class ReadyScene :MonoBehaviour
 
             NetworkManager.getInstance().Close();
             waitingPlayers.Clear();
+            RefreshPlayerList = true;
             initGame();
         }
     }

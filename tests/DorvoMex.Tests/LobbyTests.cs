@@ -162,9 +162,12 @@ public class LobbyTests : IDisposable
         UnityHost.Run(3f);
         Assert.Empty(UnityHost.Errors);
 
-        // Again while connected: Ana's old session closes, and the list starts afresh with the app's next rider.
-        ready.clientMessage("127.0.0.1");
+        // Again while connected, to an address with no app: Ana's old session closes and the list empties; then the
+        // list starts afresh with the app's next rider.
+        ready.clientMessage("127.0.0.9");
         Assert.Equal(1, cy.Gets(MessageType.CMD_GM_GAME_EXIT).UserId);
+        Assert.True(UnityHost.RunUntil(() => Names().Count == 0));
+        ready.clientMessage("127.0.0.1");
         Assert.True(UnityHost.RunUntil(() => Names().Contains("Bo")));
         UnityHost.RunUntil(() => false, 0.3f);
         Assert.Equal(new[] { "Cy", "Bo" }, Names());
