@@ -113,6 +113,10 @@ public class RaceOnlineTests : IDisposable
         UnityHost.Run(3f);
         Assert.InRange(Rider("Bo").transform.position.z, 210f, 230f);
         Assert.Equal(new[] { "Bo 0.20 / 0.30km", "Ana" }, Ranking(m).Select(r => r.StartsWith("Ana") ? "Ana" : r));
+        // The followed leader is Bo, a remote rider: his slope and altitude on the way down.
+        Assert.Same(Rider("Bo"), judge.MainPlayer);
+        Assert.Equal("-6%", Text("slope"));
+        Assert.InRange(Rider("Bo").Altitdue, 0.6f, 1.8f);
         NetPackage data = default(NetPackage);
         Assert.True(SpinWait.SpinUntil(() => (data = bo.Got.LastOrDefault(p => p.MessageType == 9)).ByteData != null && NetPackage.readFloat(data.ByteData, 16) > 140, 5000));
         Game3DData ana = null;
@@ -141,6 +145,27 @@ public class RaceOnlineTests : IDisposable
         Assert.Equal("Ana", (string)Json(bo.Gets(MessageType.CMD_GM_GAME_SPAWN))["data"]["nickname"]);
         Assert.True(m.startGameBtn.gameObject.activeSelf);
         Assert.Empty(UnityHost.Errors);
+    }
+
+    [Fact]
+    public void ARiderWhoEntersTheRunningRaceRidesIsRecordedAndFinishes()
+    {
+        MatchManager m = Race("", boFirst: false);
+        Assert.True(UnityHost.RunUntil(() => Text("MatchTimeRemind") == "等待开始比赛中..."));
+        app.Ride("54 80 150 120");
+        m.startGameBtn.onClick.Invoke();
+        Assert.True(UnityHost.RunUntil(() => m.startTimer.GetComponent<Text>().text == "5"));
+        UnityHost.Run(5.1f + 3f);
+        BoEnters();
+        Assert.True(UnityHost.RunUntil(() => judge.RacerList.Count == 2));
+        BoRides(36, 100);
+        Assert.Equal(EMatchState.Started, Rider("Bo").MatchState);
+        UnityHost.Run(20f);
+        BoRides(36, 310);
+        UnityHost.Run(1f);
+        Assert.Equal(new[] { "Ana", "Bo" }, judge.FinishedPlayerList.Select(p => p.user.nickname));
+        Assert.Equal(2, Rider("Bo").speedRecords.Count);
+        Assert.Equal(EMatchState.Finished, judge.MatchState);
     }
 
     [Fact]

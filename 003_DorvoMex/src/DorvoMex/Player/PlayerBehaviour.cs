@@ -16,7 +16,7 @@ namespace DorvoMex.Player
 
         protected BikeControl bike;
         protected RouteManager route;
-        private AltitudePointManager track;
+        protected AltitudePointManager track;
         private float oneSecond;
 
         protected virtual void Start()
@@ -142,7 +142,8 @@ namespace DorvoMex.Player
     /// <summary>
     /// A remote rider's bike, ridden along the route while its match is Started toward the distance
     /// the server last reported for it, carried on at the reported speed (MatchJudge writes both
-    /// into Player); it rides the gap a second besides that speed. Its laps count from that
+    /// into Player); it rides the gap a second besides that speed. Its slope and altitude follow
+    /// the bike along the route (no device, so no slope command). Its laps count from that
     /// distance, and its finish is checked as NetworkPlayer checks its own.
     /// </summary>
     public class NetworkViewPlayer : PlayerBehaviour
@@ -164,6 +165,8 @@ namespace DorvoMex.Player
                 since += Time.deltaTime;
                 ridden += speed / 3.6f * Time.deltaTime;
             }
+            Player.Slop = track.Slope(route.m_CurrentWaypointIndex);
+            Player.Altitdue = transform.position.y;
             float lap = route.calRaceDistance();
             bool lapDone = lap > 0 && Player.distance >= lap * (Player.CurrentLoop + 1);
             if (lapDone)

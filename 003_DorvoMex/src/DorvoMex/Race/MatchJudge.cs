@@ -727,7 +727,8 @@ namespace DorvoMex.Race {
 				break;
 			case NetworkAgentAction.Data:
 				// Remote racers' distance, speed, cadence and time are set from the message, power
-				// and heart on the user copy; a racing rider's message (one a second) is recorded.
+				// and heart on the user copy; a racing rider's message (one a second) is recorded. A
+				// rider who entered the running match starts once its own race time runs.
 				for (int i = 0; i < RacerList.Count; i++) {
 					if (RacerList [i].user.userId == e.Data.userId) {
 						RacerList [i].user.distance = e.Data.distance;
@@ -741,6 +742,8 @@ namespace DorvoMex.Race {
 
 						RacerList [i].user.power = e.Data.power;
 						RacerList [i].user.heart = e.Data.heart;
+						if (MatchState == EMatchState.Started && RacerList [i].MatchState != EMatchState.Finished && e.Data.raceTime > 0)
+							RacerList [i].MatchState = EMatchState.Started;
 						if (RacerList [i].MatchState == EMatchState.Started)
 							PlayerBehaviour.Record (RacerList [i], e.Data.speed, e.Data);
 						break;
