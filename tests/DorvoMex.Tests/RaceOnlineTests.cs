@@ -116,7 +116,7 @@ public class RaceOnlineTests : IDisposable
         // The followed leader is Bo, a remote rider: his slope and altitude on the way down.
         Assert.Same(Rider("Bo"), judge.MainPlayer);
         Assert.Equal("-6%", Text("slope"));
-        Assert.InRange(Rider("Bo").Altitdue, 0.6f, 1.8f);
+        Assert.InRange(Rider("Bo").Altitdue, 1.2f, 2.4f);
         NetPackage data = default(NetPackage);
         Assert.True(SpinWait.SpinUntil(() => (data = bo.Got.LastOrDefault(p => p.MessageType == 9)).ByteData != null && NetPackage.readFloat(data.ByteData, 16) > 140, 5000));
         Game3DData ana = null;
