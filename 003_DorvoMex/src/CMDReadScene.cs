@@ -99,7 +99,8 @@ public class CMDReadScene : MonoBehaviour
 			}
 			LoadSceneFromServer (scene+".pc");
 
-		} catch (Exception) {
+		} catch (Exception e) {
+			Debug.Log (e.Message);
 		}
 	}
 

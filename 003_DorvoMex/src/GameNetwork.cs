@@ -36,6 +36,8 @@ public class GameNetwork
 
         IPAddress ipa = IPAddress.Parse(ip);
         IPEndPoint ipe = new IPEndPoint(ipa, port);
+        if (socket != null)
+            this.Closed();
         socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
         IAsyncResult result = socket.BeginConnect(ipe, new AsyncCallback(ConnectCallback), socket);
@@ -102,6 +104,13 @@ public class GameNetwork
             {
                 System.Buffer.BlockCopy(state.buffer, 0, state.receivedBuffer, state.receivedBytes, readBytes);
                 state.receivedBytes += readBytes;
+            }
+            else
+            {
+                // The server closed the connection; a socket that Closed or Disconnected already let go is left alone.
+                if (state.workSocket == state.worker.socket && state.worker.IsConnected)
+                    state.worker.Disconnected();
+                return;
             }
 
             if (state.receivedBytes < 19)
@@ -203,6 +212,12 @@ public class GameNetwork
             Console.WriteLine(e.ToString());
             Debug.Log(e.StackTrace);
             Debug.Log(e.Message);
+            // Receiving has stopped: the current link is lost.
+            if (state.workSocket == state.worker.socket && state.worker.IsConnected)
+            {
+                state.worker.IsConnected = false;
+                state.worker.onRaiseReceivedEvent(new SocketCustomEventArgs(NetworkState.LOSTCONNECTED));
+            }
             return;
         }
     }
@@ -339,6 +354,9 @@ public class GameNetwork
 
         finally
         {
+            // Shutdown throws on a socket that never connected; it is closed all the same.
+            if (this.socket != null)
+                this.socket.Close();
             this.socket = null;
         }
     }
@@ -371,6 +389,8 @@ public class GameNetwork
     public void SendMessage(string str)
     {
         byte[] data = System.Text.Encoding.UTF8.GetBytes(str);
+        if (socket == null)
+            return;
         if (!socket.Connected)
         {
             socket.Close();

@@ -120,7 +120,8 @@ public class GameRacer : MonoBehaviour
 	//prepare the actions for main thread.
     void Update(){
         while (handlerQueue.Count!=0) {
-            MyHandler myHandler = handlerQueue.Dequeue ();
+            MyHandler myHandler;
+            lock (handlerQueue) myHandler = handlerQueue.Dequeue ();
             myHandler ();
         }
     }
@@ -272,12 +273,13 @@ public class GameRacer : MonoBehaviour
 								offset+=4;
 								updateData.sendTime=NetPackage.readInt64(args.ServerPacket .ByteData,offset);
 								offset+=8;
+								updateData.raceTime=NetPackage.readFloat(args.ServerPacket .ByteData,offset);
 								updatedGameData=true;
 								Player.user.distance = updateData.distance;
 								Player.user.raceTime = updateData.raceTime;
 								Player.distance=updateData.distance;
 								Player.raceTime =(float)scene.RaceTime;
-								handlerQueue.Enqueue(new MyHandler(updatePosition));
+								lock (handlerQueue) handlerQueue.Enqueue(new MyHandler(updatePosition));
 							}
 
 
@@ -357,7 +359,7 @@ public class GameRacer : MonoBehaviour
 						Player.distance=scene.racerDistance;
 						Player.raceTime =(float)scene.RaceTime;
 						updatedGameData=true;
-						handlerQueue.Enqueue(new MyHandler(updatePosition));
+						lock (handlerQueue) handlerQueue.Enqueue(new MyHandler(updatePosition));
 					}
 				}
 			}catch(Exception e){
@@ -379,7 +381,7 @@ public class GameRacer : MonoBehaviour
 
 			Player.distance = updateData.distance;
 			Player.raceTime = (float)scene.RaceTime;
-			handlerQueue.Enqueue(new MyHandler(updatePosition));
+			lock (handlerQueue) handlerQueue.Enqueue(new MyHandler(updatePosition));
 		}
 	}
 

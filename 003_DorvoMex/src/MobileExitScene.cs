@@ -34,14 +34,14 @@ public class MobileExitScene : MonoBehaviour
 				_iosEntry2 ();
 			} else {
 				if (arguments.Length > 1) {
-					// A non-numeric last argument throws here and is swallowed below, so no scene
+					// A non-numeric last argument throws here and is logged below, so no scene
 					// loads.
 					index = Int32.Parse (arguments [arguments.Length - 1]);
 				}
 				SceneManager.LoadSceneAsync (index);
 			}
-		} catch (Exception) {
-	
+		} catch (Exception e) {
+			Debug.Log (e.Message);
 		}
 	}
 

@@ -253,7 +253,7 @@ public class TopRankControl2 : MonoBehaviour {
 		rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, v + 84);
 
 		// 记得隐藏掉没有用的那些
-		for (i = userList.Count; i < 20; i++) {
+		for (i = userList.Count; i < objs.Count; i++) {
 			RectTransform r = (RectTransform)objs[i];
 			r.gameObject.SetActive(false);
 		}
@@ -325,7 +325,7 @@ public class TopRankControl2 : MonoBehaviour {
 		rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, v + 84);
 
 		// 记得隐藏掉没有用的那些
-		for (i = userList.Count; i < 20; i++) {
+		for (i = userList.Count; i < objs.Count; i++) {
 			RectTransform r = (RectTransform)objs[i];
 			r.gameObject.SetActive(false);
 		}

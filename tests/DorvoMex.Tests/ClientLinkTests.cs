@@ -55,6 +55,24 @@ public class ClientLinkTests
         app.Stop();
     }
 
+    // The game server link: the server closing the connection ends it, and nothing more is sent.
+    [Fact]
+    public void TheServerClosingTheLinkDisconnectsIt()
+    {
+        TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var events = new BlockingCollection<NetworkManager.NetworkManagerEventArgs>();
+        NetworkManager manager = new NetworkManager();
+        manager.ReceiviedEvent += (s, e) => events.Add(e);
+        manager.ServerConnect("127.0.0.1", ((IPEndPoint)server.LocalEndpoint).Port);
+        Socket peer = server.AcceptSocket();
+        Assert.Equal(NetworkState.CONNECTED, Next(events).NetworkState);
+        peer.Close();
+        Assert.Equal(NetworkState.DISCONNECTED, Next(events).NetworkState);
+        Assert.False(manager.SendServerMessage(new byte[19]));
+        server.Stop();
+    }
+
     private static NetworkManager.NetworkManagerEventArgs Next(BlockingCollection<NetworkManager.NetworkManagerEventArgs> events)
     {
         NetworkManager.NetworkManagerEventArgs e;

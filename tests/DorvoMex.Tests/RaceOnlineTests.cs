@@ -169,6 +169,14 @@ public class RaceOnlineTests : IDisposable
     }
 
     [Fact]
+    public void AGameThatEntersTheStartedMatchCountsDownWithoutTheStartButton()
+    {
+        MatchManager m = Race("gameStatus:2");
+        Assert.True(UnityHost.RunUntil(() => m.startTimer.GetComponent<Text>().text == "5"));
+        Assert.False(m.startGameBtn.gameObject.activeSelf);
+    }
+
+    [Fact]
     public void DistanceRaceCountsDownToTheSyncedMatchTimeAndEndsOnDistance()
     {
         MatchManager m = Race("matchType:3,matchMiles:100,startModel:1,matchTime:'+3600'");

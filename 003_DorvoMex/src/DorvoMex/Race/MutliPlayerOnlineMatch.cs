@@ -229,6 +229,7 @@ namespace DorvoMex.Race
 			// countdown starts straight away.
 			if (matchInfo.gameStatus == (int)EMatchState.Started)
 			{
+				startGameBtn.gameObject.SetActive(false);
 				startTimer.gameObject.SetActive(true);
 				MatchTimeRemind.gameObject.SetActive(false);
 				StartCoroutine(MatchJudge.getInstance().StartMatchCounter());
@@ -266,6 +267,7 @@ namespace DorvoMex.Race
 		{
 			if (start)
 			{
+				CancelInvoke("UpdateMatchTime");
 				InvokeRepeating("UpdateMatchTime", 0, 1);
 			}
 			else
@@ -310,6 +312,7 @@ namespace DorvoMex.Race
 		{
 			if (start)
 			{
+				CancelInvoke("UpdateMatchFinalRank");
 				InvokeRepeating("UpdateMatchFinalRank", 0, 1);
 			}
 			else
@@ -322,6 +325,7 @@ namespace DorvoMex.Race
 		{
 			if (start)
 			{
+				CancelInvoke("UpdateRealtimeRank");
 				InvokeRepeating("UpdateRealtimeRank", 0, 1);
 			}
 			else

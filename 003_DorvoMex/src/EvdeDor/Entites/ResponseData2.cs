@@ -43,7 +43,8 @@ namespace EvdeDor.Entites
                   distance= this.distance,p=this.p, score= this.score,
                   status= this.status, raceTime= this.raceTime,rotation= this.rotation,
                   forward= this.forward,currentWaypointIndex= this.currentWaypointIndex,
-                  devices = this.devices,loopTime=this.loopTime,cloth=this.cloth};
+                  devices = this.devices,loopTime=this.loopTime,cloth=this.cloth,
+                  cadence=this.cadence,power=this.power,heart=this.heart,speed=this.speed,spawnPoint=this.spawnPoint};
         }
     }
 
