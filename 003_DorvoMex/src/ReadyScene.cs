@@ -106,10 +106,13 @@ public class ReadyScene :MonoBehaviour
     {
         loading.gameObject.SetActive(true);
 
-        radiaBehaviour = loadingBar.GetComponent<ProgressRadialBehaviour>();
+        // Once loading has ended the bar is gone, and a setup run again goes on without it.
+        if (loadingBar != null)
+            radiaBehaviour = loadingBar.GetComponent<ProgressRadialBehaviour>();
         // Progress steps as the setup advances: 5 at start, 40 after subscribing, 65 on companion
         // connect, 50 on match data, 100 on server connect.
-        radiaBehaviour.Value = 5;
+        if (radiaBehaviour != null)
+            radiaBehaviour.Value = 5;
 
         playerListController = playerListPanel.GetComponent<PlayerListController>();
 
@@ -149,14 +152,16 @@ public class ReadyScene :MonoBehaviour
         // Holds the loading view for three seconds before the fade animation runs.
         yield return new WaitForSeconds(3);
 
-        radiaBehaviour.Value = 100;
+        if (radiaBehaviour != null)
+            radiaBehaviour.Value = 100;
 
         Animator anim = loading.GetComponent<Animator>();
         anim.SetBool("anim", true);
 
         // The progress bar is destroyed, so radiaBehaviour is null afterwards and later progress
-        // updates would fail on it.
-        Destroy(radiaBehaviour.gameObject);
+        // updates skip it.
+        if (radiaBehaviour != null)
+            Destroy(radiaBehaviour.gameObject);
         radiaBehaviour = null;
         
         StartCoroutine(loadBullet());
@@ -192,7 +197,8 @@ public class ReadyScene :MonoBehaviour
         NetworkManager.getInstance().ReceiviedEvent -= OnNetworkManagerEvent;
         NetworkManager.getInstance().ReceiviedEvent += OnNetworkManagerEvent;
 
-        radiaBehaviour.Value = 40;
+        if (radiaBehaviour != null)
+            radiaBehaviour.Value = 40;
 
         connectToClient();
 
@@ -243,7 +249,8 @@ public class ReadyScene :MonoBehaviour
             case DataType.STATE:
                 if (args.NetworkState == NetworkState.CONNECTED)
                 {
-                    radiaBehaviour.Value = 65;
+                    if (radiaBehaviour != null)
+                        radiaBehaviour.Value = 65;
                 }
                 break;
 
@@ -262,7 +269,8 @@ public class ReadyScene :MonoBehaviour
 
                         // The bar steps back from 65 to 50 here because the CONNECTED event came
                         // before the data.
-                        radiaBehaviour.Value = 50;
+                        if (radiaBehaviour != null)
+                            radiaBehaviour.Value = 50;
 
                         connectToServer();
 
@@ -456,7 +464,7 @@ public class ReadyScene :MonoBehaviour
         WWW www = new WWW(url);
         yield return www;
 
-        if (www.isDone)
+        if (www.isDone && string.IsNullOrEmpty(www.error))
         {
             // Uses the whole downloaded texture with the pivot at its centre.
             Sprite mapSprite = Sprite.Create(www.texture, new Rect(0, 0, www.texture.width, www.texture.height), new Vector2(0.5f, 0.5f));

@@ -79,7 +79,11 @@ namespace UnityEngine
             return c;
         }
 
-        public Component GetComponent(Type type) { return comps.FirstOrDefault(type.IsInstanceOfType); }
+        public Component GetComponent(Type type)
+        {
+            if (destroyed) throw new MissingReferenceException("The object of type 'GameObject' has been destroyed but you are still trying to access it.");
+            return comps.FirstOrDefault(type.IsInstanceOfType);
+        }
         public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
         public T[] GetComponents<T>() { return comps.OfType<T>().ToArray(); }
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)

@@ -170,6 +170,7 @@ namespace UnityEngine
     }
 
     public class AndroidJavaException : Exception { public AndroidJavaException(string message) : base(message) { } }
+    public class MissingReferenceException : Exception { public MissingReferenceException(string message) : base(message) { } }
 
     // The Java bridge exists only on Android; elsewhere it throws, as it does in a PC player.
     public class AndroidJavaObject : IDisposable
