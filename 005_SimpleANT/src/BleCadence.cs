@@ -34,6 +34,7 @@ namespace SimpleANT
 
             // If the same value arrives more than 3 times in a row, the sensor is taken as stopped
             // and cadence is set to 0.
+            var reading = Cadence;
             if (_upCadence == Cadence)
             {
                 count++;
@@ -48,7 +49,7 @@ namespace SimpleANT
                 count = 0;
             }
 
-            _upCadence = Cadence;
+            _upCadence = reading;
         }
 
         #endregion

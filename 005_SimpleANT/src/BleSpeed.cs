@@ -34,6 +34,7 @@ namespace SimpleANT
             }
             // If the same speed arrives more than 3 times in a row, speed is forced to 0, because
             // a constant reading is treated as stalled.
+            var reading = Speed;
             if (_upSpeed == Speed)
             {
                 count++;
@@ -47,7 +48,7 @@ namespace SimpleANT
             {
                 count = 0;
             }
-            _upSpeed = Speed;
+            _upSpeed = reading;
         }
 
         #endregion

@@ -173,7 +173,11 @@ namespace SimpleANT.Tests
             Assert.Equal(10.33, speed.Speed, 6);
             ps.Notify(new byte[] { 0x01, 0xF4 }); // the same reading more than 3 times is a stall
             Assert.Equal(0, speed.Speed);
+            ps.Notify(new byte[] { 0x01, 0xF4 }); // still the same reading: it stays a stall
+            Assert.Equal(0, speed.Speed);
             pc.Notify(new byte[] { 0, 8 }); // 8 or below counts as 0
+            Assert.Equal(0, cadence.Cadence);
+            for (int i = 0; i < 6; i++) pc.Notify(new byte[] { 0, 60 }); // stalled from the 5th on
             Assert.Equal(0, cadence.Cadence);
             speed.Close();
             ps.Notify(new byte[] { 0x02, 0x00 }); // closed: not routed
