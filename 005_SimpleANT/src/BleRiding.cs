@@ -198,9 +198,9 @@ namespace SimpleANT
                 var errMsg = "发送数据异常：ridingType=" + _ridingType + ",slope=" + _slope + "，data=" + BitConverter.ToString(sendData);
                 log.Error(errMsg, exception);
             }
-            // Restarted even after a failed send so polling continues. After Close has set _timer
-            // to null, it stops.
-            if (_timer != null) _timer.Start();
+            // Restarted even after a failed send so polling continues. After Close (or a
+            // disconnect) it stops.
+            if (IsConnect) _timer.Start();
         }
 
 
@@ -270,10 +270,9 @@ namespace SimpleANT
         /// <returns></returns>
         public override bool Close()
         {
-            // _timer is set to null here, so a later tick or a reopen on this instance does not
-            // restart polling.
+            // Polling stops here. A tick still running restarts it only while connected, so at most
+            // one more tick runs; a reopen on this instance starts it again.
             _timer.Stop();
-            _timer = null;
             _firstOpen = false;
             _resistance = 0;
             Speed = 0;

@@ -228,6 +228,11 @@ namespace SimpleANT.Tests
             Assert.True(Program.Wait(() => p.Written.Count > 0)); // the poll sends the grade
             Assert.Equal(new byte[] { 0x33, 0xFF, 0xFF, 0xFF, 0xFF, 0xB6, 0x4E, 0xFF }, p.Written[0]);
             riding.Close();
+            riding.Close();
+            var sent = p.Written.Count;
+            Assert.True(riding.Open()); // reopened, it polls again
+            Assert.True(Program.Wait(() => p.Written.Count > sent));
+            riding.Close();
         }
 
         [Fact]
