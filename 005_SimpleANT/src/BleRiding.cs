@@ -185,8 +185,8 @@ namespace SimpleANT
                     sendData = new byte[] { 0x33, 0xFF, 0xFF, 0xFF, 0xFF, 0x00, 0x00, 0xFF };
                     // Slope is offset by 200 and scaled to hundredths. With a multiplier of 1, a
                     // slope of 0.05 gives (5 + 200) / 0.01 = 20500, written little-endian into
-                    // bytes 5..6.
-                    var slope = BitConverter.GetBytes((ushort)((_slope * Global.SlopeMulti * 100 + 200) / 0.01));
+                    // bytes 5..6, held within 0..65535.
+                    var slope = BitConverter.GetBytes((ushort)Math.Max(0, Math.Min(ushort.MaxValue, (_slope * Global.SlopeMulti * 100 + 200) / 0.01)));
                     sendData[5] = slope[0];
                     sendData[6] = slope[1];
                     BleUsb.SendData(this, sendData, true);

@@ -35,9 +35,9 @@ namespace SimpleANT
                                                 0x00,//坡度高
                                                 0xFF};
                     // The grade is sent as (slope × SlopeMulti × 100 + 200) / 0.01, so a slope of
-                    // 5 with SlopeMulti 0.3 gives (150 + 200) / 0.01 = 35000, which must fit in 16
-                    // bits.
-                    byte[] slopez = BitConverter.GetBytes((UInt16)(((_slope * Global.SlopeMulti * 100 + 200) / 0.01)));
+                    // 5 with SlopeMulti 0.3 gives (150 + 200) / 0.01 = 35000. Values outside 16 bits
+                    // are held at 0 or 65535.
+                    byte[] slopez = BitConverter.GetBytes((UInt16)Math.Max(0, Math.Min(UInt16.MaxValue, ((_slope * Global.SlopeMulti * 100 + 200) / 0.01))));
 
 
                     // BitConverter follows the machine byte order, so on little-endian hosts the

@@ -154,6 +154,8 @@ namespace SimpleANT.Tests
             Assert.Equal(200, riding.Power); // four misses keep it
             sensor.Broadcast(new byte[] { 0x19, 12, 0xFF, 0x78, 0x05, 0, 0, 0 });
             Assert.Equal(0, riding.Power);
+            riding.Slope = -10; // (-10 × 0.3 × 100 + 200) / 0.01 = -10000: held at 0
+            Assert.Equal(new byte[] { 0x33, 0xFF, 0xFF, 0xFF, 0xFF, 0, 0, 0xFF }, sensor.Received.Last());
         }
 
         [Fact]
@@ -231,7 +233,9 @@ namespace SimpleANT.Tests
             riding.Close();
             var sent = p.Written.Count;
             Assert.True(riding.Open()); // reopened, it polls again
+            riding.Slope = -10; // held at 0, as for the ANT trainer
             Assert.True(Program.Wait(() => p.Written.Count > sent));
+            Assert.Equal(new byte[] { 0x33, 0xFF, 0xFF, 0xFF, 0xFF, 0, 0, 0xFF }, p.Written.Last());
             riding.Close();
         }
 
