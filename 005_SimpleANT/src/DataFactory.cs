@@ -540,9 +540,10 @@ namespace SimpleANT
                 _instantSpeed = AntSpeed.Speed;
             }
             if (AntRiding != null)
-            {//有骑行台，设置坡度
+            {//有骑行台，设置坡度，读取功率和速度（有速度传感器时用传感器的速度）
                 AntRiding.Slope = Slope;
-
+                if (AntSpeed == null) _instantSpeed = AntRiding.Speed;
+                Power = AntRiding.Power;
             }
         }
 

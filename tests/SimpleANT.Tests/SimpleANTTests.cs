@@ -336,6 +336,21 @@ namespace SimpleANT.Tests
         }
 
         [Fact]
+        public void DataFactory_AntTrainerAlone_GivesSpeedAndPower()
+        {
+            var factory = new DataFactory(DeviceMode.Ant);
+            factory.AntRiding = new AntRiding();
+            factory.Open(null, null);
+            var sensor = new AntSensor(7, (byte)AntDeviceType.Riding);
+            sensor.Broadcast(new byte[] { 0x19, 10, 85, 0xE8, 0x03, 0, 0, 0 });
+            sensor.Broadcast(new byte[] { 0x19, 12, 85, 0x78, 0x05, 0, 0, 0 }); // 200 W
+            Assert.True(Program.Wait(() => factory.Speed > 0));
+            Assert.Equal(200, factory.Power);
+            Assert.Equal(Global.GetSpeedByPower(200, 0), factory.Speed);
+            factory.Close();
+        }
+
+        [Fact]
         public void DataFactory_DropsOutOfRangeValues_CoastsWithoutFreshSpeed()
         {
             AppDevice.Port = FreePort();
