@@ -225,6 +225,7 @@ namespace SimpleANT
                     }
                     else
                     {
+                        _antChannel.channelResponse -= ANTChannelChannelResponse;
                         _antChannel.closeChannel();
                         _antChannel.Dispose();
                         isOk = false;
@@ -232,6 +233,7 @@ namespace SimpleANT
                 }
                 catch (Exception ee)
                 {
+                    if (_antChannel != null) _antChannel.channelResponse -= ANTChannelChannelResponse;
                     ErrorLog(ee, "ant+ 打开通道异常[Status={0},USB={1}.CNUM={2},Profile={3}]", Status, _antDevice, _antChannelNum, Profile);
                     isOk = false;
                 }
