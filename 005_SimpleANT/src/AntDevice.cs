@@ -148,7 +148,7 @@ namespace SimpleANT
                 }
                 DebugLog("ant+ 刷新状态和ID[BasicStatus={0},Status={1}]", antStatus.BasicStatus, Status);
             }
-            catch (Exception){}
+            catch (Exception ee){ErrorLog(ee, "ant+ 刷新状态和ID异常[Status={0},Profile={1}]", Status, Profile);}
         }
 
         public override bool Open()
