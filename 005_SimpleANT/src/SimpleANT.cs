@@ -243,10 +243,13 @@ namespace SimpleANT
                 string strCom = "select * from [sheet1$]";
                 System.Data.OleDb.OleDbDataAdapter myCommand = new System.Data.OleDb.OleDbDataAdapter(strCom, strCon);
                 myCommand.Fill(ds, "table1");
-                myConn.Close();
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                myConn.Close();
             }
             return ds;
 
