@@ -486,7 +486,7 @@ namespace SimpleANT
 
             if (_dataChanged != null) _dataChanged();
 
-            if (_timer != null) _timer.Start();
+            if (_dataChanged != null) _timer.Start();//Close清空了回调，不再重启
         }
 
         /// <summary>
