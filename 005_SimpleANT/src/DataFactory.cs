@@ -612,6 +612,14 @@ namespace SimpleANT
                 {
                     list.Add(AntSpeed);
                 }
+                if (AntCadence != null)
+                {
+                    list.Add(AntCadence);
+                }
+                if (AntPower != null)
+                {
+                    list.Add(AntPower);
+                }
                 if (AntHeart != null)
                 {
                     list.Add(AntHeart);
@@ -630,6 +638,10 @@ namespace SimpleANT
                 if (BleRiding != null)
                 {
                     list.Add(BleRiding);
+                }
+                if (BleHeart != null)
+                {
+                    list.Add(BleHeart);
                 }
             }
 

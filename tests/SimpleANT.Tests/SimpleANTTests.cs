@@ -298,8 +298,8 @@ namespace SimpleANT.Tests
             Assert.Equal(150, factory.Power);
             Assert.True(factory.IsConnected());
             Assert.False(factory.HasRiding());
-            Assert.Equal(new[] { 21, 22, 11 }, factory.GetDevices());
-            Assert.Equal(new Device[] { factory.AntSpeed }, factory.GetAllDevices());
+            Assert.Equal(new[] { 21, 22, 11, 0 }, factory.GetDevices()); // the heart sensor's type is DEF
+            Assert.Equal(new Device[] { factory.AntSpeed, factory.BleHeart }, factory.GetAllDevices());
 
             heart.PowerOff();
             Assert.Null(factory.BleHeart);
