@@ -148,7 +148,7 @@ namespace SimpleANT
                 }
                 DebugLog("ant+ 刷新状态和ID[BasicStatus={0},Status={1}]", antStatus.BasicStatus, Status);
             }
-            catch (Exception){}
+            catch (Exception ee){ErrorLog(ee, "ant+ 刷新状态和ID异常[Status={0},Profile={1}]", Status, Profile);}
         }
 
         public override bool Open()
@@ -225,6 +225,7 @@ namespace SimpleANT
                     }
                     else
                     {
+                        _antChannel.channelResponse -= ANTChannelChannelResponse;
                         _antChannel.closeChannel();
                         _antChannel.Dispose();
                         isOk = false;
@@ -232,6 +233,7 @@ namespace SimpleANT
                 }
                 catch (Exception ee)
                 {
+                    if (_antChannel != null) _antChannel.channelResponse -= ANTChannelChannelResponse;
                     ErrorLog(ee, "ant+ 打开通道异常[Status={0},USB={1}.CNUM={2},Profile={3}]", Status, _antDevice, _antChannelNum, Profile);
                     isOk = false;
                 }

@@ -185,8 +185,8 @@ namespace SimpleANT
                     sendData = new byte[] { 0x33, 0xFF, 0xFF, 0xFF, 0xFF, 0x00, 0x00, 0xFF };
                     // Slope is offset by 200 and scaled to hundredths. With a multiplier of 1, a
                     // slope of 0.05 gives (5 + 200) / 0.01 = 20500, written little-endian into
-                    // bytes 5..6.
-                    var slope = BitConverter.GetBytes((ushort)((_slope * Global.SlopeMulti * 100 + 200) / 0.01));
+                    // bytes 5..6, held within 0..65535.
+                    var slope = BitConverter.GetBytes((ushort)Math.Max(0, Math.Min(ushort.MaxValue, (_slope * Global.SlopeMulti * 100 + 200) / 0.01)));
                     sendData[5] = slope[0];
                     sendData[6] = slope[1];
                     BleUsb.SendData(this, sendData, true);
@@ -198,9 +198,9 @@ namespace SimpleANT
                 var errMsg = "发送数据异常：ridingType=" + _ridingType + ",slope=" + _slope + "，data=" + BitConverter.ToString(sendData);
                 log.Error(errMsg, exception);
             }
-            // Restarted even after a failed send so polling continues. After Close has set _timer
-            // to null, it stops.
-            if (_timer != null) _timer.Start();
+            // Restarted even after a failed send so polling continues. After Close (or a
+            // disconnect) it stops.
+            if (IsConnect) _timer.Start();
         }
 
 
@@ -270,10 +270,9 @@ namespace SimpleANT
         /// <returns></returns>
         public override bool Close()
         {
-            // _timer is set to null here, so a later tick or a reopen on this instance does not
-            // restart polling.
+            // Polling stops here. A tick still running restarts it only while connected, so at most
+            // one more tick runs; a reopen on this instance starts it again.
             _timer.Stop();
-            _timer = null;
             _firstOpen = false;
             _resistance = 0;
             Speed = 0;

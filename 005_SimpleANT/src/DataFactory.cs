@@ -486,7 +486,7 @@ namespace SimpleANT
 
             if (_dataChanged != null) _dataChanged();
 
-            if (_timer != null) _timer.Start();
+            if (_dataChanged != null) _timer.Start();//Close清空了回调，不再重启
         }
 
         /// <summary>
@@ -540,9 +540,10 @@ namespace SimpleANT
                 _instantSpeed = AntSpeed.Speed;
             }
             if (AntRiding != null)
-            {//有骑行台，设置坡度
+            {//有骑行台，设置坡度，读取功率和速度（有速度传感器时用传感器的速度）
                 AntRiding.Slope = Slope;
-
+                if (AntSpeed == null) _instantSpeed = AntRiding.Speed;
+                Power = AntRiding.Power;
             }
         }
 
@@ -611,6 +612,14 @@ namespace SimpleANT
                 {
                     list.Add(AntSpeed);
                 }
+                if (AntCadence != null)
+                {
+                    list.Add(AntCadence);
+                }
+                if (AntPower != null)
+                {
+                    list.Add(AntPower);
+                }
                 if (AntHeart != null)
                 {
                     list.Add(AntHeart);
@@ -629,6 +638,10 @@ namespace SimpleANT
                 if (BleRiding != null)
                 {
                     list.Add(BleRiding);
+                }
+                if (BleHeart != null)
+                {
+                    list.Add(BleHeart);
                 }
             }
 

@@ -154,6 +154,8 @@ namespace SimpleANT.Tests
             Assert.Equal(200, riding.Power); // four misses keep it
             sensor.Broadcast(new byte[] { 0x19, 12, 0xFF, 0x78, 0x05, 0, 0, 0 });
             Assert.Equal(0, riding.Power);
+            riding.Slope = -10; // (-10 × 0.3 × 100 + 200) / 0.01 = -10000: held at 0
+            Assert.Equal(new byte[] { 0x33, 0xFF, 0xFF, 0xFF, 0xFF, 0, 0, 0xFF }, sensor.Received.Last());
         }
 
         [Fact]
@@ -173,7 +175,11 @@ namespace SimpleANT.Tests
             Assert.Equal(10.33, speed.Speed, 6);
             ps.Notify(new byte[] { 0x01, 0xF4 }); // the same reading more than 3 times is a stall
             Assert.Equal(0, speed.Speed);
+            ps.Notify(new byte[] { 0x01, 0xF4 }); // still the same reading: it stays a stall
+            Assert.Equal(0, speed.Speed);
             pc.Notify(new byte[] { 0, 8 }); // 8 or below counts as 0
+            Assert.Equal(0, cadence.Cadence);
+            for (int i = 0; i < 6; i++) pc.Notify(new byte[] { 0, 60 }); // stalled from the 5th on
             Assert.Equal(0, cadence.Cadence);
             speed.Close();
             ps.Notify(new byte[] { 0x02, 0x00 }); // closed: not routed
@@ -223,6 +229,13 @@ namespace SimpleANT.Tests
             Assert.Equal(250, riding.Power);
             Assert.True(Program.Wait(() => p.Written.Count > 0)); // the poll sends the grade
             Assert.Equal(new byte[] { 0x33, 0xFF, 0xFF, 0xFF, 0xFF, 0xB6, 0x4E, 0xFF }, p.Written[0]);
+            riding.Close();
+            riding.Close();
+            var sent = p.Written.Count;
+            Assert.True(riding.Open()); // reopened, it polls again
+            riding.Slope = -10; // held at 0, as for the ANT trainer
+            Assert.True(Program.Wait(() => p.Written.Count > sent));
+            Assert.Equal(new byte[] { 0x33, 0xFF, 0xFF, 0xFF, 0xFF, 0, 0, 0xFF }, p.Written.Last());
             riding.Close();
         }
 
@@ -285,8 +298,8 @@ namespace SimpleANT.Tests
             Assert.Equal(150, factory.Power);
             Assert.True(factory.IsConnected());
             Assert.False(factory.HasRiding());
-            Assert.Equal(new[] { 21, 22, 11 }, factory.GetDevices());
-            Assert.Equal(new Device[] { factory.AntSpeed }, factory.GetAllDevices());
+            Assert.Equal(new[] { 21, 22, 11, 0 }, factory.GetDevices()); // the heart sensor's type is DEF
+            Assert.Equal(new Device[] { factory.AntSpeed, factory.BleHeart }, factory.GetAllDevices());
 
             heart.PowerOff();
             Assert.Null(factory.BleHeart);
@@ -320,6 +333,21 @@ namespace SimpleANT.Tests
             Assert.Equal(0, factory.Speed); // no source left: stays 0
             factory.Close();
             lock (messages) Assert.Contains("ANT USB断开了！", messages);
+        }
+
+        [Fact]
+        public void DataFactory_AntTrainerAlone_GivesSpeedAndPower()
+        {
+            var factory = new DataFactory(DeviceMode.Ant);
+            factory.AntRiding = new AntRiding();
+            factory.Open(null, null);
+            var sensor = new AntSensor(7, (byte)AntDeviceType.Riding);
+            sensor.Broadcast(new byte[] { 0x19, 10, 85, 0xE8, 0x03, 0, 0, 0 });
+            sensor.Broadcast(new byte[] { 0x19, 12, 85, 0x78, 0x05, 0, 0, 0 }); // 200 W
+            Assert.True(Program.Wait(() => factory.Speed > 0));
+            Assert.Equal(200, factory.Power);
+            Assert.Equal(Global.GetSpeedByPower(200, 0), factory.Speed);
+            factory.Close();
         }
 
         [Fact]
