@@ -15,7 +15,7 @@ namespace SimpleANT
 
         public AntCadence()
         {
-            Profile = new AntProfile("踏频", (UInt16)8102, AntDeviceType.Cadence)
+            Profile = new AntProfile("踏频", 8102, AntDeviceType.Cadence)
             {
             };
         }

@@ -188,7 +188,7 @@ namespace SimpleANT
                     if (!_antChannel.setChannelFreq(Profile.RFChannelFrequency, 1000)) throw new Exception("Error configuring Radio Frequency");
                     // Device number, type and transmission type come from Profile. A zero there
                     // acts as a wildcard in ANT pairing.
-                    if (!_antChannel.setChannelID((ushort) Profile.DeviceNumber, false, (byte) Profile.DeviceType, Profile.TransmissionType, 1000))
+                    if (!_antChannel.setChannelID(Profile.DeviceNumber, false, (byte) Profile.DeviceType, Profile.TransmissionType, 1000))
                         throw new Exception("Error configuring Channel ID");
                     // Search never times out, and the low-priority timeout is 255. The channel
                     // keeps looking until closed.

@@ -30,7 +30,7 @@ namespace SimpleANT
             switch (mc[0])
             {
                 case 0x10:
-                    var EventCount = (byte)mc[1];
+                    var EventCount = mc[1];
                     var AccumulatedPower = BitConverter.ToUInt16(new[] { mc[4],mc[5] }, 0);
 
                     // Skipped right after Open, so the stale counters give no false first power

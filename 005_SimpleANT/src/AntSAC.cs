@@ -20,7 +20,7 @@ namespace SimpleANT
 
         public AntSAC()
         {
-            Profile = new AntProfile("速度/踏频", (UInt16)8086, AntDeviceType.SAC)
+            Profile = new AntProfile("速度/踏频", 8086, AntDeviceType.SAC)
             {
             };
         }

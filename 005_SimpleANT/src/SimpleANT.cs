@@ -140,7 +140,7 @@ namespace SimpleANT
             if (rd != null)
             {
                 // The two bytes are read big-endian. Null input resets heart rate to 0.
-                int heart = (int)((rd[0] << 8) + rd[1]);
+                int heart = (rd[0] << 8) + rd[1];
                 this.Heart = heart;
             }
             else
