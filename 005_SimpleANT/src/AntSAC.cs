@@ -39,29 +39,29 @@ namespace SimpleANT
         /// <param name="mc"></param>
         internal override void DataAnalysis(byte[] mc)
         {
-            // Little-endian pairs: t1 is the cadence time, t2 the cadence revolutions, c the speed
-            // time and s the wheel revolutions.
-            ushort t1, t2, c, s;
+            // Little-endian pairs: the cadence time, the cadence revolutions, the speed time and the
+            // wheel revolutions.
+            ushort cadenceTime, cadenceRevs, speedTime, wheelRevs;
             var ar = new byte[2];
             ar[0] = mc[0];
             ar[1] = mc[1];
-            t1 = BitConverter.ToUInt16(ar, 0);
+            cadenceTime = BitConverter.ToUInt16(ar, 0);
             ar = new byte[2];
             ar[0] = mc[2];
             ar[1] = mc[3];
-            t2 = BitConverter.ToUInt16(ar, 0);
+            cadenceRevs = BitConverter.ToUInt16(ar, 0);
             ar = new byte[2];
             ar[0] = mc[4];
             ar[1] = mc[5];
-            c = BitConverter.ToUInt16(ar, 0);
+            speedTime = BitConverter.ToUInt16(ar, 0);
             ar = new byte[2];
             ar[0] = mc[6];
             ar[1] = mc[7];
-            s = BitConverter.ToUInt16(ar, 0);
+            wheelRevs = BitConverter.ToUInt16(ar, 0);
             if (!_firstOpen)
             {//不是第一次打开设备
-                var cC = t2 - _cRevCount;
-                var cT = t1 - _cMeasTime;
+                var cC = cadenceRevs - _cRevCount;
+                var cT = cadenceTime - _cMeasTime;
                 // Time is counted in 1/1024 s units. A wrapped counter gives a non-positive
                 // difference and counts toward the zero streak.
                 if (cC >= 0 && cT > 0)
@@ -81,8 +81,8 @@ namespace SimpleANT
                     }
                 }
 
-                var sC = s - _sRevCount;
-                var sT = c - _sMeasTime;
+                var sC = wheelRevs - _sRevCount;
+                var sT = speedTime - _sMeasTime;
                 if (sC >= 0 && sT > 0)
                 {
                     // With a circumference of 2096, 2 revolutions over 1024 ticks give 2.096 × 2 /
@@ -106,10 +106,10 @@ namespace SimpleANT
             }
             // Baselines are always updated, including on the first frame after Open, so each
             // reading spans only consecutive frames.
-            _cRevCount = t2;
-            _cMeasTime = t1;
-            _sRevCount = s;
-            _sMeasTime = c;
+            _cRevCount = cadenceRevs;
+            _cMeasTime = cadenceTime;
+            _sRevCount = wheelRevs;
+            _sMeasTime = speedTime;
             _firstOpen = false;
         }
 
