@@ -248,9 +248,9 @@ namespace SimpleANT
             {
                 if (AppDevice != null && AppDevice.HasClient)
                 {
-                    if (AppDevice.Devices.Contains(11) || AppDevice.Devices.Contains(12) ||
-                        AppDevice.Devices.Contains(21) ||
-                        AppDevice.Devices.Contains(31) || AppDevice.Devices.Contains(32) || AppDevice.Devices.Contains(33))
+                    if (AppDevice.Devices.Contains((int)DeviceType.ANTS) || AppDevice.Devices.Contains((int)DeviceType.ANTSC) ||
+                        AppDevice.Devices.Contains((int)DeviceType.MTTS) ||
+                        AppDevice.Devices.Contains((int)DeviceType.QXT3) || AppDevice.Devices.Contains((int)DeviceType.QXT5) || AppDevice.Devices.Contains((int)DeviceType.QXT7))
                     {
                         return true;
                     }
@@ -588,7 +588,7 @@ namespace SimpleANT
         public bool HasRiding()
         {
             var devices = GetDevices();
-            if (devices.Contains(31) || devices.Contains(32) || devices.Contains(33))
+            if (devices.Contains((int)DeviceType.QXT3) || devices.Contains((int)DeviceType.QXT5) || devices.Contains((int)DeviceType.QXT7))
             {
                 return true;
             }
