@@ -356,31 +356,31 @@ namespace SimpleANT
         /// <param name="e"></param>
         void BleDevice_DeviceConnectChanged(object sender, EventArgs e)
         {
-            var ant = sender as BleDevice;
-            if (ant != null)
+            var ble = sender as BleDevice;
+            if (ble != null)
             {
-                if (!ant.IsConnect)
+                if (!ble.IsConnect)
                 {//设备关闭了
                     if (_connectChanged != null)
                     {
-                        ant.Close();
-                        if (ant == BleRiding)
+                        ble.Close();
+                        if (ble == BleRiding)
                         {
                             Speed = 0;
                             Power = 0;
                             BleRiding = null;
                         }
-                        else if (ant == BleSpeed)
+                        else if (ble == BleSpeed)
                         {
                             Speed = 0;
                             BleSpeed = null;
                         }
-                        else if (ant == BleCadence)
+                        else if (ble == BleCadence)
                         {
                             Cadence = 0;
                             BleCadence = null;
                         }
-                        else if (ant == BleHeart)
+                        else if (ble == BleHeart)
                         {
                             Heart = 0;
                             BleHeart = null;
