@@ -104,8 +104,7 @@ namespace SimpleANT
             if (s < 0) { s = 0; }
             var ratio = power[(int)(r + 0.5), (int)(s + 0.5)];
             //功率 = 速度(m/s) * 转换系数
-            var w = (s / 3.6 * ratio);
-            return w;
+            return s / 3.6 * ratio;
         }
 
         /// <summary>
@@ -456,8 +455,7 @@ namespace SimpleANT
                         // differences, including counter wrap, count as no new data.
                         if (accPower > 0 && eCount > 0)
                         {
-                            var power = accPower / eCount;
-                            _power = power;
+                            _power = accPower / eCount;
                             _zcount = 0;
                         }
                         else

@@ -91,8 +91,7 @@ namespace SimpleANT
 
                         if (dpower >= 0 && dcount > 0)
                         {
-                            int p = dpower / dcount;
-                            this.Power = p;
+                            this.Power = dpower / dcount;
                             this.Speed = Global.GetSpeedByPower(this.Power, Slope);
                             _zcount = 0;
                         }
@@ -140,8 +139,7 @@ namespace SimpleANT
             if (rd != null)
             {
                 // The two bytes are read big-endian. Null input resets heart rate to 0.
-                int heart = (rd[0] << 8) + rd[1];
-                this.Heart = heart;
+                this.Heart = (rd[0] << 8) + rd[1];
             }
             else
             {
