@@ -129,7 +129,7 @@ public class GameNetwork
                 {
                     byte b = state.receivedBuffer[i];
                     //found header
-                    if (b == (byte)0xBD)
+                    if (b == 0xBD)
                     {
                         beginIndex = i;
                         break;
@@ -259,7 +259,7 @@ public class GameNetwork
                 for (int i = 0; i < recvLen; i++)
                 {
                     byte b = header[i];
-                    if (b == (byte)0xBD)
+                    if (b == 0xBD)
                     {
                         beginIndex = i;
                         break;
@@ -296,7 +296,7 @@ public class GameNetwork
                 }
 
                 NetPackage package = new NetPackage();
-                package.Header = (byte)0xBD;
+                package.Header = 0xBD;
                 package.PackageLength = length;
                 package.MessageType = messageType;
                 package.MessageId = messageId;
@@ -312,7 +312,7 @@ public class GameNetwork
             }
             catch (SocketException ex)
             {
-                if (ex.ErrorCode == 10004)
+                if (ex.ErrorCode == (int)SocketError.Interrupted)
                 {
                     this.onRaiseReceivedEvent(new SocketCustomEventArgs(NetworkState.DISCONNECTED));
                 }
