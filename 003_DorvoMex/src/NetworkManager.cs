@@ -59,8 +59,8 @@ public class NetworkManager:System.Object
         ServerState = NetworkState.NOCONNECT;
         clientHelper = new SocketHelper();
         clientHelper.ReciviedEvent += OnClientReceivedEvent;
-        socketHelper = new GameNetwork();
-        socketHelper.ReciviedEvent += OnReceivedEvent;
+        serverHelper = new GameNetwork();
+        serverHelper.ReciviedEvent += OnReceivedEvent;
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ public class NetworkManager:System.Object
     /// </summary>
     public void ServerConnect(string ip,int port)
     {
-        socketHelper.connect(ip, port);
+        serverHelper.connect(ip, port);
     }
 
     public void OnClientReceivedEvent(object sender, SocketHelper.SocketCustomEventArgs args)
@@ -155,15 +155,15 @@ public class NetworkManager:System.Object
     public void Close()
     {
         clientHelper.Closed();
-        socketHelper.Closed();
+        serverHelper.Closed();
     }
 
     // 发送数据包
     public bool SendServerMessage(byte[] data)
     {
-        if (socketHelper != null && ServerState == NetworkState.CONNECTED)
+        if (serverHelper != null && ServerState == NetworkState.CONNECTED)
         {
-            socketHelper.SendMessage(data);
+            serverHelper.SendMessage(data);
             return true;
         }
         return false;
@@ -185,7 +185,7 @@ public class NetworkManager:System.Object
     }
     #region Fields
 
-    private GameNetwork socketHelper;
+    private GameNetwork serverHelper;
     private SocketHelper clientHelper;
 
     //服务器
