@@ -400,17 +400,15 @@ public class NetworkAgent:System.Object
             recievedGameData.distance = NetPackage.readFloat(packet.ByteData, offset);
             offset += 4;
             // The three components sit at offset, offset + 4 and offset + 8.
-            Vector3 pos = new Vector3(
+            recievedGameData.position = new Vector3(
                 NetPackage.readFloat(packet.ByteData, offset),
                 NetPackage.readFloat(packet.ByteData, offset + 4),
                 NetPackage.readFloat(packet.ByteData, offset + 8));
-            recievedGameData.position = pos;
             offset += 12;
-            Vector3 forward = new Vector3(
+            recievedGameData.forward = new Vector3(
                 NetPackage.readFloat(packet.ByteData, offset),
                 NetPackage.readFloat(packet.ByteData, offset + 4),
                 NetPackage.readFloat(packet.ByteData, offset + 8));
-            recievedGameData.forward = forward;
             offset += 12;
             recievedGameData.wayPointIndex = NetPackage.readInt32(packet.ByteData, offset);
             offset += 4;
@@ -495,7 +493,7 @@ public class NetworkAgent:System.Object
                 NetPackage packet = new NetPackage();
                 // A state change becomes a packet with type -1 whose first 4 bytes hold the
                 // NetworkState value.
-                packet.MessageType = -1;// 网络的连接状态
+                packet.MessageType = (short)MessageType.CMD_NETWORK_STATE;// 网络的连接状态
                 packet.ByteData = new byte[4];
                 NetPackage.writeInt32((int)args.NetworkState, packet.ByteData, 0);
                 lock (packtQueue)
