@@ -206,7 +206,7 @@ public class ReadyScene :MonoBehaviour
 
     void connectToClient()
     {
-        NetworkManager.getInstance().ClientConnect(clientIP, 8721);
+        NetworkManager.getInstance().ClientConnect(clientIP, clientPort);
     }
 
     void connectToServer()
@@ -320,16 +320,16 @@ public class ReadyScene :MonoBehaviour
                         //服务器进行登录验证  
                         case MessageType.CMD_GM_ACK:
                      
-                            NetPackage package3 = new NetPackage();
+                            NetPackage package = new NetPackage();
 
-                            package3.Header = args.ServerPacket.Header;
-                            package3.SessionId = args.ServerPacket.SessionId;
+                            package.Header = args.ServerPacket.Header;
+                            package.SessionId = args.ServerPacket.SessionId;
                             // The message id is only the millisecond part of the clock, from 0 to
                             // 999, so two messages can share an id.
-                            package3.MessageId = DateTime.Now.Millisecond;
-                            package3.MessageType = (int)MessageType.CMD_3D_GAME_ENTRY;
+                            package.MessageId = DateTime.Now.Millisecond;
+                            package.MessageType = (int)MessageType.CMD_3D_GAME_ENTRY;
 
-                            package3.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
+                            package.UserId = GameDataManager.getInstance().CurrentPlayer.userId;
 
                             // Kept so startRace can send its begin request on the same session.
                             GameDataManager.getInstance().SessionID = args.ServerPacket.SessionId;
@@ -341,12 +341,12 @@ public class ReadyScene :MonoBehaviour
                                 Steer = 0
                             };
             
-                            package3.Content = JsonUtility.ToJson(gamedata);
-                            package3.populateNetPackage();
+                            package.Content = JsonUtility.ToJson(gamedata);
+                            package.populateNetPackage();
 
                             // A join request with zeroed speed, cadence and steer; the server
                             // answers with CMD_3D_GAME_ENTRY.
-                            NetworkManager.getInstance().SendServerMessage(package3.netPackageBytes());
+                            NetworkManager.getInstance().SendServerMessage(package.netPackageBytes());
 
                             break;
                         case MessageType.CMD_GM_GAME_ENTRY:
@@ -375,14 +375,12 @@ public class ReadyScene :MonoBehaviour
                                     {
                                         if (entryData.status == 1)
                                         {
-                                            RankUser user_tmp = user.Clone() as RankUser;
-                                            waitingPlayers.Add(user_tmp);
+                                            waitingPlayers.Add(user.Clone() as RankUser);
                                         }
                                     }
                                     else
                                     {
-                                        RankUser user_tmp = user.Clone() as RankUser;
-                                        waitingPlayers.Add(user_tmp);
+                                        waitingPlayers.Add(user.Clone() as RankUser);
                                     }
                                 }
                         
@@ -541,8 +539,7 @@ public class ReadyScene :MonoBehaviour
         if (!string.IsNullOrEmpty(parameterString))
         {
        
-            string arr = parameterString;
-            clientIP = arr;
+            clientIP = parameterString;
 
             NetworkManager.getInstance().Close();
             waitingPlayers.Clear();
