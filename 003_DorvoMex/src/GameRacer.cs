@@ -75,7 +75,6 @@ public class GameRacer : MonoBehaviour
         CurrentLoop = 0;
         bikeScript = (BikeControl)GetComponent(typeof(BikeControl));
          route = (RouteManager)GetComponent(typeof(RouteManager));
-        GameObject obj = GameObject.Find("GameManager");
 
 
         gameManager = GameObject.Find("GameManager").transform.GetComponent<MatchScene>();
@@ -261,11 +260,9 @@ public class GameRacer : MonoBehaviour
 								offset+=4;
 								updateData.distance=NetPackage.readFloat(args.ServerPacket .ByteData,offset);
 								offset+=4;
-								Vector3 v3=new Vector3(NetPackage.readFloat(args.ServerPacket .ByteData,offset),NetPackage.readFloat(args.ServerPacket .ByteData,offset+4), NetPackage.readFloat(args.ServerPacket .ByteData,offset+8));
-								updateData.position=v3;
+								updateData.position=new Vector3(NetPackage.readFloat(args.ServerPacket .ByteData,offset),NetPackage.readFloat(args.ServerPacket .ByteData,offset+4), NetPackage.readFloat(args.ServerPacket .ByteData,offset+8));
 								offset+=12;
-								Vector3 v32=new Vector3(NetPackage.readFloat(args.ServerPacket .ByteData,offset),NetPackage.readFloat(args.ServerPacket .ByteData,offset+4), NetPackage.readFloat(args.ServerPacket .ByteData,offset+8));
-								updateData.forward=v32;
+								updateData.forward=new Vector3(NetPackage.readFloat(args.ServerPacket .ByteData,offset),NetPackage.readFloat(args.ServerPacket .ByteData,offset+4), NetPackage.readFloat(args.ServerPacket .ByteData,offset+8));
 								offset+=12;
 								updateData.wayPointIndex=NetPackage.readInt32(args.ServerPacket .ByteData,offset);
 								offset+=4;
