@@ -132,9 +132,7 @@ namespace EvdeDor.Entites
                 if (content == null)
                     if (ByteData != null)
                     {
-                       String content;
-                        content = System.Text.Encoding.UTF8.GetString(this.ByteData);
-                        this.content = content;
+                        this.content = System.Text.Encoding.UTF8.GetString(this.ByteData);
                     }
                 return content;
             }
@@ -201,9 +199,7 @@ namespace EvdeDor.Entites
                 byte[] jsonByteData = new byte[length - 19];
                 System.Buffer.BlockCopy(data, 19, jsonByteData, 0, length - 19);
 
-                String content;
-                content = System.Text.Encoding.UTF8.GetString(jsonByteData); 
-                package.Content = content;
+                package.Content = System.Text.Encoding.UTF8.GetString(jsonByteData);
             }
 
             
