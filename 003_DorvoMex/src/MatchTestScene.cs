@@ -51,7 +51,7 @@ public class MatchTestScene : MonoBehaviour
 	{
 		int num = 10;
 		for (int i = 0; i < num; i++) {
-			GameObject player = (GameObject)Instantiate (bikerPrefab);
+			GameObject player = Instantiate (bikerPrefab);
 			
 			
 			Transform bikerTransform = player.GetComponent <Transform> ();

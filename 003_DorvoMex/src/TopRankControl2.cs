@@ -127,7 +127,7 @@ public class TopRankControl2 : MonoBehaviour {
 
 
 		// 记得设置长度
-		float v = (float)userList.Count * (float)this.cellHeight;
+		float v = (float)userList.Count * this.cellHeight;
 		// The height counts every rider, including null ones, because each still got a row.
 		rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, v);
 	}
@@ -249,7 +249,7 @@ public class TopRankControl2 : MonoBehaviour {
 		}
 
 		// 记得设置长度
-		float v = (float)userList.Count * (float)this.cellHeight;
+		float v = (float)userList.Count * this.cellHeight;
 		rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, v + 84);
 
 		// 记得隐藏掉没有用的那些
@@ -321,7 +321,7 @@ public class TopRankControl2 : MonoBehaviour {
 		}
 
 		// 记得设置长度
-		float v = (float)userList.Count * (float)this.cellHeight;
+		float v = (float)userList.Count * this.cellHeight;
 		rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, v + 84);
 
 		// 记得隐藏掉没有用的那些

@@ -379,7 +379,7 @@ namespace DorvoMex.Race {
 			player.position = sp.position;
 			// The cloth value picks the bike prefab, wrapping around the prefab count. For
 			// example, cloth 5 with 3 prefabs uses prefab 2.
-			UnityEngine.Object go = Prefabs [(int)player.user.cloth % Prefabs.Count];
+			UnityEngine.Object go = Prefabs [player.user.cloth % Prefabs.Count];
 			GameObject temp = GameObject.Instantiate (go, player.position, player.rotation) as GameObject;
 			Transform temp1 = temp.transform;
 			OfflinePlayer offlinePlayer = temp.AddComponent<OfflinePlayer> ();
@@ -448,7 +448,7 @@ namespace DorvoMex.Race {
 				player.currentWaypointIndex = 0;
 				player.position = sp.position;
 			}
-			UnityEngine.Object go = Prefabs [(int)player.user.cloth % Prefabs.Count];
+			UnityEngine.Object go = Prefabs [player.user.cloth % Prefabs.Count];
 			GameObject temp = GameObject.Instantiate (go, player.position, player.rotation) as GameObject;
 			Transform temp1 = temp.transform;
 
@@ -508,7 +508,7 @@ namespace DorvoMex.Race {
 			// The start point supplies only the facing here. Position and rotation come from the
 			// caller.
 			Transform sp = m_SPItems [player.spawnIndex % m_SPItems.Count];
-			UnityEngine.Object go = Prefabs [(int)player.user.cloth % Prefabs.Count];
+			UnityEngine.Object go = Prefabs [player.user.cloth % Prefabs.Count];
 			GameObject temp = GameObject.Instantiate (go, player.position, player.rotation) as GameObject;
 			Transform temp1 = temp.transform;
 			temp1.localScale = new Vector3 (1f, 1f, 1f);
