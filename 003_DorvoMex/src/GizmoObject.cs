@@ -9,8 +9,7 @@ public class GizmoObject : MonoBehaviour {
         Gizmos.color = GColor;
         Vector3 forward = transform.TransformDirection (Vector3.forward) / 2;
         Gizmos.DrawRay (transform.position, forward);
-        Matrix4x4 m=Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one * GSize);
-        Gizmos.matrix =m;
+        Gizmos.matrix =Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one * GSize);
         Gizmos.DrawCube(Vector3.zero, Vector3.one);
 	
 	}

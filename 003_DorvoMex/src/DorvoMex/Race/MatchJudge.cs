@@ -355,9 +355,8 @@ namespace DorvoMex.Race {
 		{
 
 			DeviceView deviceView = (DeviceView)sender;
-			DeviceViewEventAction action = e.Action;
 
-			switch (action) {
+			switch (e.Action) {
 			case DeviceViewEventAction.Inited:
 				deviceView.DeviceViewEvent-=DeviceView_DeviceViewEvent;
 				DeviceViewInited (deviceView.Player);

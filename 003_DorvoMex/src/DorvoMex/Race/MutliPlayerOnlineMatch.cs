@@ -288,7 +288,6 @@ namespace DorvoMex.Race
 					TimeSpan span = GameDataManager.getInstance().MatchTime - now;
 					int second = span.Seconds;
 					int minute = span.Minutes;
-					int hour = span.Seconds;
 
 					// Once the start time has passed, the text falls back to waiting until the
 					// server sends Start.
@@ -298,7 +297,7 @@ namespace DorvoMex.Race
 					}
 					else
 					{
-						matchTimeText.text = string.Format("距离比赛开始 {0:00}:{1:00}:{2:00}", span.Hours, minute, hour);
+						matchTimeText.text = string.Format("距离比赛开始 {0:00}:{1:00}:{2:00}", span.Hours, minute, second);
 					}
 				}
 				else

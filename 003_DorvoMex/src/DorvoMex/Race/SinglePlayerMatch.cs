@@ -53,8 +53,7 @@ namespace DorvoMex.Race
 
         private void Instance_MatchJudeEvent(object sender, MatchJudeEventArgs e)
         {
-            var matchAction = e.Action;
-            switch (matchAction)
+            switch (e.Action)
             {
                 case MatchJudeAction.PlayerMatchFinished:
                     if (e.Player.IsTop)
