@@ -159,7 +159,7 @@ namespace DorvoMex.Player
             // The slope is inserted as text, so it takes the current culture's number format.
             string data = "{\"slope\":" + Player.Slop + "}";
             package.data = data;
-            package.length = data.Length + 6;
+            package.length = data.Length + ClientPacket.HeaderLength;
             Player.device.SendMessage(package);
         }
     }
