@@ -340,13 +340,13 @@ namespace DorvoMex.Race {
 		public void AddDeviceView (GamePlayer player)
 		{
 			GameObject deviceViewObj = GameObject.Instantiate<GameObject> (DeviceViewPrefab, Vector3.zero, Quaternion.identity);
-			Transform temp1 = deviceViewObj.transform;
+			Transform deviceViewTransform = deviceViewObj.transform;
 			DeviceView deviceView = deviceViewObj.AddComponent<DeviceView> ();
 			deviceView.Player = player;
 			// Subscribed here and unsubscribed on the first Inited event, so each view adds its
 			// player at most once.
 			deviceView.DeviceViewEvent += DeviceView_DeviceViewEvent;
-			player.DeviceView = temp1;
+			player.DeviceView = deviceViewTransform;
 
 			PlayerList.Add (player);
 		}
@@ -379,12 +379,12 @@ namespace DorvoMex.Race {
 			// The cloth value picks the bike prefab, wrapping around the prefab count. For
 			// example, cloth 5 with 3 prefabs uses prefab 2.
 			UnityEngine.Object go = Prefabs [player.user.cloth % Prefabs.Count];
-			GameObject temp = GameObject.Instantiate (go, player.position, player.rotation) as GameObject;
-			Transform temp1 = temp.transform;
-			OfflinePlayer offlinePlayer = temp.AddComponent<OfflinePlayer> ();
+			GameObject playerObj = GameObject.Instantiate (go, player.position, player.rotation) as GameObject;
+			Transform playerTransform = playerObj.transform;
+			OfflinePlayer offlinePlayer = playerObj.AddComponent<OfflinePlayer> ();
 			offlinePlayer.player = player;
 			offlinePlayer.PlayerEvent += Racer_PlayerEvent;
-			player.transform = temp1;
+			player.transform = playerTransform;
 
 			// The per-race records and maxima are reset so a rejoining player starts from zero.
 			player.speedRecords = new System.Collections.ArrayList ();
@@ -395,14 +395,14 @@ namespace DorvoMex.Race {
 			player.maxSpeed = 0f;
 			player.cadCount = player.powerCount = player.heartCount = 0;
 
-			temp1.localScale = new Vector3 (1f, 1f, 1f);
+			playerTransform.localScale = new Vector3 (1f, 1f, 1f);
 
 			BikeControl control = player.transform.GetComponent<BikeControl> ();
 			control.activeControl = true;
 			// Bikes spawn active but stopped, so they stay still until the match starts.
 			control.Stopped = true;
 
-			temp1.forward = sp.forward;
+			playerTransform.forward = sp.forward;
 			RouteManager routeMgr = player.transform.GetComponent<RouteManager> ();
 			routeMgr.gamePlayer = player;
 			// The route index and ground check are worked out after the forward direction is set
@@ -448,14 +448,14 @@ namespace DorvoMex.Race {
 				player.position = sp.position;
 			}
 			UnityEngine.Object go = Prefabs [player.user.cloth % Prefabs.Count];
-			GameObject temp = GameObject.Instantiate (go, player.position, player.rotation) as GameObject;
-			Transform temp1 = temp.transform;
+			GameObject playerObj = GameObject.Instantiate (go, player.position, player.rotation) as GameObject;
+			Transform playerTransform = playerObj.transform;
 
 			// This player gets no PlayerEvent subscription, so its loop-finished events do not
 			// reach Racer_PlayerEvent.
-			NetworkPlayer networkPlayer = temp.AddComponent<NetworkPlayer> ();
+			NetworkPlayer networkPlayer = playerObj.AddComponent<NetworkPlayer> ();
 			networkPlayer.Player = player;
-			player.transform = temp1;
+			player.transform = playerTransform;
 
 			player.speedRecords = new System.Collections.ArrayList ();
 			player.cadRecords = new System.Collections.ArrayList ();
@@ -465,13 +465,13 @@ namespace DorvoMex.Race {
 			player.maxSpeed = 0f;
 			player.cadCount = player.powerCount = player.heartCount = 0;
 
-			temp1.localScale = new Vector3 (1f, 1f, 1f);
+			playerTransform.localScale = new Vector3 (1f, 1f, 1f);
 
 			BikeControl control = player.transform.GetComponent<BikeControl> ();
 			control.activeControl = true;
 			control.Stopped = true;
 
-			temp1.forward = sp.forward;
+			playerTransform.forward = sp.forward;
 			RouteManager routeMgr = player.transform.GetComponent<RouteManager> ();
 			routeMgr.gamePlayer = player;
 			routeMgr.CalCurrentIndex ();
@@ -508,13 +508,13 @@ namespace DorvoMex.Race {
 			// caller.
 			Transform sp = m_SPItems [player.spawnIndex % m_SPItems.Count];
 			UnityEngine.Object go = Prefabs [player.user.cloth % Prefabs.Count];
-			GameObject temp = GameObject.Instantiate (go, player.position, player.rotation) as GameObject;
-			Transform temp1 = temp.transform;
-			temp1.localScale = new Vector3 (1f, 1f, 1f);
+			GameObject playerObj = GameObject.Instantiate (go, player.position, player.rotation) as GameObject;
+			Transform playerTransform = playerObj.transform;
+			playerTransform.localScale = new Vector3 (1f, 1f, 1f);
 
-			NetworkViewPlayer networkPlayer = temp.AddComponent<NetworkViewPlayer> ();
+			NetworkViewPlayer networkPlayer = playerObj.AddComponent<NetworkViewPlayer> ();
 			networkPlayer.Player = player;
-			player.transform = temp1;
+			player.transform = playerTransform;
 
 			player.speedRecords = new System.Collections.ArrayList ();
 			player.cadRecords = new System.Collections.ArrayList ();
@@ -527,7 +527,7 @@ namespace DorvoMex.Race {
 			control.activeControl = true;
 			control.Stopped = true;
 
-			temp1.forward = sp.forward;
+			playerTransform.forward = sp.forward;
 			RouteManager routeMgr = player.transform.GetComponent<RouteManager> ();
 			routeMgr.gamePlayer = player;
 			routeMgr.CalCurrentIndex ();
@@ -570,12 +570,12 @@ namespace DorvoMex.Race {
 			player.rotation = sp.rotation;
 			player.currentWaypointIndex = 0;
 			player.position = sp.position;
-			GameObject temp = GameObject.Instantiate (ObPlayerPrefab, player.position, player.rotation);
-			Transform temp1 = temp.transform;
-			ObViewPlayer obPlayer = temp.AddComponent<ObViewPlayer> ();
+			GameObject playerObj = GameObject.Instantiate (ObPlayerPrefab, player.position, player.rotation);
+			Transform playerTransform = playerObj.transform;
+			ObViewPlayer obPlayer = playerObj.AddComponent<ObViewPlayer> ();
 			obPlayer.Player = player;
 			obPlayer.PlayerEvent += Racer_PlayerEvent;
-			player.transform = temp1;
+			player.transform = playerTransform;
 
 			player.speedRecords = new System.Collections.ArrayList ();
 			player.cadRecords = new System.Collections.ArrayList ();
@@ -586,7 +586,7 @@ namespace DorvoMex.Race {
 			player.cadCount = player.powerCount = player.heartCount = 0;
 
 			// Observer models are drawn at 1.2 times normal size.
-			temp1.localScale = new Vector3 (1.2f, 1.2f, 1.2f);
+			playerTransform.localScale = new Vector3 (1.2f, 1.2f, 1.2f);
 
 			// Observers go only into ObPlayerList, so they are never ranked, counted for
 			// finishing, or shown in the nearby list.
@@ -599,14 +599,14 @@ namespace DorvoMex.Race {
 			player.rotation = sp.rotation;
 			player.currentWaypointIndex = 0;
 			player.position = sp.position;
-			GameObject temp = GameObject.Instantiate (ObPlayerPrefab, player.position, player.rotation);
-			Transform temp1 = temp.transform;
+			GameObject playerObj = GameObject.Instantiate (ObPlayerPrefab, player.position, player.rotation);
+			Transform playerTransform = playerObj.transform;
 
-			OfflineObPlayer obPlayer = temp.AddComponent<OfflineObPlayer> ();
+			OfflineObPlayer obPlayer = playerObj.AddComponent<OfflineObPlayer> ();
 			obPlayer.Player = player;
 			obPlayer.PlayerEvent += Racer_PlayerEvent;
 
-			player.transform = temp1;
+			player.transform = playerTransform;
 
 			player.speedRecords = new System.Collections.ArrayList ();
 			player.cadRecords = new System.Collections.ArrayList ();
@@ -616,7 +616,7 @@ namespace DorvoMex.Race {
 			player.maxSpeed = 0f;
 			player.cadCount = player.powerCount = player.heartCount = 0;
 
-			temp1.localScale = new Vector3 (1.2f, 1.2f, 1.2f);
+			playerTransform.localScale = new Vector3 (1.2f, 1.2f, 1.2f);
 
 			ObPlayerList.Add (player);
 		}
@@ -927,10 +927,10 @@ namespace DorvoMex.Race {
 
 				// Sorts by distance, farthest first. List.Sort is not stable, so riders with equal
 				// distance may swap places between refreshes.
-				RacerList.Sort (delegate(GamePlayer a1, GamePlayer b) {
-					if (a1.user.distance < b.user.distance) {
+				RacerList.Sort (delegate(GamePlayer a, GamePlayer b) {
+					if (a.user.distance < b.user.distance) {
 						return 1;
-					} else if (a1.user.distance > b.user.distance) {
+					} else if (a.user.distance > b.user.distance) {
 						return -1;
 					} else {
 						return 0;
@@ -1168,15 +1168,15 @@ namespace DorvoMex.Race {
 				if (matchType == 0 || matchType == 4) {
 					RestartGameProcess ();
 				} else {
-					ObViewPlayer cPlayer = HostPlayer.transform.GetComponent<ObViewPlayer> ();
-					cPlayer.RestartGame ();
+					ObViewPlayer obPlayer = HostPlayer.transform.GetComponent<ObViewPlayer> ();
+					obPlayer.RestartGame ();
 				}
 			} else {
 				if (matchType == 0 || matchType == 4) {
 					RestartGameProcess ();
 				} else {
-					NetworkPlayer p1 = HostPlayer.transform.GetComponent<NetworkPlayer> ();
-					p1.RestartGame ();
+					NetworkPlayer networkPlayer = HostPlayer.transform.GetComponent<NetworkPlayer> ();
+					networkPlayer.RestartGame ();
 				}
 			}
 		}
