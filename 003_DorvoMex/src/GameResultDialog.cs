@@ -305,21 +305,21 @@ public class GameResultDialog : MonoBehaviour {
             avgHeartText.text = "0";
         }
 
-        List<Vector2> graphPointValues = new List<Vector2>();
-        computeSeriesData(player.speedRecords, graphPointValues);
-        speedSeries.pointValues.SetList(graphPointValues);
+        List<Vector2> speedPointValues = new List<Vector2>();
+        computeSeriesData(player.speedRecords, speedPointValues);
+        speedSeries.pointValues.SetList(speedPointValues);
 
-        List<Vector2> graphPointValues2 = new List<Vector2>();
-        computeSeriesData(player.cadRecords, graphPointValues2);
-        cadSeries.pointValues.SetList(graphPointValues2);
+        List<Vector2> cadPointValues = new List<Vector2>();
+        computeSeriesData(player.cadRecords, cadPointValues);
+        cadSeries.pointValues.SetList(cadPointValues);
 
-        List<Vector2> graphPointValues3 = new List<Vector2>();
-        computeSeriesData2(player.powerRecords, graphPointValues3);
-        powerSeries.pointValues.SetList(graphPointValues3);
+        List<Vector2> powerPointValues = new List<Vector2>();
+        computeSeriesData2(player.powerRecords, powerPointValues);
+        powerSeries.pointValues.SetList(powerPointValues);
 
-        List<Vector2> graphPointValues4 = new List<Vector2>();
-        computeSeriesData3(player.heartRatingRecords, graphPointValues4);
-        heartSeries.pointValues.SetList(graphPointValues4);
+        List<Vector2> heartPointValues = new List<Vector2>();
+        computeSeriesData3(player.heartRatingRecords, heartPointValues);
+        heartSeries.pointValues.SetList(heartPointValues);
     }
 
     /// <summary>
@@ -336,20 +336,20 @@ public class GameResultDialog : MonoBehaviour {
 
         int i = 0;
         for (i = 0; i < list.Count; i++) {
-            FinalRankUser pu = list[i];
-            rankController.addItem(pu, i);
-            if (pu.userId == cPlayer.user.userId && !loopTime) {
+            FinalRankUser user = list[i];
+            rankController.addItem(user, i);
+            if (user.userId == cPlayer.user.userId && !loopTime) {
                 rankText.text = string.Format("No.{0}", (i + 1));
             }
         }
     }
 
-    public void ShowWeekRank(int num) {
+    public void ShowWeekRank(int rank) {
         // 0 means there is no weekly rank.
-        if (num == 0) {
+        if (rank == 0) {
             rankText.text = "本周排名：<color=red>N/A</color>";
         } else {
-            rankText.text = string.Format("本周排名：<color=red>No.{0}</color>", num);
+            rankText.text = string.Format("本周排名：<color=red>No.{0}</color>", rank);
         }
     }
 
@@ -366,23 +366,23 @@ public class GameResultDialog : MonoBehaviour {
     /// gives interval 3 and 83 points, covering 249 samples. Every element must be boxed as a
     /// float.
     /// </summary>
-    private void computeSeriesData(System.Collections.ArrayList list1, List<Vector2> series2Data) {
-        if (list1.Count == 0) {
+    private void computeSeriesData(System.Collections.ArrayList records, List<Vector2> pointValues) {
+        if (records.Count == 0) {
             return;
         }
 
-        int interval = Mathf.CeilToInt(list1.Count / 100.0f);
+        int interval = Mathf.CeilToInt(records.Count / 100.0f);
         if (interval == 0) {
             return;
         }
 
-        int listCount = list1.Count / interval;
+        int listCount = records.Count / interval;
         for (int i = 0; i < listCount; i++) {
             float val = 0;
             for (int j = i * interval; j < (i + 1) * interval; j++) {
-                val += (float)list1[j];
+                val += (float)records[j];
             }
-            series2Data.Add(new Vector2(i, val / interval / 10.0f));
+            pointValues.Add(new Vector2(i, val / interval / 10.0f));
         }
     }
 
@@ -390,23 +390,23 @@ public class GameResultDialog : MonoBehaviour {
     /// Same as computeSeriesData, but the elements are boxed ints and the result is divided by 100.
     /// val / interval is integer division, so the block mean is truncated before the scaling.
     /// </summary>
-    private void computeSeriesData2(System.Collections.ArrayList list1, List<Vector2> series2Data) {
-        if (list1.Count == 0) {
+    private void computeSeriesData2(System.Collections.ArrayList records, List<Vector2> pointValues) {
+        if (records.Count == 0) {
             return;
         }
 
-        int interval = Mathf.CeilToInt(list1.Count / 100.0f);
+        int interval = Mathf.CeilToInt(records.Count / 100.0f);
         if (interval == 0) {
             return;
         }
 
-        int listCount = list1.Count / interval;
+        int listCount = records.Count / interval;
         for (int i = 0; i < listCount; i++) {
             int val = 0;
             for (int j = i * interval; j < (i + 1) * interval; j++) {
-                val += (int)list1[j];
+                val += (int)records[j];
             }
-            series2Data.Add(new Vector2(i, val / interval / 100.0f));
+            pointValues.Add(new Vector2(i, val / interval / 100.0f));
         }
     }
 
@@ -414,23 +414,23 @@ public class GameResultDialog : MonoBehaviour {
     /// Same as computeSeriesData2, with boxed ints, but the result is divided by 10. The block mean
     /// is still truncated by the integer division.
     /// </summary>
-    private void computeSeriesData3(System.Collections.ArrayList list1, List<Vector2> series2Data) {
-        if (list1.Count == 0) {
+    private void computeSeriesData3(System.Collections.ArrayList records, List<Vector2> pointValues) {
+        if (records.Count == 0) {
             return;
         }
 
-        int interval = Mathf.CeilToInt(list1.Count / 100.0f);
+        int interval = Mathf.CeilToInt(records.Count / 100.0f);
         if (interval == 0) {
             return;
         }
 
-        int listCount = list1.Count / interval;
+        int listCount = records.Count / interval;
         for (int i = 0; i < listCount; i++) {
             int val = 0;
             for (int j = i * interval; j < (i + 1) * interval; j++) {
-                val += (int)list1[j];
+                val += (int)records[j];
             }
-            series2Data.Add(new Vector2(i, val / interval / 10.0f));
+            pointValues.Add(new Vector2(i, val / interval / 10.0f));
         }
     }
 
@@ -444,8 +444,8 @@ public class GameResultDialog : MonoBehaviour {
 
             int i = 0;
             for (i = 0; i < players.Count; i++) {
-                GamePlayer pu = players[i];
-                if (pu.user.userId == cPlayer.user.userId) {
+                GamePlayer player = players[i];
+                if (player.user.userId == cPlayer.user.userId) {
                     rankText.text = string.Format("No.{0}", (i + 1));
                 }
             }
