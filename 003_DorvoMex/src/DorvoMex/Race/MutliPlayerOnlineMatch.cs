@@ -75,7 +75,7 @@ namespace DorvoMex.Race
                 ShowPlayerDashboard();
             });
 
-			MatchJudge.getInstance().MatchJudeEvent += MutliPlayerOnlinePark_MatchJudeEvent;
+			MatchJudge.getInstance().MatchJudeEvent += MutliPlayerOnlineMatch_MatchJudeEvent;
 
 			InitMatchUI();
 			RepeatUpdateMatchRealtimeRank(true);
@@ -121,7 +121,7 @@ namespace DorvoMex.Race
 
 			// The handler must be removed from the singleton, or later events would reach this
 			// destroyed component.
-			MatchJudge.getInstance().MatchJudeEvent -= MutliPlayerOnlinePark_MatchJudeEvent;
+			MatchJudge.getInstance().MatchJudeEvent -= MutliPlayerOnlineMatch_MatchJudeEvent;
 
 			Resources.UnloadUnusedAssets();
 			Debug.Log("MutliPlayerOnlineMatch OnDestroy");
@@ -166,7 +166,7 @@ namespace DorvoMex.Race
 			}
 		}
 
-		private void MutliPlayerOnlinePark_MatchJudeEvent(object sender, MatchJudeEventArgs e)
+		private void MutliPlayerOnlineMatch_MatchJudeEvent(object sender, MatchJudeEventArgs e)
 		{
 			Debug.Log("Action: "+e.Action);
 
