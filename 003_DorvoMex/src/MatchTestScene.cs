@@ -49,8 +49,8 @@ public class MatchTestScene : MonoBehaviour
 	/// </summary>
 	public void createPlayers ()
 	{
-		int num = 10;
-		for (int i = 0; i < num; i++) {
+		int count = 10;
+		for (int i = 0; i < count; i++) {
 			GameObject player = Instantiate (bikerPrefab);
 			
 			
@@ -61,7 +61,7 @@ public class MatchTestScene : MonoBehaviour
 
 			playerList.Add (bikerTransform);
 			// Only the last biker spawned becomes the camera target.
-			if (i == (num - 1)) {
+			if (i == (count - 1)) {
 				mainCameraScript.target = bikerTransform;
 				mainCameraScript.setPlayerCamera();
 				

@@ -127,9 +127,9 @@ public class TopRankControl2 : MonoBehaviour {
 
 
 		// 记得设置长度
-		float v = (float)userList.Count * this.cellHeight;
+		float height = (float)userList.Count * this.cellHeight;
 		// The height counts every rider, including null ones, because each still got a row.
-		rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, v);
+		rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);
 	}
 
 	/// <summary>
@@ -173,8 +173,8 @@ public class TopRankControl2 : MonoBehaviour {
 		objs.Clear();
 		int childCount = this.transform.childCount;
 		for (int i = 0; i < childCount; i++) {
-			Transform m = this.transform.GetChild(i);
-			Destroy(m.gameObject);
+			Transform child = this.transform.GetChild(i);
+			Destroy(child.gameObject);
 		}
 	}
 
@@ -249,8 +249,8 @@ public class TopRankControl2 : MonoBehaviour {
 		}
 
 		// 记得设置长度
-		float v = (float)userList.Count * this.cellHeight;
-		rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, v + 84);
+		float height = (float)userList.Count * this.cellHeight;
+		rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height + 84);
 
 		// 记得隐藏掉没有用的那些
 		for (i = userList.Count; i < objs.Count; i++) {
@@ -321,8 +321,8 @@ public class TopRankControl2 : MonoBehaviour {
 		}
 
 		// 记得设置长度
-		float v = (float)userList.Count * this.cellHeight;
-		rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, v + 84);
+		float height = (float)userList.Count * this.cellHeight;
+		rectTransform.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height + 84);
 
 		// 记得隐藏掉没有用的那些
 		for (i = userList.Count; i < objs.Count; i++) {

@@ -50,22 +50,22 @@ namespace DorvoMex.Player
                     // stop later packets.
                     try
                     {
-                        ClientPacket tmpPacket = args.Data;
-                        if (tmpPacket.type == 1)
+                        ClientPacket packet = args.Data;
+                        if (packet.type == 1)
                         {
-                            MessageData data = JsonUtility.FromJson<MessageData>(tmpPacket.data);
+                            MessageData data = JsonUtility.FromJson<MessageData>(packet.data);
                             
                                 // Match setup runs once; later type 1 packets still refresh the
                                 // user and role and raise Inited but keep the first match.
                                 if (!GameDataManager.getInstance().IsMatchInited)
                                 {
                                     GameDataManager.getInstance().MatchID = data.matchId;
-                                    MatchInfo m = new MatchInfo();
-                                    m.matchLoop = data.matchLoop;
-                                    m.matchMiles = data.matchMiles;
-                                    m.matchType = data.matchType;
-                                    m.matchId = data.matchId;
-                                    GameDataManager.getInstance().MatchInfo = m;
+                                    MatchInfo matchInfo = new MatchInfo();
+                                    matchInfo.matchLoop = data.matchLoop;
+                                    matchInfo.matchMiles = data.matchMiles;
+                                    matchInfo.matchType = data.matchType;
+                                    matchInfo.matchId = data.matchId;
+                                    GameDataManager.getInstance().MatchInfo = matchInfo;
                                     GameDataManager.getInstance().IsMatchInited = true;
                                     
                                     
@@ -103,9 +103,9 @@ namespace DorvoMex.Player
                             data = null;
                         }
 
-                        else if (tmpPacket.type == 2)
+                        else if (packet.type == 2)
                         {
-                            SPD data = JsonUtility.FromJson<SPD>(tmpPacket.data);
+                            SPD data = JsonUtility.FromJson<SPD>(packet.data);
                             Player.updatedData.speed = data.speed;
                             Player.updatedData.cadence = data.cadence;
                             Player.updatedData.power = data.power;

@@ -96,25 +96,25 @@ namespace DorvoMex.Player
         /// </summary>
         void SendGameData()
         {
-            byte[] b = new byte[76];
-            int at = NetPackage.writeInt32(Player.user.userId, b, 0);
-            at = NetPackage.writeFloat(Player.speed, b, at);
-            at = NetPackage.writeFloat(Player.cadence, b, at);
-            at = NetPackage.writeFloat(Player.raceTime, b, at);
-            at = NetPackage.writeFloat(Player.distance, b, at);
+            byte[] bytes = new byte[76];
+            int at = NetPackage.writeInt32(Player.user.userId, bytes, 0);
+            at = NetPackage.writeFloat(Player.speed, bytes, at);
+            at = NetPackage.writeFloat(Player.cadence, bytes, at);
+            at = NetPackage.writeFloat(Player.raceTime, bytes, at);
+            at = NetPackage.writeFloat(Player.distance, bytes, at);
             foreach (Vector3 v in new[] { transform.position, transform.forward }) {
-                at = NetPackage.writeFloat(v.x, b, at);
-                at = NetPackage.writeFloat(v.y, b, at);
-                at = NetPackage.writeFloat(v.z, b, at);
+                at = NetPackage.writeFloat(v.x, bytes, at);
+                at = NetPackage.writeFloat(v.y, bytes, at);
+                at = NetPackage.writeFloat(v.z, bytes, at);
             }
-            at = NetPackage.writeInt32(Player.currentWaypointIndex, b, at);
-            at = NetPackage.writeInt32(0, b, at);
-            at = NetPackage.writeInt64(DateTimeOffset.Now.ToUnixTimeMilliseconds(), b, at);
-            at = NetPackage.writeFloat(Player.raceTime, b, at);
-            at = NetPackage.writeInt32(Player.user.heart, b, at);
-            NetPackage.writeInt32(Player.user.power, b, at);
+            at = NetPackage.writeInt32(Player.currentWaypointIndex, bytes, at);
+            at = NetPackage.writeInt32(0, bytes, at);
+            at = NetPackage.writeInt64(DateTimeOffset.Now.ToUnixTimeMilliseconds(), bytes, at);
+            at = NetPackage.writeFloat(Player.raceTime, bytes, at);
+            at = NetPackage.writeInt32(Player.user.heart, bytes, at);
+            NetPackage.writeInt32(Player.user.power, bytes, at);
             NetPackage package = NewPackage(MessageType.CMD_GM_GAME_DATA);
-            package.ByteData = b;
+            package.ByteData = bytes;
             Send(package);
         }
 
