@@ -75,7 +75,7 @@ namespace DorvoMex.Race
                 ShowPlayerDashboard();
             });
 
-			MatchJudge.getInstance().MatchJudeEvent += MutliPlayerOnlinePark_MatchJudeEvent;
+			MatchJudge.getInstance().MatchJudeEvent += MutliPlayerOnlineMatch_MatchJudeEvent;
 
 			InitMatchUI();
 			RepeatUpdateMatchRealtimeRank(true);
@@ -121,7 +121,7 @@ namespace DorvoMex.Race
 
 			// The handler must be removed from the singleton, or later events would reach this
 			// destroyed component.
-			MatchJudge.getInstance().MatchJudeEvent -= MutliPlayerOnlinePark_MatchJudeEvent;
+			MatchJudge.getInstance().MatchJudeEvent -= MutliPlayerOnlineMatch_MatchJudeEvent;
 
 			Resources.UnloadUnusedAssets();
 			Debug.Log("MutliPlayerOnlineMatch OnDestroy");
@@ -166,7 +166,7 @@ namespace DorvoMex.Race
 			}
 		}
 
-		private void MutliPlayerOnlinePark_MatchJudeEvent(object sender, MatchJudeEventArgs e)
+		private void MutliPlayerOnlineMatch_MatchJudeEvent(object sender, MatchJudeEventArgs e)
 		{
 			Debug.Log("Action: "+e.Action);
 
@@ -288,7 +288,6 @@ namespace DorvoMex.Race
 					TimeSpan span = GameDataManager.getInstance().MatchTime - now;
 					int second = span.Seconds;
 					int minute = span.Minutes;
-					int hour = span.Seconds;
 
 					// Once the start time has passed, the text falls back to waiting until the
 					// server sends Start.
@@ -298,7 +297,7 @@ namespace DorvoMex.Race
 					}
 					else
 					{
-						matchTimeText.text = string.Format("距离比赛开始 {0:00}:{1:00}:{2:00}", span.Hours, minute, hour);
+						matchTimeText.text = string.Format("距离比赛开始 {0:00}:{1:00}:{2:00}", span.Hours, minute, second);
 					}
 				}
 				else
